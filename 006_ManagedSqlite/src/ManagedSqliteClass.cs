@@ -1,0 +1,66 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ManagedSqlite;
+
+public class ManagedSqliteClass : IDisposable
+{
+	public ManagedSqliteClass()
+	{
+	}
+
+	private void ReleaseResources()
+	{
+	}
+
+	public unsafe int updateSqlInfo(IntPtr vp, int deviceID, int system, int systemConfig, uint leDomainIP, int leDomainPort, int siteID, int slotNum, int slotType, int peerID)
+	{
+		// Each int argument except deviceID and peerID is cast to ushort unchecked, so values
+		// outside 0..65535 wrap silently, e.g. 65536 becomes 0.
+		int result = Module1.insertDeviceInfo((void*)vp, deviceID, (ushort)system, (ushort)systemConfig, leDomainIP, (ushort)leDomainPort, (ushort)siteID, (ushort)slotNum, (ushort)slotType, peerID);
+		return result;
+	}
+
+	/// <summary>
+	/// Passes the native store handle through unchanged as a raw pointer; vp must stay valid for
+	/// the call.
+	/// </summary>
+	public unsafe int deleteSqlInfo(IntPtr vp, int deviceID)
+	{
+		int result = Module1.deleteDeviceInfo((void*)vp, deviceID);
+		return result;
+	}
+
+	public unsafe void writeSqlCsbk(IntPtr vp, int deviceID, int csbkData)
+	{
+		Module1.writeDeviceCsbk((void*)vp, deviceID, csbkData);
+	}
+
+	public unsafe int readSqlCsbk(IntPtr vp, int deviceID)
+	{
+		int result = Module1.readDeviceCsbk((void*)vp, deviceID);
+		return result;
+	}
+
+	public unsafe void deleteSqlCsbk(IntPtr vp, int deviceID)
+	{
+		Module1.deleteDeviceCsbk((void*)vp, deviceID);
+	}
+
+	/// <summary>
+	/// Releases nothing on the finalizer path; cleanup runs only when disposing is true.
+	/// </summary>
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{
+		if (disposing)
+		{
+			ReleaseResources();
+		}
+	}
+
+	public void Dispose()
+	{
+		Dispose(disposing: true);
+		GC.SuppressFinalize(this);
+	}
+}
