@@ -566,7 +566,7 @@ namespace PNConfiguration
             bool Result = (IsValidData && IsValidValue && IsValidDefaultValue);
             if (!Result)
             {
-                ErrorMessage = string.Format(SoltaVo.LanguageData.UILangMsg.Instance().GetMsg(SoltaVo.LanguageData.SupportedMsg.ST00060), Name);
+                ErrorMessage = string.Format(SoltaVo.LanguageData.UILangMsg.Instance().GetMsg(SoltaVo.LanguageData.SupportedMsg.MSG_VALIDATION_FAIL), Name);
                 if (!String.IsNullOrEmpty(GetRulesErrorMessage()))
                 {
                     // add some more precize msg.
@@ -667,7 +667,7 @@ namespace PNConfiguration
                     System.Net.IPAddress IPTemp;
                     if (!System.Net.IPAddress.TryParse(value, out IPTemp))
                     {
-                        throw new ArgumentException(String.Format(SoltaVo.LanguageData.UILangMsg.Instance().GetMsg(SoltaVo.LanguageData.SupportedMsg.ST00059),
+                        throw new ArgumentException(String.Format(SoltaVo.LanguageData.UILangMsg.Instance().GetMsg(SoltaVo.LanguageData.SupportedMsg.MSG_IP_NOT_VALID),
                             value, ipAddress.GetType().Name));
                     }
                     if (IPTemp != null)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace ManagedSqlite;
@@ -11,6 +12,36 @@ public class ManagedSqliteClass : IDisposable
 
 	private void ReleaseResources()
 	{
+	}
+
+	/// <summary>
+	/// Opens or creates the mobility database file with its tables; IntPtr.Zero when it cannot.
+	/// </summary>
+	public unsafe IntPtr initSqlDB(string path)
+	{
+		return (IntPtr)Module1.openDatabase(path);
+	}
+
+	/// <summary>
+	/// Reads the rows of the first count IDs of a comma-separated list such as "5,7,9," into
+	/// ndata; returns how many rows were found.
+	/// </summary>
+	public unsafe int readSqlInfoRange(IntPtr vp, string deviceIDs, int count, List<mobility_param_t> ndata)
+	{
+		List<long> ids = new List<long>();
+		foreach (string id in deviceIDs.Split(','))
+		{
+			if (ids.Count < count && long.TryParse(id, out long value))
+			{
+				ids.Add(value);
+			}
+		}
+		return ids.Count == 0 ? 0 : Module1.readDeviceInfo((void*)vp, ids.ToArray(), ndata);
+	}
+
+	public unsafe int readSqlInfoAll(IntPtr vp, List<mobility_param_t> ndata)
+	{
+		return Module1.readDeviceInfo((void*)vp, null, ndata);
 	}
 
 	public unsafe int updateSqlInfo(IntPtr vp, int deviceID, int system, int systemConfig, uint leDomainIP, int leDomainPort, int siteID, int slotNum, int slotType, int peerID)

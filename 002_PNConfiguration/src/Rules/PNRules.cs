@@ -59,7 +59,7 @@ namespace PNConfiguration.Rules
                 }
             }
 
-            ErrorMessage = String.Format(UILangMsg.Instance().GetMsg(SupportedMsg.ST00057), objData);
+            ErrorMessage = String.Format(UILangMsg.Instance().GetMsg(SupportedMsg.MSG_RULE_FILE_NAME_FAIL), objData);
             return false;
         }
     }
@@ -112,7 +112,7 @@ namespace PNConfiguration.Rules
             }
 
             // if we are here, the value is not valid
-            ErrorMessage = String.Format(UILangMsg.Instance().GetMsg(SupportedMsg.ST00055),
+            ErrorMessage = String.Format(UILangMsg.Instance().GetMsg(SupportedMsg.MSG_RULE_LENGTH_FAIL),
                           objData, minLength, maxLength);
             return false;
         }

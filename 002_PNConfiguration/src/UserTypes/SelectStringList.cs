@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using SoltaVo;
+using LanguageData = SoltaVo.LanguageData;
 
 namespace PNConfiguration.UserTypes
 {
@@ -63,7 +63,7 @@ namespace PNConfiguration.UserTypes
                 }
                 else
                 {
-                    throw new ArgumentException(string.Format(LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsg.IndexOutOfRange), Value, (value.Length - 1).ToString()));
+                    throw new ArgumentException(string.Format(LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsg.MSG_SELECT_LIST_NOT_VALID), Value, (value.Length - 1).ToString()));
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace PNConfiguration.UserTypes
                     }
                     else
                     {
-                        throw new ArgumentException(String.Format(LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsg.IndexOutOfRange), value.ToString(), (valuesList.Length - 1).ToString()));
+                        throw new ArgumentException(String.Format(LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsg.MSG_SELECT_LIST_NOT_VALID), value.ToString(), (valuesList.Length - 1).ToString()));
                     }
                 }
 
