@@ -1,0 +1,14 @@
+namespace PNNativeMethods
+{
+    /// <summary>
+    /// The product's own native helpers (operating system, memory, service manager, file
+    /// encryption, logon and configuration checks), written in C# on what the running machine has.
+    /// Shared by the service and the admin client.
+    /// </summary>
+    public static class NativeMethods
+    {
+        // Service helpers (the service, 004).
+
+        // Admin client helpers (005).
+    }
+}
