@@ -70,7 +70,7 @@ namespace CalveDex
 			{
 				string sMessage = EvrerixSettings.DisplayName() + " - " + sMsg;
 
-				TraceMessage (sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				TraceMessage (sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace CalveDex
 					sMessage = sMessage + " - " + sInfo;
 				}
 
-				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 			}
 		}
 
@@ -173,7 +173,7 @@ namespace CalveDex
 					sMessage = sMessage + " - " + sInfo;
 				}
 
-				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 			}
 		}
 			
@@ -236,7 +236,7 @@ namespace CalveDex
 					sMessage = sMessage + " >> " + sObject;
 				}
 
-				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);
+				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
 			}	
 		}
 
@@ -271,7 +271,7 @@ namespace CalveDex
 					sMessage += "]";
 				}
 
-				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 			}
 		}
 		
@@ -317,7 +317,7 @@ namespace CalveDex
 				aLogList.Add(sLog.ToString());
 
 				// Logged at DEBUG, one log entry per eight-byte line.
-				EvrerixLog.TraceMessage(aLogList, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.DEBUG);	
+				EvrerixLog.TraceMessage(aLogList, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);	
 				
 				aLogList = null;
 				sLog = null;
@@ -430,7 +430,7 @@ namespace CalveDex
 
 				aLogList.Add(sLog.ToString());
 
-				EvrerixLog.TraceMessage(aLogList, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.DEBUG);	
+				EvrerixLog.TraceMessage(aLogList, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);	
 
 				aLogList = null;
 				sLog = null;
@@ -443,7 +443,7 @@ namespace CalveDex
 
 			if (EvrerixLog.IsLoggingDebug() == true)
 			{
-				EvrerixLog.TraceMessage(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.DEBUG);	
+				EvrerixLog.TraceMessage(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);	
 			}
 		}
 
@@ -457,7 +457,7 @@ namespace CalveDex
 
 			// Trace host name
 
-			EvrerixLog.TraceMessage("Machine Name = " + Environment.MachineName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Machine Name = " + Environment.MachineName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// Trace host IP
 
@@ -467,29 +467,29 @@ namespace CalveDex
 				
 				foreach(IPAddress iAddress in aAddress)
 				{
-					EvrerixLog.TraceMessage("IP Address: " + iAddress.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+					EvrerixLog.TraceMessage("IP Address: " + iAddress.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 				}
 			}
 			catch(SocketException socketEx)
 			{
 				// SocketException is caught before the general Exception. Both are logged as WARN,
 				// and the rest of the environment trace still runs.
-				EvrerixLog.TraceMessage("Unable to resolve IP Address.  Socket exception: " + socketEx.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.WARN);
+				EvrerixLog.TraceMessage("Unable to resolve IP Address.  Socket exception: " + socketEx.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
 			}
 			catch(Exception Ex)
 			{
-				EvrerixLog.TraceMessage("GetHostAddresses exception: " + Ex.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.WARN);
+				EvrerixLog.TraceMessage("GetHostAddresses exception: " + Ex.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
 			}
 
 			// Trace OS
 
-			EvrerixLog.TraceMessage("Operating System: " + EvrerixUtil.NativeOS(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Operating System: " + EvrerixUtil.NativeOS(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("OS Version = " + Environment.OSVersion.Version.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("OS Version = " + Environment.OSVersion.Version.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// Trace .NET version
 
-			EvrerixLog.TraceMessage(".NET Version = " + Environment.Version.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage(".NET Version = " + Environment.Version.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// Trace Memory
 
@@ -497,49 +497,49 @@ namespace CalveDex
 
 			// Trace Current Time
 
-			EvrerixLog.TraceMessage("Local Time: " + EvrerixUtil.LocalTimeNow("G"), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Local Time: " + EvrerixUtil.LocalTimeNow("G"), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// Trace User Environment
 
-			EvrerixLog.TraceMessage("Domain Name = " + Environment.UserDomainName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Domain Name = " + Environment.UserDomainName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("User Name = " + Environment.UserName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("User Name = " + Environment.UserName, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// Trace Application Environment
 
-			EvrerixLog.TraceMessage("Start Directory = " + Environment.CurrentDirectory, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Start Directory = " + Environment.CurrentDirectory, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Executable Path = " + EvrerixUtil.ServiceFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Executable Path = " + EvrerixUtil.ServiceFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Executable File = " + EvrerixUtil.ServiceFileName(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Executable File = " + EvrerixUtil.ServiceFileName(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Executable Version = " + EvrerixVersion.ServiceVersionEx(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Executable Version = " + EvrerixVersion.ServiceVersionEx(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			// The span was taken on entry, so it excludes this trace's own time. It is measured
 			// from the start time set by InitLog, which must run first.
-			EvrerixLog.TraceMessage("Execution Duration = " + span.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Execution Duration = " + span.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 		}
 
 		public static void TraceMemory()
 		{
 			// Trace OS memory statistics
 
-			EvrerixLog.TraceMessage("Memory Load (%): " + EvrerixUtil.MemoryStatus(0).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Memory Load (%): " + EvrerixUtil.MemoryStatus(0).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Total Physical Memory (MB): " + EvrerixUtil.MemoryStatus(1).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Total Physical Memory (MB): " + EvrerixUtil.MemoryStatus(1).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Available Physical Memory (MB): " + EvrerixUtil.MemoryStatus(2).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Available Physical Memory (MB): " + EvrerixUtil.MemoryStatus(2).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Total Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(3).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Total Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(3).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Available Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(4).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("Available Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(4).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 		}
 
 		public static void TraceServiceStatus()
 		{
 			// Trace service operating status
 
-			EvrerixLog.TraceMessage (EvrerixSettings.DisplayName() + " status = " + EvrerixService.ServiceStatusInfo(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);
+			EvrerixLog.TraceMessage (EvrerixSettings.DisplayName() + " status = " + EvrerixService.ServiceStatusInfo(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
 		}
 
 		/// <summary>
@@ -554,20 +554,20 @@ namespace CalveDex
 
 			// A lone tab passes the null-or-empty check in TraceMessage and shows as a separator
 			// line; an empty string would be dropped instead.
-			EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 			EvrerixParams.TraceParams();
 
 			if(bFiles == true)
 			{
-				EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 				EvrerixParams.ListFileNames();
 			}
 
 			if (bStatus == true)
 			{
-				EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+				EvrerixLog.TraceMessage("\t", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
 				EvrerixLog.TraceServiceStatus();
 			}
@@ -632,7 +632,7 @@ namespace CalveDex
 			
 			sMessage = sMessage + "]";
 			
-			EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 		}
 
 		public static void TraceUser(string sName,
@@ -668,7 +668,7 @@ namespace CalveDex
 			
 			sMessage = sMessage + dtExpires.ToString("u", DateTimeFormatInfo.InvariantInfo);
 			
-			EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);	
+			EvrerixLog.TraceMessage(sMessage, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 		}
 
 		/// <summary>
@@ -687,7 +687,7 @@ namespace CalveDex
         {
             if (string.IsNullOrEmpty(sMsg) == false)
             {
-                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.DEBUG);
+                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
             }
         }
 
@@ -695,7 +695,7 @@ namespace CalveDex
         {
             if (string.IsNullOrEmpty(sMsg) == false)
             {
-                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.INFO);
+                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
             }
         }
 
@@ -703,7 +703,7 @@ namespace CalveDex
         {
             if (string.IsNullOrEmpty(sMsg) == false)
             {
-                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.WARN);
+                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
             }
         }
 
@@ -711,7 +711,7 @@ namespace CalveDex
         {
             if (string.IsNullOrEmpty(sMsg) == false)
             {
-                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.ERROR);
+                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Error);
             }
         }
 
@@ -719,7 +719,7 @@ namespace CalveDex
         {
             if (string.IsNullOrEmpty(sMsg) == false)
             {
-                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.FATAL);
+                mLoggerObj.LogMsg(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Fatal);
             }
         }
 
@@ -736,7 +736,7 @@ namespace CalveDex
                 else
                     sFullMsg = sFullMsg + "NULL";
 
-                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.WARN);
+                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
             }
         }
 
@@ -751,7 +751,7 @@ namespace CalveDex
                 else
                     sFullMsg = sFullMsg + "NULL";
 
-                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.ERROR);
+                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Error);
             }
         }
 
@@ -766,7 +766,7 @@ namespace CalveDex
                 else
                     sFullMsg = sFullMsg + "NULL";
 
-                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.FATAL);
+                mLoggerObj.LogMsg(sFullMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Fatal);
             }
         }
 
@@ -830,7 +830,7 @@ namespace CalveDex
 		/// TypeInitializationException on first use of any EvrerixLog member.
 		/// </summary>
 		private static readonly PNConfiguration.LoggerProvider.ILoggerProvider mLoggerObj = PNConfiguration.LoggerProvider.LoggerProviderFactory.Create
-			(PNConfiguration.LoggerProvider.LoggerProviderFactory.ELoggingAppl.PNSERVICE, 
+			(PNConfiguration.LoggerProvider.LoggerProviderFactory.ELoggingAppl.PNService, 
 			"PNService");
 	}
 }

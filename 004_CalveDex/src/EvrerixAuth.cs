@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using Threading = System.Threading;
+using PNNativeMethods;
 
 namespace CalveDex
 {

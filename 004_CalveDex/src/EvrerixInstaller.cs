@@ -78,7 +78,7 @@ namespace CalveDex
             // StartWait must be called before the installer is created, or no handler signals this
             // event.
             m_oEndEv = new System.Threading.AutoResetEvent(false);
-            EvrerixLog.TraceMessage("Installer execution was intiated.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Trace1);
+            EvrerixLog.TraceMessage("Installer execution was intiated.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace CalveDex
                 // The event is closed and cleared here, so each wait needs a new StartWait call.
                 m_oEndEv = null;
             }
-            EvrerixLog.TraceMessage("Installer execution was completed.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Trace1);
+            EvrerixLog.TraceMessage("Installer execution was completed.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
         }
     }
 }

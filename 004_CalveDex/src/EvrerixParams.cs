@@ -24,7 +24,7 @@ namespace CalveDex
                 {
                     sMsg += " [" + sNote + "]";
                 }
-                EvrerixLog.TraceMessage(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
+                EvrerixLog.TraceMessage(sMsg, PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
             }
         }
 
@@ -41,11 +41,11 @@ namespace CalveDex
 
         public static void ListFileNames()
         {
-            EvrerixLog.TraceMessage("Params File: " + EvrerixSettings.ParamsFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
-            EvrerixLog.TraceMessage("Log File: " + EvrerixLog.LogFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
-            EvrerixLog.TraceMessage("SU Storage File: " + EvrerixEncSU.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
-            EvrerixLog.TraceMessage("User Storage File: " + EvrerixUsers.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
-            EvrerixLog.TraceMessage("Watchers Storage File: " + EvrerixWatchers.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LOG_PARSING);
+            EvrerixLog.TraceMessage("Params File: " + EvrerixSettings.ParamsFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
+            EvrerixLog.TraceMessage("Log File: " + EvrerixLog.LogFilePath(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
+            EvrerixLog.TraceMessage("SU Storage File: " + EvrerixEncSU.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
+            EvrerixLog.TraceMessage("User Storage File: " + EvrerixUsers.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
+            EvrerixLog.TraceMessage("Watchers Storage File: " + EvrerixWatchers.GetStorageFile(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
         }
 
         /// <summary>

@@ -2283,7 +2283,7 @@ namespace CalveDex
         {
             int nNoDevice = DeviceCountEx();
 
-            EvrerixLog.TraceMessage("SU database: " + nNoDevice.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Log_Level_Detail);
+            EvrerixLog.TraceMessage("SU database: " + nNoDevice.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
 
             if (nNoDevice > 0)
             {
@@ -2303,7 +2303,7 @@ namespace CalveDex
 
         public static void TraceDB()
         {
-            EvrerixLog.TraceMessage("SU database type: Encoded File", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Log_Level_Detail);
+            EvrerixLog.TraceMessage("SU database type: Encoded File", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
 
             EvrerixEncSU.TraceDB();
         }

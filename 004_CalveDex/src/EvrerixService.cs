@@ -9,11 +9,12 @@ using System.Net;
 using ManagedSqlite;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using PNCertificate;
 using System.IO;
 
 using System.Collections.Generic;
 using PresenceNotifier;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
 namespace CalveDex
 {
@@ -177,6 +178,11 @@ namespace CalveDex
             sqlDB = new ManagedSqliteClass();
         }
 
+        static void Main()
+        {
+            ServiceBase.Run( new EvrerixService() );
+        }
+
         /// <summary>
         /// Logs the fault to the trace log and the event log, shuts the logger down, and throws
         /// again, so the process still ends.
@@ -199,10 +205,10 @@ namespace CalveDex
             finally
             {
                 EvrerixLog.TraceMessage("Unexpected exception: " + ex.ToString(),
-                   PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_FATAL);
+                   PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Fatal);
 
                 EvrerixLog.TraceMessageWinEvent("Unexpected service error. See application's logs for details.",
-                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_FATAL);
+                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Fatal);
                 EvrerixLog.ShutDown();
                 throw new Exception("Unexpexted exception occured. Application will now close.");
             }
@@ -607,7 +613,7 @@ namespace CalveDex
                 {
 
                     EvrerixLog.TraceMessage("Waiting for processing threads work completion. Working threads number: " + nWorkingThreadNumber,
-                        PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_INFO);
+                        PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
 
                     // Polls once a second for up to ExitTimeout() seconds. After that the stop
                     // goes on, with a warning if work is still running.
@@ -618,7 +624,7 @@ namespace CalveDex
                         if (nWorkingThreadNumber <= 1)
                         {
                             EvrerixLog.TraceMessage("All processing threads have finished their work.",
-                                PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_INFO);
+                                PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             break;
                         }
 
@@ -627,7 +633,7 @@ namespace CalveDex
                     if (nWorkingThreadNumber > 1)
                     {
                         EvrerixLog.TraceMessage("Not all processing threads have finished their work. Working threads number: " + nWorkingThreadNumber,
-                            PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_WARNING);
+                            PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
                     }
                 }
 
@@ -841,7 +847,7 @@ namespace CalveDex
             if( !EvrerixParams.LoadParams( bRun ) )
             {
                 EvrerixLog.TraceMessage( "Service Command: Cannot Reset params.",
-                   PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_FATAL );
+                   PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Fatal );
                 return;
             }
 
@@ -1613,7 +1619,7 @@ namespace CalveDex
                                 // gives a value from 0 to 255.
                                 sMsgType = CompleteDataBytes[0];
 
-                                if ( sMsgType == EvrerixConst.SUB_MSG )
+                                if ( sMsgType == EvrerixConst.m_cbSubscribeV2 )
                                 {
                                     oSubWatcher = new EvrerixWatcher( sIPAddr, nPort, CompleteDataBytes, false, true );
                                     if( oSubWatcher != null && oSubWatcher.IsSubscribing() )
@@ -1622,12 +1628,12 @@ namespace CalveDex
                                     }
                                 }
                                 //KeepAliveMessage: send an ack back
-                                else if(sMsgType == EvrerixConst.KEEP_ALIVE_MSG)
+                                else if(sMsgType == EvrerixConst.m_cbKeepAlive)
                                 {
                                     // The keep-alive ack is three bytes: the ack type followed by
                                     // bytes 1 and 2 of the request, echoed back unchanged.
                                     List<byte> ack = new List<byte>();
-                                    ack.Add(EvrerixConst.KEEP_ALIVE_ACK_MSG);
+                                    ack.Add(EvrerixConst.m_cbKeepAliveAck);
                                     ack.Add(CompleteDataBytes[1]);
                                     ack.Add(CompleteDataBytes[2]);
                                     // A failed ack send is only logged. The read loop goes on, and
@@ -1643,7 +1649,7 @@ namespace CalveDex
                                     }
                                     
                                 }
-                                else if (sMsgType == EvrerixConst.MOB_UPDATE_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbMobilityUpdate)
                                 {
                                     EvrerixMobility FentevexParm = new EvrerixMobility(CompleteDataBytes);
                                     string sMobileupdate = null;
@@ -1659,7 +1665,7 @@ namespace CalveDex
                                              new MobNotifyParams(sMobileupdate, true, FentevexParm));
                                     }
                                 }
-                                else if (sMsgType == EvrerixConst.MOB_DELETE_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbMobilityDelete)
                                 {
                                     EvrerixMobility FentevexParm = new EvrerixMobility(CompleteDataBytes);
                                     string sMobiledelete = null;
@@ -1675,12 +1681,12 @@ namespace CalveDex
 
                                     }
                                 }
-                                else if (sMsgType == EvrerixConst.ARS_QUERY_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbARSQueryRequest)
                                 {
                                     FentevexMessageDispatcher.getInstance().SendMessage(new ARSQueryMessage(sIPAddr, nPort, CompleteDataBytes));
                                 }
                                 //RadioActivity Update
-                                else if (sMsgType == EvrerixConst.UPDATE_RADIO_ACT_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbActivityUpdate)
                                 {
                                     fentevexMessage = new EvrerixUpdateRadioActMsg(sIPAddr, nPort, CompleteDataBytes);
                                     if (fentevexMessage != null)
@@ -1688,7 +1694,7 @@ namespace CalveDex
                                         ExecActivityProc(fentevexMessage);
                                     }
                                 }
-                                else if (sMsgType == EvrerixConst.QUERY_RADIO_ACT_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbActivityQueryReq)
                                 {
                                     fentevexMessage = new EvrerixQueryRadioActMsg(sIPAddr, nPort, CompleteDataBytes);
                                     if (fentevexMessage != null)
@@ -1697,20 +1703,20 @@ namespace CalveDex
                                     }
                                 }
                                 //DeviceUpdate and DeviceDelete
-                                else if (sMsgType == EvrerixConst.DEVICE_UPDATE_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbDevUpdateReq)
                                 {
                                     FentevexMessageDispatcher.getInstance().SendMessage(new DeviceUpdateMessage(sIPAddr, nPort, CompleteDataBytes));
                                          
                                 }
-                                else if (sMsgType == EvrerixConst.DEVICE_DELETE_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbDevDeleteReq)
                                 {
                                     FentevexMessageDispatcher.getInstance().SendMessage(new DeviceDeleteMessage(sIPAddr, nPort, CompleteDataBytes));
                                 }
-                                else if (sMsgType == EvrerixConst.USER_LOGOUT_UPDATE_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbUserLogoutReq)
                                 {
                                     FentevexMessageDispatcher.getInstance().SendMessage(new UserLogoutWatcherMessage(sIPAddr, nPort, CompleteDataBytes));
                                 }
-                                else if (sMsgType == EvrerixConst.DDMS_VER_REQ_MSG)
+                                else if (sMsgType == EvrerixConst.m_cbDDMSVersionQuery)
                                 {
                                     MessageBase oLogoutMessage = new DDMSVersionMessage(sIPAddr, nPort, CompleteDataBytes);
                                     if (oLogoutMessage != null)
@@ -1913,13 +1919,13 @@ namespace CalveDex
                                         if (EvrerixLog.IsLoggingWatcher())
                                         {
                                             EvrerixLog.TraceMessage("Subscription rejected since only TLS connections are allowed.",
-                                                                  PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_WARNING);
+                                                                  PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Warn);
                                         }
                                     }
                                     break;
                                 default:
                                     EvrerixLog.TraceMessage(EvrerixSettings.TransmissionMode().ToString() + " transmission mode not supported by PN Service.",
-                                                         PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.LVL_ERROR);
+                                                         PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Error);
                                     break;
                             }
                         }
@@ -2248,13 +2254,13 @@ namespace CalveDex
         {
             DDMSVersionMessage verMessage = (DDMSVersionMessage)msg;
             string sVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string sApiVersion = EvrerixConst.MY_API_VERSION.ToString();
+            string sApiVersion = EvrerixConst.m_cbProtocolVersion.ToString();
 
             // The reply is built in a fixed 256-byte buffer and trimmed to the bytes actually
             // written before sending.
             byte[] queryRespBytes = new byte[256];
             int istart = 0;
-            queryRespBytes[istart++] = EvrerixConst.DDMS_VER_RESP_MSG;
+            queryRespBytes[istart++] = EvrerixConst.m_cbDDMSVersionResp;
             byte[] sdidBytes = BitConverter.GetBytes(verMessage.DialogID);
             for (int i = 0; i < sdidBytes.Length; i++)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.ServiceProcess;
-using pnutil;
 using System.IO;
 using Cryptography.FileStreamProvider;
 using PNConfiguration;
@@ -241,10 +240,10 @@ namespace CalveDex
 
         public static int LogLevel()
         {
-            // Debug mode forces LOG_DEBUG whatever level was loaded. ParamValue("LogLevel") still
+            // Debug mode forces m_nMaxLogLevel whatever level was loaded. ParamValue("LogLevel") still
             // reports the stored level, which keeps it comparable with the file text in Load.
             if (DebugMode())
-                return (int)ILoggerProvider.ELogLevel.LOG_DEBUG;
+                return EvrerixOpt.m_nMaxLogLevel;
             else
                 return m_nLogLevel;
         }
@@ -470,7 +469,7 @@ namespace CalveDex
                     return dhParamsFileName;
                 default:
 					EvrerixLog.TraceMessage("EvrerixSettings.ParamValue: Parameter " + paramName + 
-						" not supported.", ILoggerProvider.ELogLevel.LOG_WARN);
+						" not supported.", ILoggerProvider.ELogLevel.Warn);
 					return(string.Empty);
 			}
 		}
@@ -624,9 +623,9 @@ namespace CalveDex
 					m_bDebugMode = (Convert.ToInt32(sValue) != 0);
 					return (true);
                 case ("LogLevel"):
-                    // Values above LOG_DEBUG are capped at LOG_DEBUG; lower values are kept as
+                    // Values above m_nMaxLogLevel are capped at it; lower values are kept as
                     // given.
-                    m_nLogLevel = Math.Min((int)ILoggerProvider.ELogLevel.LOG_DEBUG,Convert.ToInt32(sValue));
+                    m_nLogLevel = Math.Min(EvrerixOpt.m_nMaxLogLevel,Convert.ToInt32(sValue));
                     return (true);
                 case ("MaxLogSize"):
                     m_nLogFileSize = Convert.ToInt32(sValue);
@@ -772,7 +771,7 @@ namespace CalveDex
                     return false;
                 default:
 					EvrerixLog.TraceMessage("EvrerixSettings.SetParamValue: Parameter " + paramName + 
-						" not supported.", ILoggerProvider.ELogLevel.LOG_WARN);
+						" not supported.", ILoggerProvider.ELogLevel.Warn);
 					break;
 			}
 			return(false);
@@ -790,7 +789,7 @@ namespace CalveDex
             // with an empty string.
             if (FentevexConfig == null)
                 return false;
-            return FentevexConfig.ServiceConfiguration.GetPropNoteByName(paramName, ref strValue);
+            return FentevexConfig.ServiceConfiguration.GetPropNoteByName(paramName, out strValue);
         }
 
         private static bool GetStringConfigValue(string paramName, out string strValue)
@@ -800,7 +799,7 @@ namespace CalveDex
             Type pType = null;
             if (FentevexConfig == null)
                 return false;
-            bRes = FentevexConfig.ServiceConfiguration.GetValueTypeByName(paramName, ref pType);
+            bRes = FentevexConfig.ServiceConfiguration.GetValueTypeByName(paramName, out pType);
             if (bRes)
             {
                 // A SelectStringList property holds the index of the chosen item, so the index is
@@ -808,12 +807,12 @@ namespace CalveDex
                 if (pType == typeof(SelectStringList))
                 {
                     int item = 0;
-                    bRes = FentevexConfig.ServiceConfiguration.GetValueByName<int>(paramName, ref item);
+                    bRes = FentevexConfig.ServiceConfiguration.GetValueByName<int>(paramName, out item);
                     strValue = item.ToString();
                 }
                 else
                 {
-                    bRes = FentevexConfig.ServiceConfiguration.GetValueByName<string>(paramName, ref strValue);
+                    bRes = FentevexConfig.ServiceConfiguration.GetValueByName<string>(paramName, out strValue);
                 }
             }
             return bRes;
@@ -856,7 +855,7 @@ namespace CalveDex
                     bRes = FentevexConfig.ServiceConfiguration.ContainsProperty(item);
                     if (!bRes)
                     {
-                        EvrerixLog.TraceMessage("Configuration repository doesn't contain " + item + " property.", ILoggerProvider.ELogLevel.LOG_WARN);
+                        EvrerixLog.TraceMessage("Configuration repository doesn't contain " + item + " property.", ILoggerProvider.ELogLevel.Warn);
                         // Stops at the first missing property. bRes stays false, so the remaining
                         // rows are not applied and the logger is not reconfigured.
                         break;
@@ -879,14 +878,14 @@ namespace CalveDex
                     {
                         EvrerixLog.TraceMessage("Parameter modification request failed ["
                             + item + "=" + tempStr + "]. Possible reason may be that parameter cannot be updated if service is Running or Installed.",
-                            ILoggerProvider.ELogLevel.LOG_ERROR);
+                            ILoggerProvider.ELogLevel.Error);
                     }
                     else if (paramValue != tempStr)
                     {
                         EvrerixLog.TraceMessage("Internal parameter modification ["
                             + item + "=" + tempStr +
                             "] is updated to [" + item + "=" + paramValue + "].",
-                            ILoggerProvider.ELogLevel.LOG_INFO);
+                            ILoggerProvider.ELogLevel.Info);
                     }
                 }
 

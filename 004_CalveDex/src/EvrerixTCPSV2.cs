@@ -536,7 +536,7 @@ namespace CalveDex
         {
             if (EvrerixLog.IsLoggingIP())
             {
-                EvrerixLog.TraceMessage("SV2 server connection terminated", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.DEBUG);
+                EvrerixLog.TraceMessage("SV2 server connection terminated", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
             }
 
             if (sv2Listerner != null)

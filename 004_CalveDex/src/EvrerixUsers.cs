@@ -655,7 +655,7 @@ namespace CalveDex
 		public void Trace()
 		{
 			int nCount = UsersCount();
-			EvrerixLog.TraceMessage("Users database: " + nCount.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.eDEBUG);
+			EvrerixLog.TraceMessage("Users database: " + nCount.ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
 			if (nCount > 0)
 			{
 				lock (this)

@@ -203,7 +203,7 @@ namespace CalveDex
 			}
 			catch
 			{
-				EvrerixLog.TraceMessage("Cannot change service mode.",ILoggerProvider.ELogLevel.Normal);
+				EvrerixLog.TraceMessage("Cannot change service mode.",ILoggerProvider.ELogLevel.Info);
 				bResult = false;
 			}
 			return bResult;
@@ -212,30 +212,30 @@ namespace CalveDex
 		// get service status via windows API
 		public static Int32 NativeServiceStatus()
 		{
-			// Any native status that matches none of the cases stays Unknown.
-			Int32		nStatus	= (int)EvrerixConst.eServiceState.Unknown;
+			// Any native status that matches none of the cases stays missing.
+			Int32		nStatus	= EvrerixService.m_cnServiceMissing;
 			switch (NativeMethods.FentevexServiceStatus(EvrerixSettings.ServiceName())) 
 			{
 				case NativeMethods.m_cnSerSrvStopped:
-					nStatus = (int)EvrerixConst.eServiceState.Stopped;
+					nStatus = EvrerixService.m_cnServiceStopped;
 					break;
 				case NativeMethods.m_cnSerSrvStartPending:
-					nStatus = (int)EvrerixConst.eServiceState.StartPending;
+					nStatus = EvrerixService.m_cnServiceStartPending;
 					break;
 				case NativeMethods.m_cnSerSrvStopPending:
-					nStatus = (int)EvrerixConst.eServiceState.StopPending;
+					nStatus = EvrerixService.m_cnServiceStopPending;
 					break;
 				case NativeMethods.m_cnSerSrvRunning:
-					nStatus = (int)EvrerixConst.eServiceState.Running;
+					nStatus = EvrerixService.m_cnServiceRunning;
 					break;
 				case NativeMethods.m_cnSerSrvContinuePending:
-					nStatus = (int)EvrerixConst.eServiceState.ContinuePending;
+					nStatus = EvrerixService.m_cnServiceContinuePending;
 					break;
 				case NativeMethods.m_cnSerSrvPausePending:
-					nStatus = (int)EvrerixConst.eServiceState.PausePending;
+					nStatus = EvrerixService.m_cnServicePausePending;
 					break;
 				case NativeMethods.m_cnSerSrvPaused:
-					nStatus = (int)EvrerixConst.eServiceState.Paused;
+					nStatus = EvrerixService.m_cnServicePaused;
 					break;
 			}
 			return nStatus;
@@ -401,15 +401,15 @@ namespace CalveDex
 			{
 				switch (nEncMode)
 				{
-				case EvrerixConst.catEncSRaw:
+				case EvrerixOpt.m_cnUTF8:
 				// Unknown modes fall through to UTF-8, the same as raw.
 				default:
 					aEncData = Encoding.UTF8.GetBytes(sData);
 					break;
-				case EvrerixConst.catEncSHostOrder:
+				case EvrerixOpt.m_cnUTF16:
 					aEncData = Encoding.Unicode.GetBytes(sData);
 					break;
-				case EvrerixConst.catEncSNetworkOrder:
+				case EvrerixOpt.m_cnUTF16BE:
 					aEncData = Encoding.BigEndianUnicode.GetBytes(sData);
 					break;
 				}
@@ -429,14 +429,14 @@ namespace CalveDex
 				// encoding
 				switch (nEncMode)
 				{
-				case EvrerixConst.catEncSRaw:
+				case EvrerixOpt.m_cnUTF8:
 					encData = Encoding.UTF8;
 					break;
-				case EvrerixConst.catEncSHostOrder:
+				case EvrerixOpt.m_cnUTF16:
 					encData = Encoding.Unicode;
 					bUnicode = true;
 					break;
-				case EvrerixConst.catEncSNetworkOrder:
+				case EvrerixOpt.m_cnUTF16BE:
 					encData = Encoding.BigEndianUnicode;
 					bUnicode = true;
 					break;
@@ -486,12 +486,12 @@ namespace CalveDex
 				{
 					// The loopback and any-address constants are accepted before parsing, so they
 					// pass even if Parse would reject them.
-					if (sAddressIP == EvrerixConst.catNetLoopback) 
+					if (sAddressIP == EvrerixOpt.m_csLocalHost) 
 					{
 						// is loopback
 						bValid = true;
 					}
-					else if (sAddressIP == EvrerixConst.catNetAnyAddress) 
+					else if (sAddressIP == EvrerixOpt.m_csAnyHost) 
 					{
 						// is any address
 						bValid = true;
@@ -523,13 +523,13 @@ namespace CalveDex
 				try 
 				{
 					Boolean bValid;
-					if (sAddressIP == EvrerixConst.catNetLoopback) 
+					if (sAddressIP == EvrerixOpt.m_csLocalHost) 
 					{
 						// is loopback
 						bValid = true;
 						bLocalIP = true;
 					}
-					else if (sAddressIP == EvrerixConst.catNetAnyAddress) 
+					else if (sAddressIP == EvrerixOpt.m_csAnyHost) 
 					{
 						// is any address
 						bValid = true;
@@ -585,7 +585,7 @@ namespace CalveDex
 					// verify if ip is correct
 					IPAddress ipAddress = IPAddress.Parse(sAddressIP);
 					// retrieve data
-					Byte[] aEIPData = EvrerixUtil.EncodeString(ipAddress.ToString(), EvrerixSettings.ProxyEncoding() ? EvrerixConst.catEncSHostOrder : EvrerixConst.catEncSRaw);
+					Byte[] aEIPData = EvrerixUtil.EncodeString(ipAddress.ToString(), EvrerixSettings.ProxyEncoding() ? EvrerixOpt.m_cnUTF16 : EvrerixOpt.m_cnUTF8);
 					if (aEIPData != null && aEIPData.Length > 0) 
 					{
 						// ip start at second index
@@ -628,7 +628,7 @@ namespace CalveDex
 					// read data size of ip
 					Int32 nLen = Convert.ToInt32(aData[0]);
 					// retrieve ip
-					String sIP = DecodeString(aData, 1, nLen, EvrerixSettings.ProxyEncoding() ? EvrerixConst.catEncSHostOrder : EvrerixConst.catEncSRaw);
+					String sIP = DecodeString(aData, 1, nLen, EvrerixSettings.ProxyEncoding() ? EvrerixOpt.m_cnUTF16 : EvrerixOpt.m_cnUTF8);
 					// check if ip is correct
 					IPAddress ipAddress = IPAddress.Parse(sIP);
 					sAddressIP = ipAddress.ToString();

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using System.Text;
 using ManagedSqlite;
-using PrireNorUtility;
 
 namespace CalveDex
 {
@@ -39,7 +38,7 @@ namespace CalveDex
 		private      short  m_nDlgID           = 0;
 		private      long   m_nCheckTime       = 0;
 		private      long   m_nEndTime         = 0;
-		private      byte   m_bState           = FentevexConst.mcbyStateReject; // The initial state is reject
+		private      byte   m_bState           = EvrerixConst.m_cbRejected; // The initial state is reject
 		private      byte   m_bObjectTag       = 0;
 		private      byte   m_bEventType       = 0;
 		private      string m_sObjects         = string.Empty;
@@ -161,21 +160,21 @@ namespace CalveDex
             // Valid event type
             switch (m_bEventType)
             {
-                case FentevexConst.mbyStateSt:
-                case FentevexConst.mbyStateEv:
-                case FentevexConst.mbyStateSt | FentevexConst.mbyStateEv:
-                case FentevexConst.mbyStateTLD:
-                case FentevexConst.mbyStateStTLD:
-                case FentevexConst.mbyStateEvTLD:
-                case FentevexConst.mbyStateStEvTLD:
-                case FentevexConst.mbyStateExpire:
-                case FentevexConst.mbyStateStExpire:
-                case FentevexConst.mbyStateEvExpire:
-                case FentevexConst.mbyStateStEvExpire:
-                case FentevexConst.mbyStateTLD | FentevexConst.mbyStateExpire:
-                case FentevexConst.mbyStateStTLD | FentevexConst.mbyStateExpire:
-                case FentevexConst.mbyStateEvTLD | FentevexConst.mbyStateExpire:
-                case FentevexConst.mbyStateStEvTLD | FentevexConst.mbyStateExpire:
+                case EvrerixConst.m_cbPresentEv:
+                case EvrerixConst.m_cbAbsentEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbAbsentEv:
+                case EvrerixConst.m_cbMobilityUpdateEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbMobilityUpdateEv:
+                case EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityUpdateEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityUpdateEv:
+                case EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbMobilityUpdateEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbMobilityUpdateEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityUpdateEv | EvrerixConst.m_cbMobilityDeleteEv:
+                case EvrerixConst.m_cbPresentEv | EvrerixConst.m_cbAbsentEv | EvrerixConst.m_cbMobilityUpdateEv | EvrerixConst.m_cbMobilityDeleteEv:
                     break;
                 default:
                     bValid = false;
@@ -184,9 +183,9 @@ namespace CalveDex
 
             switch (WatcherState())
             {
-                case FentevexConst.mcbyStateReject:
-                case FentevexConst.mcbyStateAccept:
-                case FentevexConst.mcbyStateTerminate:
+                case EvrerixConst.m_cbRejected:
+                case EvrerixConst.m_cbAccepted:
+                case EvrerixConst.m_cbTerminated:
                     break;
                 default:
                     bValid = false;
@@ -321,12 +320,12 @@ namespace CalveDex
 		{
 			switch (m_bObjectTag)
 			{
-				case FentevexConst.tags.mDeviceId: return true;
-				case FentevexConst.tags.mRadioAlias: if (EvrerixConst.RegAsDevice()) return true;
+				case EvrerixConst.m_cbIdTag: return true;
+				case EvrerixConst.m_cbNameTag: if (EvrerixConst.RegAsDevice()) return true;
 					break;
-				case FentevexConst.tags.mUserId: if (EvrerixConst.RegAsUser()) return true;
+				case EvrerixConst.m_cbUserTag: if (EvrerixConst.RegAsUser()) return true;
 					break;
-				case FentevexConst.tags.mIPAddress:  return true;
+				case EvrerixConst.m_cbIpTag:  return true;
 				default: break;
 			}
 
@@ -337,9 +336,9 @@ namespace CalveDex
 		{
 			switch (m_bObjectTag)
 			{
-				case FentevexConst.tags.mRadioAlias: if (EvrerixConst.RegAsDevice()) return true;
+				case EvrerixConst.m_cbNameTag: if (EvrerixConst.RegAsDevice()) return true;
 					break;
-				case FentevexConst.tags.mUserId: if (EvrerixConst.RegAsUser()) return true;
+				case EvrerixConst.m_cbUserTag: if (EvrerixConst.RegAsUser()) return true;
 					break;
 
 				default: break;
@@ -386,7 +385,7 @@ namespace CalveDex
 				}
 				if (IsKeepAlive())
 				{
-					m_bState = FentevexConst.mcbyStateTerminate;
+					m_bState = EvrerixConst.m_cbTerminated;
 
 					bResult = true;
 				}
@@ -402,7 +401,7 @@ namespace CalveDex
 						nStepFailed++;
 						// The expire tag is optional; when it is missing the configured watcher
 						// timeout is used.
-						if (bType == FentevexConst.mubySubscribe_Expire)
+						if (bType == EvrerixConst.m_cbExpiresTag)
 						{
 							nExpireTime = ReadIntTLV(nLength);
 							if (nExpireTime < 0)
@@ -419,7 +418,7 @@ namespace CalveDex
 						// tag, or the parse stops.
 						if (IsConfirmed())
 						{
-							if (bType != FentevexConst.mubySubscribe_TCPPort)
+							if (bType != EvrerixConst.m_cbPortTag)
 								break;
 
 							int	nPortTCP = ReadIntTLV(nLength);
@@ -448,7 +447,7 @@ namespace CalveDex
 								m_stringObjects = sObjects;
 								// Step 6: Check for the event types
 								nStepFailed++;
-								if (ReadHeaderTLV(ref bType, ref nLength) && bType == FentevexConst.mubySubscribe_Interest)
+								if (ReadHeaderTLV(ref bType, ref nLength) && bType == EvrerixConst.m_cbEventsTag)
 								{
 									nStepFailed++;
 									sInterest = ReadDataTLV(nLength);
@@ -459,7 +458,7 @@ namespace CalveDex
                                         if (SubscribedActivityEvent())
                                         {
                                             // Step 6B: Check for the inactivity interval
-                                            if (!IsSubscribeV2() || !ReadHeaderTLV(ref bType, ref nLength) || bType != FentevexConst.mubySubscribe_SubsInactivityInterval)
+                                            if (!IsSubscribeV2() || !ReadHeaderTLV(ref bType, ref nLength) || bType != EvrerixConst.m_cbInactiveParamTag)
                                                 break;
 
                                             string sInactivityInterval = ReadDataTLV(nLength);
@@ -494,7 +493,7 @@ namespace CalveDex
 											TimeSpan oSpan = new TimeSpan(0, 0, nExpireTime);
 											DateTime oExpireTime = EvrerixUtil.DateTimeNow() + oSpan;
 											m_nEndTime = oExpireTime.Ticks;
-											m_bState = FentevexConst.mcbyStateAcceptInit;
+											m_bState = EvrerixConst.m_cbAccepted | EvrerixConst.m_cbStateInit;
 										}
 										else
 										{
@@ -548,7 +547,7 @@ namespace CalveDex
              
              bool bResult = true;
 
-             if (((m_bEventType & FentevexConst.mbyStateTLD) != 0) || ((m_bEventType & FentevexConst.mbyStateExpire) != 0))
+             if (((m_bEventType & EvrerixConst.m_cbMobilityUpdateEv) != 0) || ((m_bEventType & EvrerixConst.m_cbMobilityDeleteEv) != 0))
              {
                  try
                  {
@@ -630,7 +629,7 @@ namespace CalveDex
 				byte[] aData      = new byte[m_cnDataBuffer];
                 int nDataIndex = 0;
 
-                aData[0] = FentevexConst.mbyHdrSxResp; 
+                aData[0] = EvrerixConst.m_cbNotifyEx; 
                 nDataIndex++;
                 
                 byte[] byDlgID = BitConverter.GetBytes(m_nDlgID);
@@ -640,7 +639,7 @@ namespace CalveDex
                     nDataIndex++;
                 }
 
-                nDataIndex += FentevexTLVEncoder.EncodeByteTLV(WatcherState(), FentevexConst.mubySubscribe_State,
+                nDataIndex += FentevexTLVEncoder.EncodeByteTLV(WatcherState(), EvrerixConst.m_cbStateTag,
                     ref aData, nDataIndex);
 
                 if (IsAccepted())
@@ -649,7 +648,7 @@ namespace CalveDex
                     if (nExpireValue > 0)
                     {
                     nDataIndex += FentevexTLVEncoder.EncodeIntTLV(nExpireValue, 
-                        FentevexConst.mubySubscribe_Expire, ref aData, nDataIndex);
+                        EvrerixConst.m_cbExpiresTag, ref aData, nDataIndex);
                     }
                     else
                     {
@@ -815,7 +814,7 @@ namespace CalveDex
 			m_nNotifyTime = 0; // initialize notify time
 
 			// Do not notify if the watcher did not subscribe for an event
-			if (((m_bEventType & FentevexConst.mbyStateSt) != 0) || ((m_bEventType & FentevexConst.mbyStateEv) != 0))
+			if (((m_bEventType & EvrerixConst.m_cbPresentEv) != 0) || ((m_bEventType & EvrerixConst.m_cbAbsentEv) != 0))
 			{
                 // Whether to check if logoff/time out devices had been updated
                 if (notifyPaused)
@@ -957,16 +956,16 @@ namespace CalveDex
                                 bool bEligible = false;
 								switch (m_bObjectTag)
 								{
-									case FentevexConst.tags.mDeviceId:
-                                    case FentevexConst.tags.mIPAddress:
+									case EvrerixConst.m_cbIdTag:
+                                    case EvrerixConst.m_cbIpTag:
                                         bEligible = true;
                                         break;
 
-									case FentevexConst.tags.mRadioAlias:
+									case EvrerixConst.m_cbNameTag:
 										bEligible = EvrerixConst.RegAsDevice() && sName.Length > 0;
 										break;
 
-									case FentevexConst.tags.mUserId:
+									case EvrerixConst.m_cbUserTag:
 										bEligible = EvrerixConst.RegAsUser() && sName.Length > 0;
 										break;
 								}
@@ -1011,9 +1010,9 @@ namespace CalveDex
 				}
 
 				// Clear the init and refresh flags of an accepted watcher
-				if (IsAccepted() && m_bState != FentevexConst.mcbyStateAccept)
+				if (IsAccepted() && m_bState != EvrerixConst.m_cbAccepted)
 				{
-					m_bState = FentevexConst.mcbyStateAccept;
+					m_bState = EvrerixConst.m_cbAccepted;
 				}
 			}
 
@@ -1033,9 +1032,9 @@ namespace CalveDex
 				{
 					bResult = Notify(string.Empty, true, false, 0,
                         string.Empty, string.Empty, string.Empty, string.Empty, null);
-					if (IsAccepted() && m_bState != FentevexConst.mcbyStateAccept)
+					if (IsAccepted() && m_bState != EvrerixConst.m_cbAccepted)
 					{
-						m_bState = FentevexConst.mcbyStateAccept;
+						m_bState = EvrerixConst.m_cbAccepted;
 					}
 				}
 			}
@@ -1048,10 +1047,10 @@ namespace CalveDex
         {
             int nUpdates = 0;
             bool bResult = false; 
-            byte bState = FentevexConst.mbyRegisteredUnsolicited;           
+            byte bState = EvrerixConst.m_cbAbsentSt;           
 
 			// Do not notify if the watcher did not subscribe for an event
-			if (((m_bEventType & FentevexConst.mbyStateSt) != 0) || ((m_bEventType & FentevexConst.mbyStateEv) != 0))
+			if (((m_bEventType & EvrerixConst.m_cbPresentEv) != 0) || ((m_bEventType & EvrerixConst.m_cbAbsentEv) != 0))
 			{
                 // A change time of zero or a named entity is always reported; otherwise only
                 // changes since the last check.
@@ -1099,14 +1098,14 @@ namespace CalveDex
 
             // Solicited reports to an accepted watcher go out as registered; with two-event mode a
             // reassign report is sent first.
-            if (!bNotify && bState == FentevexConst.mbyRegisteredSolicited && IsAccepted())
+            if (!bNotify && bState == EvrerixConst.m_cbPowerUpSt && IsAccepted())
             { // solicited reports are sent as registered
                 if (EvrerixConst.TwoNotifyEvents() && EvrerixSettings.CompatibleVersion() >= 2)
                 {
-                    bState = FentevexConst.mbyRegisteredReassignSolicited;
+                    bState = EvrerixConst.m_cbPowerUpSt;
                     Notify(sObject, false, true, bStateSt, sID, sIP, sName, sTG, null); //update on new status if any change happen
                 }
-                bState = FentevexConst.mbyRegistered;
+                bState = EvrerixConst.m_cbPresentSt;
             }
 
             // A forced notify or a watcher that is not accepted always gets a message, even with
@@ -1117,7 +1116,7 @@ namespace CalveDex
             }
             else if (bChanged)
             {
-                if (((m_bEventType & FentevexConst.mbyStateSt) != 0) || ((m_bEventType & FentevexConst.mbyStateEv) != 0) || bState == FentevexConst.mbyRegistered || bState == FentevexConst.mbyRegisteredUnsolicited || bState == 0)
+                if (((m_bEventType & EvrerixConst.m_cbPresentEv) != 0) || ((m_bEventType & EvrerixConst.m_cbAbsentEv) != 0) || bState == EvrerixConst.m_cbPresentSt || bState == EvrerixConst.m_cbAbsentSt || bState == 0)
                 //also update for renew request
                 {
                     bComplete = true;
@@ -1133,9 +1132,9 @@ namespace CalveDex
                     int nDataIndex = 0;
 
                     if (IsConfirmed() || IsSubscribeV2())
-                    aData[0] = FentevexConst.mbyHdrSxResp;
+                    aData[0] = EvrerixConst.m_cbNotifyEx;
                     else
-                        aData[0] = FentevexConst.mbyHdrReq;
+                        aData[0] = EvrerixConst.m_cbNotify;
                     nDataIndex++;
 
                     foreach (byte aByte in aDlgID)
@@ -1144,7 +1143,7 @@ namespace CalveDex
                         nDataIndex++;
                     }
 
-                    aData[nDataIndex] = FentevexConst.mubySubscribe_State;
+                    aData[nDataIndex] = EvrerixConst.m_cbStateTag;
                     nDataIndex++;
                     aData[nDataIndex] = 1; // length
                     nDataIndex++;
@@ -1155,7 +1154,7 @@ namespace CalveDex
                         // refreshed state in place of accept.
                         if (sObject.Length == 0 || IsRefreshed())
                         {
-                            aData[nDataIndex] = FentevexConst.mbyAccept_Refreshed;
+                            aData[nDataIndex] = EvrerixConst.m_cbRefreshed;
                         }
                     }
                     nDataIndex++;
@@ -1171,7 +1170,7 @@ namespace CalveDex
                         if (nExpireTime > 0)
                         {
                         byte[] byValue = BitConverter.GetBytes(nExpireTime);
-                        aData[nDataIndex] = FentevexConst.mubySubscribe_Expire;
+                        aData[nDataIndex] = EvrerixConst.m_cbExpiresTag;
                         nDataIndex++;
                         aData[nDataIndex] = Convert.ToByte(byValue.Length);
                         nDataIndex++;
@@ -1200,10 +1199,10 @@ namespace CalveDex
 
                         switch (bState)
                         {
-                            case FentevexConst.mbyReportBlank: break;
-                            case FentevexConst.mbyRegistered: sEvent = "1"; break;
-                            case FentevexConst.mbyRegisteredSolicited: sEvent = "1"; break;
-                            case FentevexConst.mbyRegisteredUnsolicited: sEvent = "2"; break;
+                            case EvrerixConst.m_cbUnknownSt: break;
+                            case EvrerixConst.m_cbPresentSt: sEvent = "1"; break;
+                            case EvrerixConst.m_cbPowerUpSt: sEvent = "1"; break;
+                            case EvrerixConst.m_cbAbsentSt: sEvent = "2"; break;
                         }
 
                         bTag = m_bObjectTag;
@@ -1214,26 +1213,26 @@ namespace CalveDex
                             bool bFound = false;
                             switch (bTag)
                             {
-                                case FentevexConst.tags.mDeviceId:
+                                case EvrerixConst.m_cbIdTag:
                                     if (sID.Length > 0)
                                         sValue = sID;
                                     bFound = true;
                                     break;
-                                case FentevexConst.tags.mIPAddress:
+                                case EvrerixConst.m_cbIpTag:
                                     if (sIP.Length > 0)
                                     {
                                         sValue = sIP;
                                         bFound = true;
                                     }
                                     break;
-                                case FentevexConst.tags.mUserId:
+                                case EvrerixConst.m_cbUserTag:
                                     if (EvrerixConst.RegAsUser() && sName.Length > 0)
                                     {
                                         sValue = sName;
                                         bFound = true;
                                     }
                                     break;
-                                case FentevexConst.tags.mRadioAlias:
+                                case EvrerixConst.m_cbNameTag:
                                     if (EvrerixConst.RegAsDevice() && sName.Length > 0)
                                     {
                                         sValue = sName;
@@ -1244,7 +1243,7 @@ namespace CalveDex
                             //otherwise report the device ID
                             if (!bFound && sID.Length > 0)
                             {
-                                bTag = FentevexConst.tags.mDeviceId;
+                                bTag = EvrerixConst.m_cbIdTag;
                                 sValue = sID;
                             }
                         }
@@ -1258,11 +1257,11 @@ namespace CalveDex
                    {
                         nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
 
-                        bTag = FentevexConst.tags.mState;
+                        bTag = EvrerixConst.m_cbPresenceTag;
                         if (bNotify)
-                            sValue = FentevexConst.mcbyReporterInitiated.ToString();
-                        else if (bStateSt == FentevexConst.mbyReportBlank)
-                            sValue = FentevexConst.mcbyDevice.ToString();
+                            sValue = EvrerixConst.m_ccAcknowledge.ToString();
+                        else if (bStateSt == EvrerixConst.m_cbUnknownSt)
+                            sValue = EvrerixConst.m_ccUnknown.ToString();
                         else
                             sValue = sEvent;
                         nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
@@ -1272,27 +1271,27 @@ namespace CalveDex
                             bTag = 0;
                             switch (nIndex)
                             {
-                                case 0: sValue = sID; bTag = FentevexConst.tags.mDeviceId; break;
+                                case 0: sValue = sID; bTag = EvrerixConst.m_cbIdTag; break;
                                 case 1: 
                                     sValue = sName;
                                     if (EvrerixConst.RegAsUser())
-                                        bTag = FentevexConst.tags.mUserId;
+                                        bTag = EvrerixConst.m_cbUserTag;
                                     else
-                                        bTag = FentevexConst.tags.mRadioAlias;
+                                        bTag = EvrerixConst.m_cbNameTag;
                                     break;
-                                case 2: sValue = sIP; bTag = FentevexConst.tags.mIPAddress; break;
-                                case 3: sValue = sTG; bTag = FentevexConst.tags.mTG; break;
+                                case 2: sValue = sIP; bTag = EvrerixConst.m_cbIpTag; break;
+                                case 3: sValue = sTG; bTag = EvrerixConst.m_cbTgTag; break;
                             }
 
                             if (sValue.Length > 0)
                                 nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
                         }
 
-                        bTag = FentevexConst.tags.mEventType;
+                        bTag = EvrerixConst.m_cbEventsTag;
                         sValue = sEvent;
                         nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
 
-                        bTag = FentevexConst.tags.mCSBK;
+                        bTag = EvrerixConst.m_cbCsbkDataTag;
                         // With no device ID the CSBK field is zero; with no value given it is
                         // looked up in the mobility database.
                         if (sID == "")
@@ -1329,7 +1328,7 @@ namespace CalveDex
                             {
                                 if (sObject.Length == 0 || IsRefreshed())
                                 {
-                                    bRspState = FentevexConst.mbyAccept_Refreshed;
+                                    bRspState = EvrerixConst.m_cbRefreshed;
                                 }
                             }
                         }
@@ -1389,7 +1388,7 @@ namespace CalveDex
                     byte[] aData = new byte[m_cnDataBuffer];
                     int nDataIndex = 0;
 
-                    aData[0] = FentevexConst.mbyHdrSxResp;
+                    aData[0] = EvrerixConst.m_cbNotifyEx;
                     nDataIndex++;
 
                     foreach (byte aByte in aDlgID)
@@ -1398,7 +1397,7 @@ namespace CalveDex
                         nDataIndex++;
                     }
 
-                    aData[nDataIndex] = FentevexConst.mubySubscribe_State;
+                    aData[nDataIndex] = EvrerixConst.m_cbStateTag;
                     nDataIndex++;
                     aData[nDataIndex] = 1; // length
                     nDataIndex++;
@@ -1414,7 +1413,7 @@ namespace CalveDex
                         if (nExpireTime > 0)
                         {
                             byte[] byValue = BitConverter.GetBytes(nExpireTime);
-                            aData[nDataIndex] = FentevexConst.mubySubscribe_Expire;
+                            aData[nDataIndex] = EvrerixConst.m_cbExpiresTag;
                             nDataIndex++;
                             aData[nDataIndex] = Convert.ToByte(byValue.Length);
                             nDataIndex++;
@@ -1435,22 +1434,22 @@ namespace CalveDex
                         string sValue = string.Empty;
                         byte bTag = 0;
 
-                        bTag = FentevexConst.tags.mDeviceId;
+                        bTag = EvrerixConst.m_cbIdTag;
                         sValue = sObject;
                         nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
 
                         sqlDB = new ManagedSqliteClass();
 
-                        if (bStateEv == FentevexConst.mbyStateTLD)
+                        if (bStateEv == EvrerixConst.m_cbMobilityUpdateEv)
                         {
-                            bTag = FentevexConst.tags.mState;
+                            bTag = EvrerixConst.m_cbPresenceTag;
                             if (notifyAll)
                             {
-                                sValue = FentevexConst.mcbyReporterInitiated.ToString();
+                                sValue = EvrerixConst.m_ccAcknowledge.ToString();
                             }
                             else
                             {
-                                sValue = FentevexConst.mcbyRSSI_TLD.ToString();
+                                sValue = EvrerixConst.m_ccMobilityUpdate.ToString();
                             }
                             nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
                             List<mobility_param_t> ndata = new List<mobility_param_t>();
@@ -1464,14 +1463,14 @@ namespace CalveDex
                                 {
                                     switch (nIndex)
                                     {
-                                        case 0: sValue = ndata[0].system.ToString(); bTag = FentevexConst.tags.mTLDsystem; break;
-                                        case 1: sValue = ndata[0].systemConfig.ToString(); bTag = FentevexConst.tags.mTLDsystemConfig; break;
-                                        case 2: sValue = ip.ToString(); bTag = FentevexConst.tags.mTLDleDomainIP; break;
-                                        case 3: sValue = ndata[0].leDomainPort.ToString(); bTag = FentevexConst.tags.mTLDleDomainPort; break;
-                                        case 4: sValue = ndata[0].siteId.ToString(); bTag = FentevexConst.tags.mTLDsiteId; break;
-                                        case 5: sValue = ndata[0].slotNum.ToString(); bTag = FentevexConst.tags.mTLDslotNum; break;
-                                        case 6: sValue = ndata[0].slotType.ToString(); bTag = FentevexConst.tags.mTLDslotType; break;
-                                        case 7: sValue = ndata[0].peerId.ToString(); bTag = FentevexConst.tags.mTLDpeerId; break;
+                                        case 0: sValue = ndata[0].system.ToString(); bTag = EvrerixConst.m_cbSystemTag; break;
+                                        case 1: sValue = ndata[0].systemConfig.ToString(); bTag = EvrerixConst.m_cbSystemConfigTag; break;
+                                        case 2: sValue = ip.ToString(); bTag = EvrerixConst.m_cbLeDomainIpTag; break;
+                                        case 3: sValue = ndata[0].leDomainPort.ToString(); bTag = EvrerixConst.m_cbLeDomainPortTag; break;
+                                        case 4: sValue = ndata[0].siteId.ToString(); bTag = EvrerixConst.m_cbSiteIdTag; break;
+                                        case 5: sValue = ndata[0].slotNum.ToString(); bTag = EvrerixConst.m_cbSlotNumTag; break;
+                                        case 6: sValue = ndata[0].slotType.ToString(); bTag = EvrerixConst.m_cbSlotTypeTag; break;
+                                        case 7: sValue = ndata[0].peerId.ToString(); bTag = EvrerixConst.m_cbPeerIdTag; break;
                                     }
 
 
@@ -1487,10 +1486,10 @@ namespace CalveDex
                                 bResult = false;
                             }
                         }
-                        else if (bStateEv == FentevexConst.mbyStateExpire)
+                        else if (bStateEv == EvrerixConst.m_cbMobilityDeleteEv)
                         {
-                            bTag = FentevexConst.tags.mState;
-                            sValue = FentevexConst.mcbyLogoff.ToString();
+                            bTag = EvrerixConst.m_cbPresenceTag;
+                            sValue = EvrerixConst.m_ccMobilityDelete.ToString();
                             nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
                         }
 
@@ -1543,9 +1542,9 @@ namespace CalveDex
 
 
                 if (IsConfirmed() || IsSubscribeV2())
-                    aData[0] = FentevexConst.mbyHdrSxResp;
+                    aData[0] = EvrerixConst.m_cbNotifyEx;
                 else
-                    aData[0] = FentevexConst.mbyHdrReq;
+                    aData[0] = EvrerixConst.m_cbNotify;
                 nDataIndex++;
 
 
@@ -1555,7 +1554,7 @@ namespace CalveDex
                     nDataIndex++;
                 }
 
-                aData[nDataIndex] = FentevexConst.mubySubscribe_State;
+                aData[nDataIndex] = EvrerixConst.m_cbStateTag;
                 nDataIndex++;
                 aData[nDataIndex] = 1; // length
                 nDataIndex++;
@@ -1572,7 +1571,7 @@ namespace CalveDex
                     if (nExpireTime > 0)
                     {
                         byte[] byValue = BitConverter.GetBytes(nExpireTime);
-                        aData[nDataIndex] = FentevexConst.mubySubscribe_Expire;
+                        aData[nDataIndex] = EvrerixConst.m_cbExpiresTag;
                         nDataIndex++;
                         aData[nDataIndex] = Convert.ToByte(byValue.Length);
                         nDataIndex++;
@@ -1601,12 +1600,12 @@ namespace CalveDex
                 {
 
 
-                                    bTag = FentevexConst.tags.mDeviceId;
+                                    bTag = EvrerixConst.m_cbIdTag;
                                     sValue = sObject;
                                     nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
 
-                                    bTag = FentevexConst.tags.mState;
-                                    sValue = FentevexConst.mcbyReporterInitiated.ToString();
+                                    bTag = EvrerixConst.m_cbPresenceTag;
+                                    sValue = EvrerixConst.m_ccAcknowledge.ToString();
                                     nDataIndex += WriteDataTLV(sValue, bTag, ref aData, nDataIndex);
 
                                     if (mData != null||notify)
@@ -1616,14 +1615,14 @@ namespace CalveDex
                                         {
                                             switch (nIndex)
                                             {
-                                                case 0: sValue = mData.system.ToString(); bTag = FentevexConst.tags.mTLDsystem; break;
-                                                case 1: sValue = mData.systemConfig.ToString(); bTag = FentevexConst.tags.mTLDsystemConfig; break;
-                                                case 2: sValue = ip.ToString(); bTag = FentevexConst.tags.mTLDleDomainIP; break;
-                                                case 3: sValue = mData.leDomainPort.ToString(); bTag = FentevexConst.tags.mTLDleDomainPort; break;
-                                                case 4: sValue = mData.siteId.ToString(); bTag = FentevexConst.tags.mTLDsiteId; break;
-                                                case 5: sValue = mData.slotNum.ToString(); bTag = FentevexConst.tags.mTLDslotNum; break;
-                                                case 6: sValue = mData.slotType.ToString(); bTag = FentevexConst.tags.mTLDslotType; break;
-                                                case 7: sValue = mData.peerId.ToString(); bTag = FentevexConst.tags.mTLDpeerId; break;
+                                                case 0: sValue = mData.system.ToString(); bTag = EvrerixConst.m_cbSystemTag; break;
+                                                case 1: sValue = mData.systemConfig.ToString(); bTag = EvrerixConst.m_cbSystemConfigTag; break;
+                                                case 2: sValue = ip.ToString(); bTag = EvrerixConst.m_cbLeDomainIpTag; break;
+                                                case 3: sValue = mData.leDomainPort.ToString(); bTag = EvrerixConst.m_cbLeDomainPortTag; break;
+                                                case 4: sValue = mData.siteId.ToString(); bTag = EvrerixConst.m_cbSiteIdTag; break;
+                                                case 5: sValue = mData.slotNum.ToString(); bTag = EvrerixConst.m_cbSlotNumTag; break;
+                                                case 6: sValue = mData.slotType.ToString(); bTag = EvrerixConst.m_cbSlotTypeTag; break;
+                                                case 7: sValue = mData.peerId.ToString(); bTag = EvrerixConst.m_cbPeerIdTag; break;
                                             }
 
 
@@ -1663,10 +1662,10 @@ namespace CalveDex
 				// SX KEEP-ALIVE RSP serves as Keep-Alive acknowledgment. It contains the same DLG ID as in the KEEP-ALIVE REQ.
 				byte[] aDlgID    = BitConverter.GetBytes(m_nDlgID);
 				// The reply is one type byte plus the two-byte dialog ID, three bytes in all.
-				int    nDataLen  = aDlgID.Length + 1; // + 1 for the FentevexConst.mbyKeepAliveResponse
+				int    nDataLen  = aDlgID.Length + 1; // + 1 for the EvrerixConst.m_cbKeepAliveAck
 				byte[] aData= new byte[nDataLen];
 
-				aData[0] = FentevexConst.mbyKeepAliveResponse;
+				aData[0] = EvrerixConst.m_cbKeepAliveAck;
 
 				for (int nIndex=0; nIndex<aDlgID.Length; nIndex++)
 					aData[nIndex+1] = aDlgID[nIndex];
@@ -1703,9 +1702,9 @@ namespace CalveDex
                 // The result only depends on matching tag, objects and events; the connection is
                 // handed over even when they differ.
                 if ((m_bObjectTag == oWatcher.m_bObjectTag) &&
-                        (WatcherInfo(FentevexConst.mubyWatcherObjects) == oWatcher.WatcherInfo(FentevexConst.mubyWatcherObjects)) &&
-                        (WatcherInfo(FentevexConst.mubyWatcherSubscribeEvents) == oWatcher.WatcherInfo(FentevexConst.mubyWatcherSubscribeEvents)) &&
-                        (WatcherInfo(FentevexConst.mubyWatcherSubscribeEventsEx) == oWatcher.WatcherInfo(FentevexConst.mubyWatcherSubscribeEventsEx)))
+                        (WatcherInfo(EvrerixConst.m_cnObjects) == oWatcher.WatcherInfo(EvrerixConst.m_cnObjects)) &&
+                        (WatcherInfo(EvrerixConst.m_cnEvent) == oWatcher.WatcherInfo(EvrerixConst.m_cnEvent)) &&
+                        (WatcherInfo(EvrerixConst.m_cnEventExt) == oWatcher.WatcherInfo(EvrerixConst.m_cnEventExt)))
                     bResult = true;
 
                         // Replace the connection.
@@ -1747,7 +1746,7 @@ namespace CalveDex
 			if (IsAccepted())
 			{
                 // The refresh flag stays set until the next notify pass clears it.
-                m_bState |= FentevexConst.mcbyStateRefresh;
+                m_bState |= EvrerixConst.m_cbRefreshed;
 
 				// Update the timestamp
 				if (bResult)
@@ -1791,7 +1790,7 @@ namespace CalveDex
 
 		public bool IsFirstByteKeepAlive()
 		{
-			return (m_aSubData != null && m_aSubData.Length > 0 && m_aSubData[0] == FentevexConst.mbyKeepAliveRequest);
+			return (m_aSubData != null && m_aSubData.Length > 0 && m_aSubData[0] == EvrerixConst.m_cbKeepAlive);
 		}
 
 		public bool IsKeepAlive()
@@ -1807,12 +1806,12 @@ namespace CalveDex
 
 		public byte WatcherState()
 		{
-			return (byte)(m_bState & FentevexConst.mcbyWatcherStateMask);
+			return (byte)(m_bState & EvrerixConst.m_cbStateMask);
 		}
 
 		public bool IsAccepted()
 		{
-			if (WatcherState() == FentevexConst.mcbyStateAccept)
+			if (WatcherState() == EvrerixConst.m_cbAccepted)
 				return true;
 
 			return false;
@@ -1820,7 +1819,7 @@ namespace CalveDex
 
 		private bool IsAcceptedInit()
 		{
-			if (IsAccepted() && ((byte)(m_bState & FentevexConst.mcbyStateInit) == FentevexConst.mcbyStateInit))
+			if (IsAccepted() && ((byte)(m_bState & EvrerixConst.m_cbStateInit) == EvrerixConst.m_cbStateInit))
 				return true;
 
 			return false;
@@ -1828,7 +1827,7 @@ namespace CalveDex
 
         private bool IsRefreshed()
         {
-            if (IsAccepted() && ((byte)(m_bState & FentevexConst.mcbyStateRefresh) == FentevexConst.mcbyStateRefresh))
+            if (IsAccepted() && ((byte)(m_bState & EvrerixConst.m_cbRefreshed) == EvrerixConst.m_cbRefreshed))
                 return true;
 
             return false;
@@ -1847,7 +1846,7 @@ namespace CalveDex
         }
 		public bool IsTerminated()
 		{
-			if (WatcherState() == FentevexConst.mcbyStateTerminate)
+			if (WatcherState() == EvrerixConst.m_cbTerminated)
 				return true;
 
 			return false;
@@ -1855,13 +1854,13 @@ namespace CalveDex
 
 		private void Terminate()
 		{
-            m_bState = FentevexConst.mcbyStateTerminate;
+            m_bState = EvrerixConst.m_cbTerminated;
             m_nEndTime = 0;
 		}
 
 		public bool IsRejected()
 		{
-			if (WatcherState() == FentevexConst.mcbyStateReject)
+			if (WatcherState() == EvrerixConst.m_cbRejected)
 				return true;
 
 			return false;
@@ -1869,7 +1868,7 @@ namespace CalveDex
 
 		public void Reject()
 		{
-			m_bState = FentevexConst.mcbyStateReject;
+			m_bState = EvrerixConst.m_cbRejected;
 		}
 
 		public int ObjectsCount()
@@ -1915,7 +1914,7 @@ namespace CalveDex
 			m_nDlgID       = 0;
 			m_nCheckTime   = 0;
 			m_nEndTime     = 0;
-			m_bState       = FentevexConst.mcbyStateReject; // The initial state is reject
+			m_bState       = EvrerixConst.m_cbRejected; // The initial state is reject
 
 			m_bObjectTag   = 0;
 			m_bEventType   = 0;
@@ -2220,13 +2219,13 @@ namespace CalveDex
 					switch(m_aSubData[nDataIndex])
 					{
 
-                        case FentevexConst.mbyResponse:
+                        case EvrerixConst.m_cbSubscribe:
                             m_nDlgID = BitConverter.ToInt16(m_aSubData, nDataIndex + 1);
                             m_nSubType = m_cnUnreliable;
                             bResult = true;
                             break;
 
-                        case FentevexConst.mbyRequest:
+                        case EvrerixConst.m_cbSubscribeEx:
                             m_nDlgID = BitConverter.ToInt16(m_aSubData, nDataIndex + 1);
                             m_nSubType = m_cnConfirmed;
                             bResult = true;
@@ -2234,7 +2233,7 @@ namespace CalveDex
 
                         // Keep-alive is only recognised while the static switch is set; otherwise
                         // the header counts as unreadable.
-                        case FentevexConst.mbyKeepAliveRequest: // Keep-alive (1 byte) + DLG ID (2 bytes)
+                        case EvrerixConst.m_cbKeepAlive: // Keep-alive (1 byte) + DLG ID (2 bytes)
                             {
                                 if (m_cbKeepAliveEnabled)
                                 {
@@ -2245,7 +2244,7 @@ namespace CalveDex
                             }
                             break;
 
-                        case FentevexConst.mbyHdrSxReq:
+                        case EvrerixConst.m_cbSubscribeV2:
                             m_nDlgID = BitConverter.ToInt16(m_aSubData, nDataIndex + 1);
                             m_nSubType = m_cnSV2;
                             bResult = true;
@@ -2280,14 +2279,14 @@ namespace CalveDex
 					 bTag = m_aSubData[nDataIndex];
                     switch (bTag)
                     {
-                        case FentevexConst.mubySubscribe_Expire: 
-                        case FentevexConst.mubySubscribe_Interest: 
-                        case FentevexConst.mubySubscribe_TCPPort:
-                        case FentevexConst.mubySubscribe_DeviceId: 
-                        case FentevexConst.tags.mRadioAlias: 
-                        case FentevexConst.tags.mUserId: 
-                        case FentevexConst.mubySubscribe_IP:
-                        case FentevexConst.mubySubscribe_SubsInactivityInterval: 
+                        case EvrerixConst.m_cbExpiresTag: 
+                        case EvrerixConst.m_cbEventsTag: 
+                        case EvrerixConst.m_cbPortTag:
+                        case EvrerixConst.m_cbIdTag: 
+                        case EvrerixConst.m_cbNameTag: 
+                        case EvrerixConst.m_cbUserTag: 
+                        case EvrerixConst.m_cbIpTag:
+                        case EvrerixConst.m_cbInactiveParamTag: 
                             break;
 
                         // An unknown tag is turned into zero so callers see a failed header
@@ -2492,7 +2491,7 @@ namespace CalveDex
 
 				// Ranges are expanded only for device IDs; for other tags the dash is part of the
 				// name.
-				if (nRangeAt >= 0 && m_bObjectTag == FentevexConst.tags.mDeviceId)
+				if (nRangeAt >= 0 && m_bObjectTag == EvrerixConst.m_cbIdTag)
 				{
 					long nStart = 0;
 					long nEnd   = 0;
@@ -2558,47 +2557,47 @@ namespace CalveDex
 						case ',':
 							break;
 
-						case FentevexConst.mcbyStateStDlgRsp:
-							m_bEventType |= FentevexConst.mbyStateSt;
+						case EvrerixConst.m_ccPresent:
+							m_bEventType |= EvrerixConst.m_cbPresentEv;
 							bResult = true;
 							break;
 
-                        case FentevexConst.mcbyStateEvDlgRsp:
-							m_bEventType |= FentevexConst.mbyStateEv;
+                        case EvrerixConst.m_ccAbsent:
+							m_bEventType |= EvrerixConst.m_cbAbsentEv;
 							bResult = true;
 							break;
 
-                        case FentevexConst.mcbyStateTLD_DlgRsp:
-                            m_bEventType |= FentevexConst.mbyStateTLD;
+                        case EvrerixConst.m_ccMobilityUpdate:
+                            m_bEventType |= EvrerixConst.m_cbMobilityUpdateEv;
                             bResult = true;
                             break;
 
-						case FentevexConst.mcbyStateIdx_DlgRsp:
-                            m_bEventType |= FentevexConst.mbyStateExpire;
+						case EvrerixConst.m_ccMobilityDelete:
+                            m_bEventType |= EvrerixConst.m_cbMobilityDeleteEv;
 							bResult = true;
 							break;
 
-                        case FentevexConst.mcbyStateActivity_DlgRsp:
+                        case EvrerixConst.m_ccDeviceActivity:
                             {
                                 if (m_nSubType == m_cnSV2)
                                 {
-                                    m_nEventTypeExt |= FentevexConst.mNbyEventExt_Activity;
+                                    m_nEventTypeExt |= EvrerixConst.m_nActivityEvExt;
                                 }
                                 else
                                 {
                                     // Activity outside SubscribeV2 sets the reject bit, which
                                     // fails the whole interest list.
-                                    m_bEventType |= FentevexConst.mbyStateReject;
+                                    m_bEventType |= EvrerixConst.m_cbErrorEv;
                                 }
                                 bResult = true;
                             }
                             break;
 
-						case FentevexConst.mcbyStateAll_DlgRsp:
-							m_bEventType |= FentevexConst.mbyStateAll;
+						case EvrerixConst.m_csAll:
+							m_bEventType |= EvrerixConst.m_cbAnyEv;
                             if (m_nSubType == m_cnSV2)
                             {
-                                m_nEventTypeExt |= FentevexConst.mNbyEventExt_All;
+                                m_nEventTypeExt |= EvrerixConst.m_nAnyEvExt;
                             }
 							bResult = true;
 							break;
@@ -2607,14 +2606,14 @@ namespace CalveDex
 							{
 								// Any unknown non-space character rejects the whole event list.
 								if (!char.IsWhiteSpace (sEvents[nIdx]))
-									m_bEventType |= FentevexConst.mbyStateReject;
+									m_bEventType |= EvrerixConst.m_cbErrorEv;
 							} 
 							break;
 					}
 				}
 			}
 
-			if ((m_bEventType & FentevexConst.mbyStateReject) != 0)
+			if ((m_bEventType & EvrerixConst.m_cbErrorEv) != 0)
 				return false;
 
 			return bResult;
@@ -2634,45 +2633,45 @@ namespace CalveDex
 						sResult += m_nPortUDP.ToString();
 					break;
 
-				case FentevexConst.mubyWatcherAddressIP:
+				case EvrerixConst.m_cnWIP:
 					sResult = m_sAddressIP;
 					break;
-				case FentevexConst.mubyWatcherPortUDP:
+				case EvrerixConst.m_cnPort:
 					sResult = m_nPortUDP.ToString();
 					break;
 
-				case FentevexConst.mubyWatcherDlgID:
+				case EvrerixConst.m_cnDlgID:
 					sResult = m_nDlgID.ToString();
 					break;
-				case FentevexConst.mubyWatcherEndTime:
+				case EvrerixConst.m_cnEndTime:
 					sResult = m_nEndTime.ToString();
 					break;
-				case FentevexConst.mubyWatcherPortTCP:
+				case EvrerixConst.m_cnPortTCP:
 					sResult = m_nPortTCP.ToString();
 					break;
 
-				case FentevexConst.mubyWatcherObjectTag:
+				case EvrerixConst.m_cnObjTag:
 					sResult = m_bObjectTag.ToString("X2");
 					break;
-				case FentevexConst.mubyWatcherObjects:
+				case EvrerixConst.m_cnObjects:
 					sResult = ObjectsList();
 					break;
 
-				case FentevexConst.mubyWatcherSubscribeEvents:
+				case EvrerixConst.m_cnEvent:
 					sResult = m_bEventType.ToString("X2");
 					break;
-                case FentevexConst.mubyWatcherSubscribeEventsEx:
+                case EvrerixConst.m_cnEventExt:
                     sResult = m_nEventTypeExt.ToString("X8");
                     break;
 
-				case FentevexConst.mubyWatcherState:
+				case EvrerixConst.m_cnWState:
 					sResult = m_bState.ToString("X2");
 					break;
-				case FentevexConst.mubyWatcherCheckTime:
+				case EvrerixConst.m_cnNotifyTime:
 					sResult = m_nCheckTime.ToString();
 					break;
 
-                case FentevexConst.mubyWatcherSecure:
+                case EvrerixConst.m_cnSecure:
                     sResult = this.secureConnection.ToString();
                     break;
 			}
@@ -2727,7 +2726,7 @@ namespace CalveDex
 
 		internal bool SubscribedActivityEvent()
 		{
-			return (m_nEventTypeExt & FentevexConst.mNbyEventExt_Activity) != 0;
+			return (m_nEventTypeExt & EvrerixConst.m_nActivityEvExt) != 0;
 		}
 
 		internal bool SubscribedEntity(Int32 nDeviceID)
@@ -2757,7 +2756,7 @@ namespace CalveDex
 			if (oWatcher != null && oWatcher.SubscribedActivityEvent() && this.SubscribedActivityEvent())
 			{
 				if (m_bObjectTag == oWatcher.m_bObjectTag &&
-					WatcherInfo(FentevexConst.mubyWatcherObjects) == oWatcher.WatcherInfo(FentevexConst.mubyWatcherObjects))
+					WatcherInfo(EvrerixConst.m_cnObjects) == oWatcher.WatcherInfo(EvrerixConst.m_cnObjects))
 				{
 					bResult = true;
 				}

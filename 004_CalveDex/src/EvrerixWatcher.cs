@@ -2,8 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using PNConfiguration.LoggerProvider;
-using ManagedSqliteClass;
-using pnutil;
+using ManagedSqlite;
 
 namespace CalveDex
 {

@@ -165,17 +165,17 @@ namespace CalveDex
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" + 
                                     (sCPort == "0" ? sPort : sCPort) + ":" +
                                     sID + "] removed. Only TCP and UDP communication available.",
-                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.NOTICE);
+                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
                         }
-                        else if((!bTls) && EvrerixSettings.TransmissionMode() == EvrerixConst.ETransMode.TLS)
+                        else if((!bTls) && EvrerixSettings.TransmissionMode() == EvrerixConst.ETransMode.Secure)
                         {
                             if (EvrerixLog.IsLoggingWatcher())
                             {
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" + 
                                     (sCPort == "0" ? sPort : sCPort) + ":" +
                                     sID + "] removed. Only TLS communication available.",
-                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.NOTICE);
+                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
                         }
                         else if (sCPort != "0")
@@ -186,7 +186,7 @@ namespace CalveDex
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" +
                                     (sCPort == "0" ? sPort : sCPort) + ":" +
                                     sID + "] removed. Do not load old reliable/SV2 subscription",
-                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.NOTICE);
+                                    PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
 
                         }
