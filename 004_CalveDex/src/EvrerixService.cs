@@ -184,6 +184,21 @@ namespace CalveDex
         }
 
         /// <summary>
+        /// Asks the service manager for more start time; a host without one (mono-service) does
+        /// not implement the request, and then there is no time limit to extend.
+        /// </summary>
+        private new void RequestAdditionalTime( int nMilliseconds )
+        {
+            try
+            {
+                base.RequestAdditionalTime( nMilliseconds );
+            }
+            catch( NotImplementedException )
+            {
+            }
+        }
+
+        /// <summary>
         /// Logs the fault to the trace log and the event log, shuts the logger down, and throws
         /// again, so the process still ends.
         /// </summary>

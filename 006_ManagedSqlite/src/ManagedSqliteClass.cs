@@ -19,7 +19,8 @@ public class ManagedSqliteClass : IDisposable
 	/// </summary>
 	public unsafe IntPtr initSqlDB(string path)
 	{
-		return (IntPtr)Module1.openDatabase(path);
+		// Native code gets no path mapping from the runtime, so the separators are the platform's.
+		return (IntPtr)Module1.openDatabase(path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
 	}
 
 	/// <summary>
