@@ -10,5 +10,14 @@ namespace PNNativeMethods
         // Service helpers (the service, 004).
 
         // Admin client helpers (005).
+
+        /// <summary>
+        /// Called first when the admin client's window is built. Its callers pass nothing and use
+        /// no result, and nothing in the code names an option it reads, so there is nothing to
+        /// check here.
+        /// </summary>
+        public static void CheckConfigVerificationOption()
+        {
+        }
     }
 }

@@ -33,6 +33,28 @@ namespace PNConfiguration
         [XmlElement("PNServiceConfiguration")]
         public PNServiceConfig ServiceConfiguration;
 
+        // Who holds the configuration; set by the program, never written to the file.
+        [XmlIgnore]
+        public string ApplicationName;
+        [XmlIgnore]
+        public string LoggerName;
+        [XmlIgnore]
+        public bool AlwaysDownOK;
+
+        private static PNConfig mInstance;
+
+        /// <summary>
+        /// The program's one configuration object, created on first use.
+        /// </summary>
+        public static PNConfig Instance()
+        {
+            if (mInstance == null)
+            {
+                mInstance = new PNConfig();
+            }
+            return mInstance;
+        }
+
         /// <summary>
         /// Validates the whole tree before anything is written, so an invalid configuration never
         /// reaches the stream. Every failure is logged with its inner messages and rethrown as one

@@ -135,7 +135,8 @@ namespace SoltaVo.LanguageData
 
         MSG_SERVER_WARNING_NOTYFICATION,
         MSG_CA_WARNING_NOTYFICATION,
-        MSG_OVERWRITE_CONFIRM
+        MSG_OVERWRITE_CONFIRM,
+        STRING_MAIN_WINDOW_NAME_NO_SPACE
     };
 
     #endregion Enums
@@ -387,6 +388,25 @@ namespace SoltaVo.LanguageData
         {
             // Exact, case-sensitive match, so "en-us" is not treated as supported.
             return !String.IsNullOrEmpty(Culture) && (Array.IndexOf(CultureCodes, Culture) >= 0);
+        }
+
+        /// <summary>
+        /// Checks if the messages of a culture are installed: en-US in this assembly, the others
+        /// as satellite resources.
+        /// </summary>
+        internal static bool IsInstalledCult(string Culture)
+        {
+            return Messages.ResourceManager.GetResourceSet(new CultureInfo(Culture), true, false) != null;
+        }
+
+        /// <summary>
+        /// Abbreviation (e.g. "ENU") of the language the messages appear in: the current culture
+        /// when it is supported and installed, else the default.
+        /// </summary>
+        public string GetFirstApplicableLanguage()
+        {
+            string culture = (IsSupportedCult(UIMsgCultureInfo) && IsInstalledCult(UIMsgCultureInfo)) ? UIMsgCultureInfo : DEFAULT_CULTURE;
+            return new CultureInfo(culture).ThreeLetterWindowsLanguageName;
         }
         #endregion Cultures
 

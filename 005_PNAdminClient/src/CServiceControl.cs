@@ -327,7 +327,7 @@ namespace PNAdminClient
             }
             catch
             {
-                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.Resources_CServiceControl_ErrorMessageStart);
+                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.MSG_SERVICE_CANNOT_START);
                 return false;
             }
             finally { StatusRefresh(); }
@@ -361,7 +361,7 @@ namespace PNAdminClient
             }
             catch
             {
-                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.Resources_CServiceControl_ErrorMessageStop);
+                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.MSG_SERVICE_CANNOT_STOP);
                 return false;
             }
             finally { StatusRefresh(); }
@@ -394,7 +394,7 @@ namespace PNAdminClient
             }
             catch
             {
-                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.Resources_CServiceControl_ErrorMessagePause);
+                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.MSG_SERVICE_CANNOT_PAUSE);
                 return false;
             }
             finally { StatusRefresh(); }
@@ -416,7 +416,7 @@ namespace PNAdminClient
             }
             catch
             {
-                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.Resources_CServiceControl_ErrorMessageChangeStartMode);
+                mErrorMessage = LanguageData.UILangMsg.Instance().GetMsg(LanguageData.SupportedMsgAdmin.MSG_SERVICE_CANNOT_CHANGE_STARTUP);
                 return false;
             }
             finally { StatusRefresh(); }

@@ -85,18 +85,17 @@ namespace PNAdminClient
         {
             switch (m_Property.ReadOnly)
             {
-                // NONE and FORCE lock the field; FALSE and DEFAULT_AND_READONLY_FORCE allow
-                // editing.
-                case EReadOnly.EREADONLY_NONE:
-                case EReadOnly.EREADONLY_FORCE:
+                // True and ServerInstalled lock the field; False and ServiceRunning allow editing.
+                case EReadOnly.True:
+                case EReadOnly.ServerInstalled:
                     return true;
-                case EReadOnly.EREADONLY_FALSE:
-                case EReadOnly.EREADONLY_DEFAULT_AND_READONLY_FORCE:
+                case EReadOnly.False:
+                case EReadOnly.ServiceRunning:
                     return false;
             }
 
             // Any other mode is logged and treated as editable.
-            MainWindow.mLoggerObj.LogMsg("CustomProperties: " + m_Property.ReadOnly + " read only mode not supported.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.eERROR);
+            MainWindow.mLoggerObj.LogMsg("CustomProperties: " + m_Property.ReadOnly + " read only mode not supported.", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Error);
             return false;
         }
     }

@@ -19,6 +19,7 @@ using PNConfiguration;
 using PNConfiguration.UserTypes;
 using PNConfiguration.LoggerProvider;
 using Cryptography.FileStreamProvider;
+using PNNativeMethods;
 
 namespace PNAdminClient
 {
@@ -33,7 +34,7 @@ namespace PNAdminClient
 		private const int certificateExpirationTimerInterval = 3600000;
 		
 		#region Variables
-		public static readonly ILoggerProvider mLoggerObj = LoggerProviderFactory.Create(LoggerProviderFactory.ELoggingAppl.PNADMINCLIENT, "PNAdminClient");
+		public static readonly ILoggerProvider mLoggerObj = LoggerProviderFactory.Create(LoggerProviderFactory.ELoggingAppl.PNAdminClient, "PNAdminClient");
 
 		AboutBox				 mAboutBox = null;
 		private UILangMsg        mUILangMsg = null;
@@ -68,11 +69,11 @@ namespace PNAdminClient
   		private readonly string SERVICE_MODE_PROPERTY      = "ServiceMode";
   		private readonly string SERVICE_NAME_PROPERTY      = "ServiceName";
   		private readonly string MAX_SIZE_ROLL_BACKUPS_PROPERTY = "MaxSizeRollBackups";
-  		private readonly string MAX_LOG_SIZE_PROPERTY = "MaximumLogFileSize";
+  		private readonly string MAX_LOG_SIZE_PROPERTY = "MaxLogSize";
 		/// <summary>
 		/// Per-user store for the chosen interface language.
 		/// </summary>
-		private readonly string REGISTRY_USERROOT      = "HKCU";
+		private readonly string REGISTRY_USERROOT      = "HKEY_CURRENT_USER";
 		private readonly string REGISTRY_SUBKEY        = @"SOFTWARE\Pritatro\Presence Notifier\PNAdminClient";
 
 		private string    PNCaCertFile      = null;
@@ -191,7 +192,7 @@ namespace PNAdminClient
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show( ex.Message, mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION), MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show( ex.Message, mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION), MessageBoxButtons.OK, MessageBoxIcon.Error);
 				this.Close();
 			}
 
@@ -202,10 +203,10 @@ namespace PNAdminClient
 				// The second lookup runs only if the first one succeeds.
 				if(
 					mPNConfigObj.ServiceConfiguration.GetValueByName(
-							this.MAX_SIZE_ROLL_BACKUPS_PROPERTY, ref logCount	)
+							this.MAX_SIZE_ROLL_BACKUPS_PROPERTY, out logCount	)
 					&&
 					mPNConfigObj.ServiceConfiguration.GetValueByName(
-								   this.MAX_LOG_SIZE_PROPERTY,   ref logSize	)
+								   this.MAX_LOG_SIZE_PROPERTY,   out logSize	)
 				  )
 				{
 					mLoggerObj.ConfigureLogger(logCount, logSize);
@@ -219,9 +220,9 @@ namespace PNAdminClient
 			}
 			catch ( Exception ex)
 			{
-				mLoggerObj.LogMsg( "Could not configure logger."+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-				MessageBox.Show( mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_DLGLOGINFO_NOV),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+				mLoggerObj.LogMsg( "Could not configure logger."+ex.Message, ILoggerProvider.ELogLevel.Error);
+				MessageBox.Show( mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_CONFIGURE_LOGGER_FAIL),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			}
 		}
@@ -260,10 +261,10 @@ namespace PNAdminClient
 		/// </summary>
 		private void LogUnhandledException(Exception e)
 		{
-			mLoggerObj.LogMsg("Unexpected exception: " + e.ToString(), ILoggerProvider.ELogLevel.FATAL);
-			mLoggerObj.LogWinEventMsg("Unexpected error occured. See application's logs for details.", ILoggerProvider.ELogLevel.FATAL);
+			mLoggerObj.LogMsg("Unexpected exception: " + e.ToString(), ILoggerProvider.ELogLevel.Fatal);
+			mLoggerObj.LogWinEventMsg("Unexpected error occured. See application's logs for details.", ILoggerProvider.ELogLevel.Fatal);
 			mLoggerObj.ShutDown();
-			MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_CRASH_DLGLOGINFO), mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_CRASH_CAPTION), MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_UNEXPECTED_ERROR_MESSAGE), mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_UNEXPECTED_ERROR_CAPTION), MessageBoxButtons.OK, MessageBoxIcon.Error);
 			mCanSave = false;
 			Application.Exit();
 		}
@@ -299,26 +300,26 @@ namespace PNAdminClient
 
 		public void PopulateLabels()
 		{
-			mnuFile.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_FILE);
-			mnuExit.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_FILE_EXIT);
-			mnuAction.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION);
-			mnuRestoreFactorySettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_RESTORE_FACTORY);
-			mnuRestoreLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_RESTORE_SAVED);
-			mnuSaveAll.Text				   = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_SAVEALL);
-			cmRestoreFactorySettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_RESTORE_FACTORY);
-			cmReloadLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_RESTORE_SAVED);
-			cmSaveAll.Text				   = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_ACTION_SAVEALL);
-			mnuService.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE);
-			mnuServiceStart.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_START);
-			mnuServiceStop.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_STOP);
-			mnuServicePause.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_PAUSE);
-			mnuServiceEnable.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_ENABLE);
-			mnuServiceDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_DISABLE);
-			mnuLanguage.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_LANGUAGE);
+			mnuFile.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_FILE);
+			mnuExit.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_EXIT);
+			mnuAction.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_ACTION);
+			mnuRestoreFactorySettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_FACTORY_SETTINGS);
+			mnuRestoreLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_LAST_SAVED_SETTINGS);
+			mnuSaveAll.Text				   = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_SAVE_ALL);
+			cmRestoreFactorySettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_FACTORY_SETTINGS);
+			cmReloadLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_LAST_SAVED_SETTINGS);
+			cmSaveAll.Text				   = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_SAVE_ALL);
+			mnuService.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_SERVICE);
+			mnuServiceStart.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_START);
+			mnuServiceStop.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_STOP);
+			mnuServicePause.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
+			mnuServiceEnable.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_ENABLE);
+			mnuServiceDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_DISABLE);
+			mnuLanguage.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_LANGUAGE);
 
-			mnuHelp.Text  = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_HELP);
-			mnuHelpBtn.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_HELP_HELP);
-			mnuAbout.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_HELP_ABOUT);
+			mnuHelp.Text  = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_HELP);
+			mnuHelpBtn.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_HELP_HELP);
+			mnuAbout.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_ABOUT);
 
 			// An entry is checked when its Tag equals the current culture string.
 			foreach (ToolStripMenuItem lang in this.mnuLanguage.DropDownItems)
@@ -326,16 +327,16 @@ namespace PNAdminClient
 				lang.Checked = ((string)(lang.Tag) == mUILangMsg.UIMsgCultureInfo);
 			}
 
-			tsBtnSStart.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_START);
-			tsBtnSStop.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_STOP);
-			tsBtnSSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_PAUSE);
-			tsBtnSEnable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_ENABLE);
-			tsBtnSDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.MENU_ITEM_SERVICE_DISABLE);
-			tsBtnHelp.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.BUTTON_TOOLTIP_HELP);
-			tsBtnSaveAll.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.BUTTON_TOOLTIP_SAVE_ALL);
-			tsBtnRestoreLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.BUTTON_TOOLTIP_RESTORE_LAST_SAVED_SETTINGS);
+			tsBtnSStart.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_START);
+			tsBtnSStop.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_STOP);
+			tsBtnSSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
+			tsBtnSEnable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_ENABLE);
+			tsBtnSDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_DISABLE);
+			tsBtnHelp.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.LBL_HELP);
+			tsBtnSaveAll.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.LBL_SAVE_ALL);
+			tsBtnRestoreLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.LBL_RESTORE_LAST_SAVED);
 
-			this.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.STRING_MAIN_WINDOW_NAME);
+			this.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.APP_NAME);
 
 			return;
 		}
@@ -346,12 +347,18 @@ namespace PNAdminClient
 		/// </summary>
 		private bool UpdateServiceName( string ServiceName )
 		{
-			// ServiceName is passed by ref, so the configured value replaces the argument.
+			// ServiceName is passed as out, so the configured value replaces the argument.
 			if( string.IsNullOrEmpty(ServiceName) && 
-				!mPNConfigObj.ServiceConfiguration.GetValueByName( SERVICE_NAME_PROPERTY, ref ServiceName) )
+				!mPNConfigObj.ServiceConfiguration.GetValueByName( SERVICE_NAME_PROPERTY, out ServiceName) )
 			{
-				mLoggerObj.LogMsg("UpdateServiceName: Cannot update service name." , ILoggerProvider.ELogLevel.WARN);
+				mLoggerObj.LogMsg("UpdateServiceName: Cannot update service name." , ILoggerProvider.ELogLevel.Warn);
 				return false;
+			}
+
+			// Created on the first load, with the service name from the settings.
+			if( mServObj == null )
+			{
+				mServObj = new CServiceControl( ServiceName, this, false, 0 );
 			}
 
 			mServObj.StatusRefresh();
@@ -404,8 +411,8 @@ namespace PNAdminClient
 			}
 			catch(Exception ex)
 			{
-				mLoggerObj.LogMsg( "XMLToTreeView: "+ex.Message, ILoggerProvider.ELogLevel.ERROR );
-				throw new Exception( mUILangMsg.GetMsg(SupportedMsgAdmin.ERROR_READING_CONFIGURATION_FILE) );
+				mLoggerObj.LogMsg( "XMLToTreeView: "+ex.Message, ILoggerProvider.ELogLevel.Error );
+				throw new Exception( mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_CANNOT_LOAD_FILE) );
 			}
 		}
 
@@ -418,7 +425,7 @@ namespace PNAdminClient
 		{
 			foreach( NodeProperty node in List)
 			{
-				if(node.Availability == EAvailability.Available)
+				if(node.Availability == EAvailability.True)
 				{
 					TreeNode treeNode = treeNodes.Add(
 							UILangMsg.Instance().GetMsg(node.Name), 
@@ -430,7 +437,7 @@ namespace PNAdminClient
 
 					foreach( Property property in node.Properties)
 					{
-						if(property.Availability == EAvailability.Available)
+						if(property.Availability == EAvailability.True)
 						{
 							properties.Add(property);
 						}
@@ -462,7 +469,7 @@ namespace PNAdminClient
 
 				foreach( Property property in node.Properties)
 				{
-					if(property.Availability == EAvailability.Available)
+					if(property.Availability == EAvailability.True)
 					{
 						properties.Add(property);
 					}
@@ -490,7 +497,7 @@ namespace PNAdminClient
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SERVICE_ERROR_CAPTION),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_SERVICE_ERROR_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error
 						);
 				}
@@ -505,7 +512,7 @@ namespace PNAdminClient
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SERVICE_ERROR_CAPTION),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_SERVICE_ERROR_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error
 						);
 				}
@@ -520,7 +527,7 @@ namespace PNAdminClient
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SERVICE_ERROR_CAPTION),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_SERVICE_ERROR_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error
 						);
 				}
@@ -539,7 +546,7 @@ namespace PNAdminClient
 			if( mServObj != null )
 			{
 				if ( mPNConfigObj.ServiceConfiguration.GetValueByName(
-										this.SERVICE_MODE_PROPERTY, ref param) )
+										this.SERVICE_MODE_PROPERTY, out param) )
 				{
 					switch ( param )
 					{
@@ -548,7 +555,7 @@ namespace PNAdminClient
 					  case 1 : ret = mServObj.ServiceStrtupMode( ServiceStartMode.Automatic );
 						break;
 					  default : 
-						mLoggerObj.LogMsg( "ServiceEnable: "+ param +" service mode not supported.", ILoggerProvider.ELogLevel.WARN);
+						mLoggerObj.LogMsg( "ServiceEnable: "+ param +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
 						break;
 					}
                     
@@ -556,7 +563,7 @@ namespace PNAdminClient
 					{
 						MessageBox.Show( 
 							mServObj.ErrorMessage, 
-							mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SERVICE_ERROR_CAPTION),
+							mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_SERVICE_ERROR_CAPTION),
 							MessageBoxButtons.OK, MessageBoxIcon.Error
 							);
 					}
@@ -564,7 +571,7 @@ namespace PNAdminClient
 				else
 				{
 					mLoggerObj.LogMsg( "ServiceEnable: Service mode not updated. Cannot get "+
-							SERVICE_MODE_PROPERTY +" property.", ILoggerProvider.ELogLevel.WARN);
+							SERVICE_MODE_PROPERTY +" property.", ILoggerProvider.ELogLevel.Warn);
 				}
 			}
 		}
@@ -577,7 +584,7 @@ namespace PNAdminClient
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SERVICE_ERROR_CAPTION),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_SERVICE_ERROR_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error
 						);
 				}
@@ -619,8 +626,8 @@ namespace PNAdminClient
 		{
 			if( this.CanSave )
 			{
-				if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_SAVE),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+				if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_UPDATE_SERVICE_SETTINGS_QUESTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 				{
 					this.SaveAll();
@@ -642,8 +649,8 @@ namespace PNAdminClient
 				// if changes require restart - display warning
 				if(ChangesReqRestart)
 				{
-					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_INFO_CHANGED_RESTART),
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_SERVICE_RESTART_REQUIRED),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
 
@@ -658,15 +665,15 @@ namespace PNAdminClient
 			}
 			catch (Exception ex)
 			{
-				mLoggerObj.LogMsg( "SaveAll: "+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-				MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_SAVE_ERROR),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+				mLoggerObj.LogMsg( "SaveAll: "+ex.Message, ILoggerProvider.ELogLevel.Error);
+				MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_SAVE_FAIL),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.OK, MessageBoxIcon.Error);
 				
 				return false;
 			}
 
-			mLoggerObj.LogMsg("Configuration saved." , ILoggerProvider.ELogLevel.INFO);
+			mLoggerObj.LogMsg("Configuration saved." , ILoggerProvider.ELogLevel.Info);
 			
 			return true;
 		}
@@ -679,13 +686,13 @@ namespace PNAdminClient
 		{
 			if ( this.CanSave )
 			{
-				if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_SAVE_RESTORE),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+				if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_RESTORE_LAST_SAVED_QUESTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 				{
 					try
 					{
-						mLoggerObj.LogMsg("Restore last saved configuration", ILoggerProvider.ELogLevel.INFO);
+						mLoggerObj.LogMsg("Restore last saved configuration", ILoggerProvider.ELogLevel.Info);
 						
 						mPNConfigObj = PNConfig.Deserialize( mSaveLoadFileStream 	);
 
@@ -697,9 +704,9 @@ namespace PNAdminClient
 					}
 					catch(Exception ex)
 					{
-						mLoggerObj.LogMsg( "RestoreLastSaved: "+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-						MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_SAVE_RESTORE_ERROR),
-										mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+						mLoggerObj.LogMsg( "RestoreLastSaved: "+ex.Message, ILoggerProvider.ELogLevel.Error);
+						MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_RESTORE_LAST_SAVED_FAIL),
+										mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 										MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 						try
@@ -709,7 +716,7 @@ namespace PNAdminClient
 						catch(Exception ex1)
 						{
 							MessageBox.Show(ex1.Message,
-							mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+							mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 							MessageBoxButtons.OK, MessageBoxIcon.Error);
 						}
 					}
@@ -727,13 +734,13 @@ namespace PNAdminClient
 		/// </summary>
 		private void RestoreFactorySettings(object sender, System.EventArgs e)
 		{
-			if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_FACTORY_RESTORE),
-				mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+			if ( MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_RESTORE_FACTORY_QUESTION),
+				mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 				MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 			{
 				try
 				{
-					mLoggerObj.LogMsg("Restoring factory settings... ", ILoggerProvider.ELogLevel.INFO);
+					mLoggerObj.LogMsg("Restoring factory settings... ", ILoggerProvider.ELogLevel.Info);
 					mPNConfigObj.ServiceConfiguration.RestoreDefault(true);
 
 					//Make effect immediately
@@ -748,9 +755,9 @@ namespace PNAdminClient
 				}
 				catch(Exception ex)
 				{
-					mLoggerObj.LogMsg( "RestoreFactorySettings: "+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_FACTORY_RESTORE_ERROR),
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					mLoggerObj.LogMsg( "RestoreFactorySettings: "+ex.Message, ILoggerProvider.ELogLevel.Error);
+					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_RESTORE_FACTORY_FAIL),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
@@ -766,8 +773,8 @@ namespace PNAdminClient
 			if(this.CanSave)
 			{
 				DialogResult result = MessageBox.Show(
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_IMPORT_EXPORT_SAVED),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_SAVE_SETTINGS_QUESTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.YesNo,
 					MessageBoxIcon.Question);
 
@@ -791,9 +798,9 @@ namespace PNAdminClient
 				}
 				catch(Exception ex)
 				{
-					mLoggerObj.LogMsg( "ExportSettings: "+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SETTINGS_EXPORT_ERROR),
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					mLoggerObj.LogMsg( "ExportSettings: "+ex.Message, ILoggerProvider.ELogLevel.Error);
+					MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_EXPORT_FAIL),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 						MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
@@ -814,8 +821,8 @@ namespace PNAdminClient
 			{
 				//Ask if the user want to save current settings
 				DialogResult result = MessageBox.Show(
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ACTION_IMPORT_EXPORT_CHANGED),
-					mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_IMPORT_SETTINGS_QUESTION),
+					mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 					MessageBoxButtons.YesNo,
 					MessageBoxIcon.Question);
 
@@ -856,9 +863,9 @@ namespace PNAdminClient
 					}
 					catch(Exception ex)
 					{
-						mLoggerObj.LogMsg( "ImportSettings: "+ex.Message, ILoggerProvider.ELogLevel.ERROR);
-						MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_SETTINGS_IMPORT_ERROR),
-							mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+						mLoggerObj.LogMsg( "ImportSettings: "+ex.Message, ILoggerProvider.ELogLevel.Error);
+						MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_IMPORT_FAIL),
+							mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 							MessageBoxButtons.OK, MessageBoxIcon.Error);
 						try
 						{
@@ -867,7 +874,7 @@ namespace PNAdminClient
 						catch(Exception ex1)
 						{
 							MessageBox.Show(ex1.Message,
-							mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+							mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 							MessageBoxButtons.OK, MessageBoxIcon.Error);
 						}
 					}
@@ -893,7 +900,7 @@ namespace PNAdminClient
 		private void propertyGrid_PropertyValueChanged(object s, PropertyValueChangedEventArgs e)
 		{
 			mLoggerObj.LogMsg( "Configuration value changed for item: " + e.ChangedItem.Label + ". From: "+e.OldValue+
-						" to: "+e.ChangedItem.Value, ILoggerProvider.ELogLevel.INFO );
+						" to: "+e.ChangedItem.Value, ILoggerProvider.ELogLevel.Info );
 
 			if( e.OldValue is SelectStringList )
 			{
@@ -905,7 +912,7 @@ namespace PNAdminClient
 			}
 
 			if( (e.ChangedItem.PropertyDescriptor is ICustomPropertyAdd) &&
-				((e.ChangedItem.PropertyDescriptor as ICustomPropertyAdd).ReadOnly() == EReadOnly.ReadWrite) )
+				((e.ChangedItem.PropertyDescriptor as ICustomPropertyAdd).ReadOnly() == EReadOnly.False) )
 			{
 				//some of changes requres restart...
 				this.ChangesReqRestart = true;
@@ -922,7 +929,7 @@ namespace PNAdminClient
 		/// </summary>
 		private void MainWindow_FormClosing(object sender, FormClosingEventArgs e)
 		{   
-			mLoggerObj.LogMsg( "Application shutting down... ", ILoggerProvider.ELogLevel.INFO);
+			mLoggerObj.LogMsg( "Application shutting down... ", ILoggerProvider.ELogLevel.Info);
 	
 			//Ask in any unsaved data
 			if  (mCanSave)
@@ -933,8 +940,8 @@ namespace PNAdminClient
 				do
 				{
 					bRet = true;
-					res = MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_CLOSING_SAVE),
-						mUILangMsg.GetMsg(SupportedMsgAdmin.MESSAGEBOX_ERROR_CAPTION),
+					res = MessageBox.Show(mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_UPDATE_SERVICE_SETTINGS_ONQUIT_QUESTION),
+						mUILangMsg.GetMsg(SupportedMsgAdmin.MSG_CONFIG_PARAMETERS_CAPTION),
 						MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
 
 					// cancel close operation
@@ -1030,6 +1037,12 @@ namespace PNAdminClient
 		}
 		#endregion Constructors
 		#endregion Constructor_Destructor
+
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new MainWindow());
+		}
 
 		#region Methods
 		#region Dispose
@@ -1508,7 +1521,7 @@ namespace PNAdminClient
 			// 
 			// imageList
 			// 
-			this.imageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList.ImageStream")));
+			this.imageList.Images.AddStrip(((System.Drawing.Image)(resources.GetObject("imageList.Images"))));
 			this.imageList.TransparentColor = System.Drawing.Color.Teal;
 			this.imageList.Images.SetKeyName(0, "1.bmp");
 			this.imageList.Images.SetKeyName(1, "2.bmp");
