@@ -178,8 +178,20 @@ namespace CalveDex
             sqlDB = new ManagedSqliteClass();
         }
 
-        static void Main()
+        /// <summary>
+        /// Runs the service; an install run of this exe ("/install" or "/u") registers or removes
+        /// it through EvrerixInstaller and waits for the installer to finish.
+        /// </summary>
+        static void Main( string[] args )
         {
+            if( args.Length > 0 )
+            {
+                EvrerixInstaller.StartWait();
+                System.Configuration.Install.ManagedInstallerClass.InstallHelper(
+                    new string[] { args[ 0 ], System.Reflection.Assembly.GetExecutingAssembly().Location } );
+                EvrerixInstaller.EndWait();
+                return;
+            }
             ServiceBase.Run( new EvrerixService() );
         }
 

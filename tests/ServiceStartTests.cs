@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using CalveDex;
+using Xunit;
+
+// The service keeps its settings and stores in static state and one folder: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class ServiceStartTests
+    {
+        private sealed class Host : EvrerixService
+        {
+            public void Start() { OnStart(new string[0]); }
+            public void Stop() { OnStop(); }
+        }
+
+        /// <summary>
+        /// Puts the shipped settings file, changed by edit, in the configuration folder for the
+        /// test, and puts back what the folder held before.
+        /// </summary>
+        private static void WithSettings(Func<string, string> edit, Action test)
+        {
+            string path = EvrerixSettings.ParamsFilePath();
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, edit(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PNConfig.xml"))));
+            try
+            {
+                test();
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllText(path, saved); else File.Delete(path);
+            }
+        }
+
+        /// <summary>
+        /// A datagram to a UDP port that nobody listens on is refused.
+        /// </summary>
+        private static bool UdpListening(int port)
+        {
+            using (UdpClient client = new UdpClient())
+            {
+                client.Connect("127.0.0.1", port);
+                client.Client.ReceiveTimeout = 500;
+                client.Send(new byte[1], 1);
+                try
+                {
+                    IPEndPoint from = null;
+                    client.Receive(ref from);
+                }
+                catch (SocketException ex)
+                {
+                    return ex.SocketErrorCode != SocketError.ConnectionRefused;
+                }
+                return true;
+            }
+        }
+
+        [Fact]
+        public void StartListensOnItsPortsAndStopSavesTheStores()
+        {
+            WithSettings(s => s, () =>
+            {
+                DateTime started = DateTime.UtcNow.AddSeconds(-1);
+                Host host = new Host();
+                host.Start();
+                try
+                {
+                    bool listening = false;
+                    for (int i = 0; i < 50 && !listening; i++)
+                    {
+                        Thread.Sleep(100);
+                        try { new TcpClient("127.0.0.1", EvrerixSettings.PortWatcher()).Close(); listening = true; } catch (SocketException) { }
+                    }
+                    Assert.True(listening);
+                    Assert.True(UdpListening(EvrerixSettings.PortSU()));
+                    Assert.True(UdpListening(EvrerixSettings.PortWatcher()));
+                    Assert.True(File.Exists(Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexMobility.db")));
+                }
+                finally
+                {
+                    host.Stop();
+                }
+                Assert.True(File.GetLastWriteTimeUtc(EvrerixEncSU.GetStorageFile()) >= started);
+                Assert.True(File.GetLastWriteTimeUtc(EvrerixWatchers.GetStorageFile()) >= started);
+                Assert.False(UdpListening(EvrerixSettings.PortSU()));
+            });
+        }
+
+        [Fact]
+        public void LoadAppliesTheFileAndRefusesOneLackingAProperty()
+        {
+            string error = string.Empty;
+            try
+            {
+                WithSettings(s => s.Replace("name=\"PortWatcher\"", "name=\"Removed\""), () => Assert.False(EvrerixSettings.Load(ref error, false)));
+                WithSettings(s => s.Replace(">3000<", ">3010<"), () => Assert.True(EvrerixSettings.Load(ref error, false)));
+                Assert.Equal(3010, EvrerixSettings.PortWatcher());
+                Assert.Equal(string.Empty, error);
+            }
+            finally
+            {
+                WithSettings(s => s, () => EvrerixSettings.Load(ref error, false));
+            }
+        }
+    }
+}
