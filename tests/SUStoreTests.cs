@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("AppDir")]
     public class SUStoreTests
     {
         [Fact]
