@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("SU store")]
     public class SUStoreTests
     {
         [Fact]
