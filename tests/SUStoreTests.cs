@@ -5,7 +5,6 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("AppDir")]
     public class SUStoreTests
     {
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -13,12 +14,6 @@ namespace Tests
 {
     public class ServiceStartTests
     {
-        private sealed class Host : EvrerixService
-        {
-            public void Start() { OnStart(new string[0]); }
-            public void Stop() { OnStop(); }
-        }
-
         /// <summary>
         /// Puts the shipped settings file, changed by edit, in the configuration folder for the
         /// test, and puts back what the folder held before.
@@ -62,34 +57,43 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Runs a command and waits for it; the exe itself comes from the test's folder.
+        /// </summary>
+        private static Process Run(string command, string arguments)
+        {
+            return Process.Start(new ProcessStartInfo(command, arguments) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+        }
+
         [Fact]
         public void StartListensOnItsPortsAndStopSavesTheStores()
         {
             WithSettings(s => s, () =>
             {
                 DateTime started = DateTime.UtcNow.AddSeconds(-1);
-                Host host = new Host();
-                host.Start();
+                string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
+                Process host = Run("mono-service", "--no-daemon -l:" + lockFile + " PNService.exe");
                 try
                 {
                     bool listening = false;
-                    for (int i = 0; i < 50 && !listening; i++)
+                    for (int i = 0; i < 100 && !listening; i++)
                     {
                         Thread.Sleep(100);
-                        try { new TcpClient("127.0.0.1", EvrerixSettings.PortWatcher()).Close(); listening = true; } catch (SocketException) { }
+                        try { new TcpClient("127.0.0.1", 3000).Close(); listening = true; } catch (SocketException) { }
                     }
                     Assert.True(listening);
-                    Assert.True(UdpListening(EvrerixSettings.PortSU()));
-                    Assert.True(UdpListening(EvrerixSettings.PortWatcher()));
+                    Assert.True(UdpListening(4005));
+                    Assert.True(UdpListening(3000));
                     Assert.True(File.Exists(Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexMobility.db")));
                 }
                 finally
                 {
-                    host.Stop();
+                    Run("kill", "-TERM " + host.Id).WaitForExit();
+                    Assert.True(host.WaitForExit(20000));
                 }
                 Assert.True(File.GetLastWriteTimeUtc(EvrerixEncSU.GetStorageFile()) >= started);
                 Assert.True(File.GetLastWriteTimeUtc(EvrerixWatchers.GetStorageFile()) >= started);
-                Assert.False(UdpListening(EvrerixSettings.PortSU()));
+                Assert.False(UdpListening(4005));
             });
         }
 

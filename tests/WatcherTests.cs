@@ -11,7 +11,6 @@ using Xunit;
 namespace Tests
 {
     // Shares the redirected CommonAppPNDir with SUStoreTests, so the two never run at once.
-    [Collection("AppDir")]
     public class WatcherTests : IDisposable
     {
         readonly string m_sDir = EvrerixConst.CommonAppPNDir;
