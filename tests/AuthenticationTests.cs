@@ -14,7 +14,6 @@ namespace Tests
     // A user login from radio 101 (127.0.0.8) or a watcher goes through the dispatcher's
     // EvrerixAuthentication to the authentication server, played by a socket at
     // AuthenticationServerIP:AuthenticationServerPort; the dispatcher's queue is run by hand.
-    [Collection("AppDir")]
     public class AuthenticationTests : IDisposable
     {
         const string m_csRadio = "127.0.0.8";
