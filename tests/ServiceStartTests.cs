@@ -86,6 +86,7 @@ namespace Tests
                 finally
                 {
                     host.Stop();
+                    EvrerixWatcher.EnableNotify(true); // the stop turned notifications off for the process
                 }
                 Assert.True(File.GetLastWriteTimeUtc(EvrerixEncSU.GetStorageFile()) >= started);
                 Assert.True(File.GetLastWriteTimeUtc(EvrerixWatchers.GetStorageFile()) >= started);

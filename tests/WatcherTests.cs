@@ -43,21 +43,21 @@ namespace Tests
         }
 
         // a text TLV as BitConverter shows it
-        static string Tlv(byte bTag, string s)
+        internal static string Tlv(byte bTag, string s)
         {
             byte[] a = EvrerixUtil.EncodeString(s, EvrerixSettings.EncodingMode());
             return BitConverter.ToString(new[] { bTag, (byte)a.Length }) + "-" + BitConverter.ToString(a);
         }
 
         // the service's watcher listener hands a datagram from oUdp to the list
-        static bool Subscribe(EvrerixWatcherList oList, UdpClient oUdp, string sObjects, string sEvents, EvrerixSU oSU)
+        internal static bool Subscribe(EvrerixWatcherList oList, UdpClient oUdp, string sObjects, string sEvents, EvrerixSU oSU)
         {
             EvrerixWatcher oWatcher = new EvrerixWatcher("127.0.0.1", ((IPEndPoint)oUdp.Client.LocalEndPoint).Port,
                 Sub(sObjects, sEvents), false, false);
             return oList.Subscribe(ref oWatcher, ref oSU, EvrerixUtil.NowTicks());
         }
 
-        static byte[] Receive(UdpClient oClient)
+        internal static byte[] Receive(UdpClient oClient)
         {
             IPEndPoint oFrom = null;
             oClient.Client.ReceiveTimeout = 5000;
@@ -139,7 +139,7 @@ namespace Tests
             return oClient;
         }
 
-        static byte[] ReadFrame(NetworkStream oStream)
+        internal static byte[] ReadFrame(NetworkStream oStream)
         {
             byte[] aLen = new byte[2];
             oStream.Read(aLen, 0, 2);
