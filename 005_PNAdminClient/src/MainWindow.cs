@@ -103,6 +103,8 @@ namespace PNAdminClient
 		private System.Windows.Forms.ToolStripButton tsBtnSEnable;
 		private System.Windows.Forms.ToolStripButton tsBtnSDisable;
 		private System.Windows.Forms.ToolStripMenuItem mnuExit;
+		private System.Windows.Forms.ToolStripMenuItem mnuImport;
+		private System.Windows.Forms.ToolStripMenuItem mnuExport;
 		private System.Windows.Forms.ToolStripMenuItem mnuHelp;
 		private System.Windows.Forms.ToolStripMenuItem mnuAbout;
 		private System.Windows.Forms.ToolStripMenuItem mnuAction;
@@ -302,6 +304,8 @@ namespace PNAdminClient
 		{
 			mnuFile.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_FILE);
 			mnuExit.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_EXIT);
+			mnuImport.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_IMPORT);
+			mnuExport.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_EXPORT);
 			mnuAction.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_ACTION);
 			mnuRestoreFactorySettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_FACTORY_SETTINGS);
 			mnuRestoreLastSavedSettings.Text = mUILangMsg.GetMsg(SupportedMsgAdmin.MNU_RESTORE_LAST_SAVED_SETTINGS);
@@ -359,6 +363,7 @@ namespace PNAdminClient
 			if( mServObj == null )
 			{
 				mServObj = new CServiceControl( ServiceName, this, false, 0 );
+				mServObj.OnStatusChange += new CServiceControl.StatusHandler(ServObj_OnStatusChange);
 			}
 
 			mServObj.StatusRefresh();
@@ -380,6 +385,7 @@ namespace PNAdminClient
 			Registry.SetValue(REGISTRY_USERROOT, REGISTRY_SUBKEY, mUILangMsg.UIMsgCultureInfo);
 			
 			this.XMLToTreeView(mSaveLoadFileStream);
+			PopulateLabels();
 		}
         
 		/// <summary>
@@ -475,7 +481,7 @@ namespace PNAdminClient
 					}
 				}
 
-				treeNode.Tag = new object[] { node.Description, properties };
+				treeNode.Tag = new object[] { UILangMsg.Instance().GetMsg(node.Description), properties };
 
 				this.FillNodes(((PNServiceConfig)node).Nodes, treeNode.Nodes);
 				continue;
@@ -1041,7 +1047,10 @@ namespace PNAdminClient
 		[STAThread]
 		static void Main()
 		{
-			Application.Run(new MainWindow());
+			MainWindow window = new MainWindow();
+			Application.ThreadException += new ThreadExceptionEventHandler(window.UnhandledThreadExceptionHandler);
+			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(window.UnhandledExceptionHandler);
+			Application.Run(window);
 		}
 
 		#region Methods
@@ -1087,6 +1096,8 @@ namespace PNAdminClient
 			this.menuStrip = new System.Windows.Forms.MenuStrip();
 			this.mnuFile = new System.Windows.Forms.ToolStripMenuItem();
 			this.mnuExit = new System.Windows.Forms.ToolStripMenuItem();
+			this.mnuImport = new System.Windows.Forms.ToolStripMenuItem();
+			this.mnuExport = new System.Windows.Forms.ToolStripMenuItem();
 			this.mnuAction = new System.Windows.Forms.ToolStripMenuItem();
 			this.mnuRestoreFactorySettings = new System.Windows.Forms.ToolStripMenuItem();
 			this.mnuRestoreLastSavedSettings = new System.Windows.Forms.ToolStripMenuItem();
@@ -1157,6 +1168,7 @@ namespace PNAdminClient
 			this.tsBtnSStart.Name = "tsBtnSStart";
 			this.tsBtnSStart.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSStart.Text = "Start Service";
+			this.tsBtnSStart.Click += new System.EventHandler(this.ServiceStart);
 			// 
 			// tsBtnSSPause
 			// 
@@ -1167,6 +1179,7 @@ namespace PNAdminClient
 			this.tsBtnSSPause.Name = "tsBtnSSPause";
 			this.tsBtnSSPause.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSSPause.Text = "Pause Service";
+			this.tsBtnSSPause.Click += new System.EventHandler(this.ServicePause);
 			// 
 			// tsBtnSStop
 			// 
@@ -1177,6 +1190,7 @@ namespace PNAdminClient
 			this.tsBtnSStop.Name = "tsBtnSStop";
 			this.tsBtnSStop.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSStop.Text = "Stop Service";
+			this.tsBtnSStop.Click += new System.EventHandler(this.ServiceStop);
 			// 
 			// toolStripSeparator5
 			// 
@@ -1192,6 +1206,7 @@ namespace PNAdminClient
 			this.tsBtnSEnable.Name = "tsBtnSEnable";
 			this.tsBtnSEnable.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSEnable.Text = "Enable Service";
+			this.tsBtnSEnable.Click += new System.EventHandler(this.ServiceEnable);
 			// 
 			// tsBtnSDisable
 			// 
@@ -1202,6 +1217,7 @@ namespace PNAdminClient
 			this.tsBtnSDisable.Name = "tsBtnSDisable";
 			this.tsBtnSDisable.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSDisable.Text = "Disable Service";
+			this.tsBtnSDisable.Click += new System.EventHandler(this.ServiceDisable);
 			// 
 			// toolStripSeparator1
 			// 
@@ -1216,6 +1232,7 @@ namespace PNAdminClient
 			this.tsBtnSaveAll.Name = "tsBtnSaveAll";
 			this.tsBtnSaveAll.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnSaveAll.Text = "Save All";
+			this.tsBtnSaveAll.Click += new System.EventHandler(this.SaveAll);
 			// 
 			// tsBtnRestoreLastSavedSettings
 			// 
@@ -1225,6 +1242,7 @@ namespace PNAdminClient
 			this.tsBtnRestoreLastSavedSettings.Name = "tsBtnRestoreLastSavedSettings";
 			this.tsBtnRestoreLastSavedSettings.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnRestoreLastSavedSettings.Text = "toolStripButton1";
+			this.tsBtnRestoreLastSavedSettings.Click += new System.EventHandler(this.RestoreLastSaved);
 			// 
 			// toolStripSeparator7
 			// 
@@ -1239,6 +1257,7 @@ namespace PNAdminClient
 			this.tsBtnHelp.Name = "tsBtnHelp";
 			this.tsBtnHelp.Size = new System.Drawing.Size(23, 22);
 			this.tsBtnHelp.Text = "Help";
+			this.tsBtnHelp.Click += new System.EventHandler(this.ShowHelp);
 			// 
 			// menuStrip
 			// 
@@ -1258,11 +1277,17 @@ namespace PNAdminClient
 			// mnuFile
 			// 
 			this.mnuFile.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.mnuImport,
+            this.mnuExport,
             this.mnuExit});
 			this.mnuFile.Name = "mnuFile";
 			this.mnuFile.Size = new System.Drawing.Size(40, 22);
 			this.mnuFile.Text = "&File";
 			this.mnuFile.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+			this.mnuImport.Name = "mnuImport";
+			this.mnuImport.Click += new System.EventHandler(this.ImportSettings);
+			this.mnuExport.Name = "mnuExport";
+			this.mnuExport.Click += new System.EventHandler(this.ExportSettings);
 			// 
 			// mnuExit
 			// 
@@ -1271,6 +1296,7 @@ namespace PNAdminClient
 			this.mnuExit.Name = "mnuExit";
 			this.mnuExit.Size = new System.Drawing.Size(114, 22);
 			this.mnuExit.Text = "E&xit";
+			this.mnuExit.Click += new System.EventHandler(this.ExitApplication);
 			// 
 			// mnuAction
 			// 
@@ -1293,6 +1319,7 @@ namespace PNAdminClient
 			this.mnuRestoreFactorySettings.Name = "mnuRestoreFactorySettings";
 			this.mnuRestoreFactorySettings.Size = new System.Drawing.Size(274, 22);
 			this.mnuRestoreFactorySettings.Text = "Restore Factory Settings";
+			this.mnuRestoreFactorySettings.Click += new System.EventHandler(this.RestoreFactorySettings);
 			// 
 			// mnuRestoreLastSavedSettings
 			// 
@@ -1301,6 +1328,7 @@ namespace PNAdminClient
 			this.mnuRestoreLastSavedSettings.Name = "mnuRestoreLastSavedSettings";
 			this.mnuRestoreLastSavedSettings.Size = new System.Drawing.Size(274, 22);
 			this.mnuRestoreLastSavedSettings.Text = "Restore Last Saved Settings";
+			this.mnuRestoreLastSavedSettings.Click += new System.EventHandler(this.RestoreLastSaved);
 			// 
 			// mnuSaveAll
 			// 
@@ -1309,6 +1337,7 @@ namespace PNAdminClient
 			this.mnuSaveAll.Name = "mnuSaveAll";
 			this.mnuSaveAll.Size = new System.Drawing.Size(274, 22);
 			this.mnuSaveAll.Text = "Save All";
+			this.mnuSaveAll.Click += new System.EventHandler(this.SaveAll);
 			// 
 			// toolStripSeparator2
 			// 
@@ -1336,6 +1365,7 @@ namespace PNAdminClient
 			this.mnuServiceStart.Name = "mnuServiceStart";
 			this.mnuServiceStart.Size = new System.Drawing.Size(152, 22);
 			this.mnuServiceStart.Text = "Start";
+			this.mnuServiceStart.Click += new System.EventHandler(this.ServiceStart);
 			// 
 			// mnuServiceStop
 			// 
@@ -1345,6 +1375,7 @@ namespace PNAdminClient
 			this.mnuServiceStop.Name = "mnuServiceStop";
 			this.mnuServiceStop.Size = new System.Drawing.Size(152, 22);
 			this.mnuServiceStop.Text = "Stop";
+			this.mnuServiceStop.Click += new System.EventHandler(this.ServiceStop);
 			// 
 			// mnuServicePause
 			// 
@@ -1354,6 +1385,7 @@ namespace PNAdminClient
 			this.mnuServicePause.Name = "mnuServicePause";
 			this.mnuServicePause.Size = new System.Drawing.Size(152, 22);
 			this.mnuServicePause.Text = "Pause";
+			this.mnuServicePause.Click += new System.EventHandler(this.ServicePause);
 			// 
 			// toolStripSeparator4
 			// 
@@ -1368,6 +1400,7 @@ namespace PNAdminClient
 			this.mnuServiceEnable.Name = "mnuServiceEnable";
 			this.mnuServiceEnable.Size = new System.Drawing.Size(152, 22);
 			this.mnuServiceEnable.Text = "Enable";
+			this.mnuServiceEnable.Click += new System.EventHandler(this.ServiceEnable);
 			// 
 			// mnuServiceDisable
 			// 
@@ -1377,6 +1410,7 @@ namespace PNAdminClient
 			this.mnuServiceDisable.Name = "mnuServiceDisable";
 			this.mnuServiceDisable.Size = new System.Drawing.Size(152, 22);
 			this.mnuServiceDisable.Text = "Disable";
+			this.mnuServiceDisable.Click += new System.EventHandler(this.ServiceDisable);
 			// 
 			// toolStripSeparator3
 			// 
@@ -1407,6 +1441,7 @@ namespace PNAdminClient
 			this.mnuHelpBtn.Name = "mnuHelpBtn";
 			this.mnuHelpBtn.Size = new System.Drawing.Size(129, 22);
 			this.mnuHelpBtn.Text = "Help";
+			this.mnuHelpBtn.Click += new System.EventHandler(this.ShowHelp);
 			// 
 			// toolStripSeparator6
 			// 
@@ -1420,6 +1455,7 @@ namespace PNAdminClient
 			this.mnuAbout.Name = "mnuAbout";
 			this.mnuAbout.Size = new System.Drawing.Size(129, 22);
 			this.mnuAbout.Text = "&About";
+			this.mnuAbout.Click += new System.EventHandler(this.ShowAbout);
 			// 
 			// statusBar
 			// 
@@ -1502,6 +1538,7 @@ namespace PNAdminClient
 			this.cmRestoreFactorySettings.Name = "cmRestoreFactorySettings";
 			this.cmRestoreFactorySettings.Size = new System.Drawing.Size(216, 22);
 			this.cmRestoreFactorySettings.Text = "Restore Factory Settings";
+			this.cmRestoreFactorySettings.Click += new System.EventHandler(this.RestoreFactorySettings);
 			// 
 			// cmReloadLastSavedSettings
 			// 
@@ -1510,6 +1547,7 @@ namespace PNAdminClient
 			this.cmReloadLastSavedSettings.Name = "cmReloadLastSavedSettings";
 			this.cmReloadLastSavedSettings.Size = new System.Drawing.Size(216, 22);
 			this.cmReloadLastSavedSettings.Text = "Reload Last Saved Settings";
+			this.cmReloadLastSavedSettings.Click += new System.EventHandler(this.RestoreLastSaved);
 			// 
 			// cmSaveAll
 			// 
@@ -1518,6 +1556,7 @@ namespace PNAdminClient
 			this.cmSaveAll.Name = "cmSaveAll";
 			this.cmSaveAll.Size = new System.Drawing.Size(216, 22);
 			this.cmSaveAll.Text = "Save All";
+			this.cmSaveAll.Click += new System.EventHandler(this.SaveAll);
 			// 
 			// imageList
 			// 
