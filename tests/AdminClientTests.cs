@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Cryptography.FileStreamProvider;
@@ -10,6 +9,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Windows")]
     public class AdminClientTests
     {
         private const string Settings = @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -43,18 +43,10 @@ namespace Tests
                 typeof(MainWindow).GetField("mSaveLoadFileStream", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(window, new FileStreamFactory(file));
                 // A failed load would show a modal box; it is closed so that the test fails instead.
-                Timer closer = new Timer();
-                closer.Interval = 5000;
-                closer.Tick += delegate
+                using (new Boxes(window))
                 {
-                    foreach (Form form in Application.OpenForms.OfType<Form>().Where(f => f != window).ToList())
-                    {
-                        form.Close();
-                    }
-                };
-                closer.Start();
-                window.Show();
-                closer.Stop();
+                    window.Show();
+                }
 
                 TreeView tree = (TreeView)Field(window, "treeView");
                 Assert.Equal(2, tree.Nodes.Count);
