@@ -43,7 +43,7 @@ namespace Tests
             timer.Interval = 300;
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms.OfType<Form>().Where(f => f != window && f.Visible && answered.Add(f)).ToList())
+                foreach (Form form in Application.OpenForms.OfType<Form>().Where(f => f != window && f.Visible && !answered.Contains(f)).ToList())
                 {
                     FileDialog dialog = Field(form, "owner") as FileDialog;
                     if (dialog != null)
@@ -52,6 +52,7 @@ namespace Tests
                         ((Button)Field(dialog, "openSaveButton")).PerformClick();
                         continue;
                     }
+                    answered.Add(form);
                     Texts.Add((string)Field(form, "msgbox_text") ?? form.GetType().Name);
                     form.DialogResult = Answer;
                 }
@@ -77,6 +78,8 @@ namespace Tests
             File.WriteAllText(file, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PNConfig.xml"))
                 .Replace("<value xsi:type=\"xsd:int\">3000</value>", "<value xsi:type=\"xsd:int\">3100</value>"));
             Set("mSaveLoadFileStream", new FileStreamFactory(file));
+            // The import and export dialogs start in this folder, and the import backs up into it.
+            Directory.CreateDirectory(MainWindow.EXPORTPATH);
             boxes = new Boxes(window);
             window.Show();
         }
@@ -194,8 +197,7 @@ namespace Tests
         [Fact]
         public void ExportWritesTheSettingsAndImportShowsThem()
         {
-            // The import first backs up the installed settings file into the export folder.
-            Directory.CreateDirectory(MainWindow.EXPORTPATH);
+            // The import first backs up the installed settings file.
             bool installed = File.Exists(MainWindow.CONFIG_FILE_PATH);
             if (!installed)
             {
