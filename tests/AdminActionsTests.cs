@@ -66,7 +66,6 @@ namespace Tests
         }
     }
 
-    [Collection("Windows")]
     public class AdminActionsTests : IDisposable
     {
         private readonly string file = Path.GetTempFileName();

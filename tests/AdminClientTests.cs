@@ -9,7 +9,6 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("Windows")]
     public class AdminClientTests
     {
         private const string Settings = @"<?xml version=""1.0"" encoding=""utf-8""?>
