@@ -58,7 +58,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs a command and waits for it; the exe itself comes from the test's folder.
+        /// Starts a command in the test's folder, where the service exe is.
         /// </summary>
         private static Process Run(string command, string arguments)
         {
