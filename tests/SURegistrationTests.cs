@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using CalveDex;
+using ManagedSqlite;
 using Xunit;
 
 namespace Tests
@@ -91,6 +92,42 @@ namespace Tests
             Assert.Equal(new byte[] { 0, 2, 0xBF, 0x80 }, Reply(4));
             Assert.Equal(1, State("1001"));
             Assert.Equal(csIP, m_oSU.DeviceInfoEx("1001", EvrerixConst.m_cnIP));
+        }
+
+        [Fact]
+        public void CsbkNotCapableRegistration()
+        {
+            // the optional CSBK TLV with its capable bit clear: alone, then after a capable radio
+            // through the same ref value
+            IntPtr oDb = EvrerixService.mobilityDBstatus;
+            ManagedSqliteClass oSql = new ManagedSqliteClass();
+            EvrerixService.mobilityDBstatus = oSql.initSqlDB(Path.Combine(EvrerixConst.CommonAppPNDir, "m.db"));
+            try
+            {
+                foreach (string sCapable in new[] { null, "2002" })
+                {
+                    if (sCapable != null)
+                    {
+                        Assert.Equal(4, Send(Csbk(sCapable, 0x80)));
+                        Assert.Equal(new byte[] { 0, 4, 0xBF, 0x80 }, Reply(4));
+                        Assert.Equal(1, oSql.readSqlCsbk(EvrerixService.mobilityDBstatus, 2002));
+                    }
+                    Assert.Equal(4, Send(Csbk("2001", 0x00)));
+                    Assert.Equal(new byte[] { 0, 2, 0xBF, 0x80 }, Reply(4));
+                    Assert.Equal(2, oSql.readSqlCsbk(EvrerixService.mobilityDBstatus, 2001));
+                }
+            }
+            finally
+            {
+                EvrerixService.mobilityDBstatus = oDb;
+            }
+        }
+
+        static byte[] Csbk(string sID, byte bCapable)
+        {
+            List<byte> aMsg = new List<byte>(Ars(0x70, -1, sID, "", "")) { 0x10, bCapable };
+            aMsg[1] += 2;
+            return aMsg.ToArray();
         }
 
         [Fact]

@@ -133,8 +133,8 @@ namespace CalveDex
         public static bool ValidateMsg(string sIP, byte[] aMsgData, ref string csbkCapable)
         {
             // Returns true only when the type and the declared size agree and, outside RNI mode,
-            // the buffer length and the whole body agree too. csbkCapable is written only on some
-            // registration paths and keeps the caller's value on all others.
+            // the buffer length and the whole body agree too. Outside RNI mode csbkCapable is set on
+            // every registration whose body is accepted and keeps the caller's value on all others.
             int nIndex = m_cnHeaderARS;
             bool bValid = false;
             // Needs at least three bytes: the two-byte length and the type byte. Null or shorter
@@ -624,8 +624,7 @@ namespace CalveDex
                     // valid type = 0 for CSBK capability
                     if ((nRef & 0x0f) == 0x00)
                     {
-                        // Bit 0x80 of the first value byte marks CSBK capable. When it is clear,
-                        // csbkCapable keeps its previous value.
+                        // Bit 0x80 of the first value byte marks CSBK capable; clear, not capable.
                         int nValue = System.Convert.ToInt32(aMsgData[nStartIndex + 1]);
 
                         // valid TLV - CSBK Capable
@@ -634,6 +633,11 @@ namespace CalveDex
                             // capable
                             csbkCapable = EvrerixConst.m_ccCsbkCapable.ToString();
                         } // if
+                        else
+                        {
+                            // not capable
+                            csbkCapable = EvrerixConst.m_ccCsbkNotCapable.ToString();
+                        } // else
                     } // if
                     // invalid tag for TLV section
                     else

@@ -186,10 +186,19 @@ namespace CalveDex
         {
             if( args.Length > 0 )
             {
-                EvrerixInstaller.StartWait();
+                // only an install raises the event EndWait waits for; an uninstall (/u) does not
+                bool bInstall = !System.Text.RegularExpressions.Regex.IsMatch( args[ 0 ], "^[/-]u(ninstall)?$",
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase );
+                if( bInstall )
+                {
+                    EvrerixInstaller.StartWait();
+                }
                 System.Configuration.Install.ManagedInstallerClass.InstallHelper(
                     new string[] { args[ 0 ], System.Reflection.Assembly.GetExecutingAssembly().Location } );
-                EvrerixInstaller.EndWait();
+                if( bInstall )
+                {
+                    EvrerixInstaller.EndWait();
+                }
                 return;
             }
             ServiceBase.Run( new EvrerixService() );

@@ -25,8 +25,7 @@ namespace CalveDex
 		/// </summary>
 		private IPEndPoint m_epClient;
 		/// <summary>
-		/// Passed by ref into each ProcessMsg call, so whatever it holds carries over from one
-		/// packet to the next.
+		/// Passed by ref into each ProcessMsg call; each accepted registration sets it anew.
 		/// </summary>
 		private string m_csbkCapable = string.Empty;
 
