@@ -101,8 +101,9 @@ namespace Tests
             return m_oServer.Receive(ref oFrom);
         }
 
-        // answers the next request as the authentication server: 0 accepted, 1 refused
-        byte[] Answer(byte bResult)
+        // answers the next request as the authentication server: 0 accepted, 1 refused; without
+        // bStatus a full-info response has no status item
+        byte[] Answer(byte bResult, bool bStatus = true)
         {
             IPEndPoint oFrom = null;
             byte[] aReq = m_oServer.Receive(ref oFrom);
@@ -110,7 +111,10 @@ namespace Tests
             if (aReq[0] == 45)
             {
                 aRsp = new byte[] { 46, aReq[1], aReq[2], 0, 0, 0, 0 };
-                FentevexTLVEncoder.WriteDataTLV(bResult.ToString(), 44, ref aRsp, 3);
+                if (bStatus)
+                    FentevexTLVEncoder.WriteDataTLV(bResult.ToString(), 44, ref aRsp, 3);
+                else
+                    Array.Resize(ref aRsp, 3);
             }
             m_oServer.Send(aRsp, aRsp.Length, oFrom);
             for (int i = 0; i < 50 && (int)m_oDisp.GetMessageCount() == 0; i++)
@@ -166,11 +170,13 @@ namespace Tests
             Assert.Equal("alice", m_oSU.DeviceInfo("101", EvrerixConst.m_cnName));
         }
 
-        [Fact]
-        public void RadioLoginRefused()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)] // a full-info response without its status item
+        public void RadioLoginRefused(bool bStatus)
         {
             Send(0x75, "bob");
-            Answer(1);
+            Answer(1, bStatus);
             Assert.Equal(new byte[] { 0, 2, 0xf7, 1 }, RadioReply());
             Assert.Equal("", m_oSU.DeviceInfo("101", EvrerixConst.m_cnName));
         }

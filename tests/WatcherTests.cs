@@ -173,5 +173,65 @@ namespace Tests
                     + "-" + Tlv(38, "2"), BitConverter.ToString(aRsp));
             }
         }
+
+        [Fact]
+        public void Sv2ListenerOnLoopbackTakesNoOtherAddress()
+        {
+            TcpListener oFree = new TcpListener(IPAddress.Loopback, 0);
+            oFree.Start();
+            int nPort = ((IPEndPoint)oFree.LocalEndpoint).Port;
+            oFree.Stop();
+            EvrerixTcpSV2 oServer = new EvrerixTcpSV2("127.0.0.1", nPort);
+            try
+            {
+                using (TcpClient oWatcher = new TcpClient())
+                    Assert.Throws<SocketException>(() => oWatcher.Connect(IPAddress.Parse("127.0.0.2"), nPort));
+            }
+            finally
+            {
+                oServer.CloseConnection(true);
+            }
+        }
+
+        [Fact]
+        public void Sv2LinkDroppedWhenItsWriteBufferIsFull()
+        {
+            TcpListener oListener = new TcpListener(IPAddress.Loopback, 0);
+            oListener.Start();
+            using (TcpClient oWatcher = new TcpClient())
+            {
+                oWatcher.Connect(IPAddress.Loopback, ((IPEndPoint)oListener.LocalEndpoint).Port);
+                EvrerixTcpSV2 oLink = new EvrerixTcpSV2(oListener.AcceptTcpClient());
+                oListener.Stop();
+                // the watcher reads nothing, so sends queue behind the write in flight until one fails
+                byte[] aData = new byte[60000];
+                for (int i = 0; i < 1000 && oLink.SendData(aData, aData.Length); i++) ;
+                Assert.Null(EvrerixTcpSV2.OpenConnection("127.0.0.1", ((IPEndPoint)oWatcher.Client.LocalEndPoint).Port));
+            }
+        }
+
+        [Fact]
+        public void TcpLinkReusedAfterItsDeadPredecessorIsClosed()
+        {
+            TcpListener oWatcher = new TcpListener(IPAddress.Loopback, 0);
+            oWatcher.Start();
+            int nPort = ((IPEndPoint)oWatcher.LocalEndpoint).Port;
+            try
+            {
+                EvrerixTCP oOld = EvrerixTCP.OpenConnection("127.0.0.1", nPort);
+                oWatcher.AcceptTcpClient().Close(); // the watcher drops the link, so sends on it fail
+                for (int i = 0; i < 50 && oOld.SendData(new byte[] { 1 }, 1); i++)
+                    Thread.Sleep(100);
+                EvrerixTCP oNew = EvrerixTCP.OpenConnection("127.0.0.1", nPort);
+                oOld.CloseConnection(false); // as the watcher releases its dead link
+                Assert.Same(oNew, EvrerixTCP.OpenConnection("127.0.0.1", nPort));
+                oNew.CloseConnection(true);
+                oNew.CloseConnection(true);
+            }
+            finally
+            {
+                oWatcher.Stop();
+            }
+        }
     }
 }

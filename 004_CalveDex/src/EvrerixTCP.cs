@@ -328,8 +328,9 @@ namespace CalveDex
 						{
 							EvrerixTCP oCit = (EvrerixTCP)m_oConnections[i];
 
-							// Removes the first list entry with the same address and port.
-							if (oCit != null && oCit.m_nPortNo == m_nPortNo && oCit.m_oAddressIP.Equals(m_oAddressIP))
+							// Removes this connection's own entry, not a newer one to the same
+							// address and port.
+							if (oCit == this)
 							{
 								m_oConnections.RemoveAt(i);
 								break;

@@ -55,11 +55,11 @@ namespace CalveDex
 		{
 			IPAddress addrIp = null;
 
-			// An empty address, the any-address and loopback all bind to every interface. A null
-			// address throws at the Length check.
+			// An empty address and the any-address bind to every interface; any other address,
+			// loopback included, binds to that address only. A null address throws at the Length
+			// check.
 			if(serverAddress.Length == 0
-				|| serverAddress == "0.0.0.0"
-				|| serverAddress == "127.0.0.1")
+				|| serverAddress == "0.0.0.0")
 			{
 				addrIp = IPAddress.Any;
 			}
@@ -365,6 +365,10 @@ namespace CalveDex
                         retVal = false;
 
                         Shutdown();
+                        // A prefix may already be queued without its payload, so the connection is
+                        // closed as after a write error rather than left to misframe later data.
+                        sv2Stream.Close();
+                        tcpClient.Close();
                     }
 
                     aLen = null;
@@ -457,8 +461,8 @@ namespace CalveDex
                     if (len > space)
                     {
                         EvrerixLog.LogEvent("SV2 write buffer full", 2);
-                        // Inside SendData this lands in the general handler, which logs, shuts
-                        // down and returns false.
+                        // Inside SendData this lands in the general handler, which logs, closes
+                        // the connection and returns false.
                         throw new Exception("SV2 write buffer full");
                     }
                     System.Array.Copy(data, 0, nextBuf, nextBufLen, len);

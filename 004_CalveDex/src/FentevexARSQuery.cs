@@ -90,10 +90,11 @@ namespace CalveDex
 
             ARSQueryer newNode = null;
 
-            // Only the first entry with this IP and dialog ID is checked, so in watcher mode a
-            // duplicate behind another port's entry is not found.
+            // In watcher mode the port is part of the match, so a duplicate behind another
+            // port's entry is found too.
             newNode = m_pQueryerList.Find(Queryer => Queryer.AddressIP == sWatcherIP &&
-                                                     Queryer.DialogID == nDialogID);
+                                                     Queryer.DialogID == nDialogID &&
+                                                     (!EvrerixSettings.WatcherMode() || Queryer.PortTCP == nPortTCP));
 
             if (newNode != null)
             {
@@ -173,8 +174,8 @@ namespace CalveDex
 
             if (EvrerixARS.SendData(aData, nArsLocationOption, sDeviceIP))
             {
-                // Logs the whole 256-byte array, not only the nOffset bytes actually sent.
-                EvrerixLog.LogDataSU(aData, aData.Length);
+                // Logs only the bytes actually sent.
+                EvrerixLog.LogDataSU(aData, nArsLocationOption);
             }
         }
 
@@ -318,8 +319,8 @@ namespace CalveDex
 
 
         /// <summary>
-        /// A parse failure is logged and leaves pData null with InvalidPara false, so the handler
-        /// still treats the message as valid.
+        /// A parse failure is logged and leaves pData null with InvalidPara set, so the handler
+        /// answers it as bad parameters.
         /// </summary>
         public ARSQueryMessage(string sIP, int nPort, byte[] aData)
             : base(null, MessageID.ARS_QUERY)
@@ -349,6 +350,7 @@ namespace CalveDex
                 catch (Exception e)
                 {
                     pData = null;
+                    m_bInvalidPara = true;
                     EvrerixLog.LogEventWatcher("ARSQueryMessage Constructor", 0, "", e.ToString());
                 }
             }

@@ -67,7 +67,7 @@ namespace CalveDex
             : base(authID)
         {
             const byte cbAuthRequest = 45;
-            byte[] data = new byte[256];
+            byte[] data = new byte[3 + 2 * (2 + 255)]; /* type, ID, then name and ID items of at most 255 bytes each */
             int nIndex = 0;
 
             data[nIndex++] = cbAuthRequest;
@@ -112,6 +112,7 @@ namespace CalveDex
         public UserAuthFullInfoRespPDU(byte[] aData)
         {
             m_nAuthID = BitConverter.ToInt16(aData, 1);
+            m_bResult = AuthRespMessage.m_cbAuthFail; /* a response without a status item is a failure */
 
             List<FentevexTLV> tlvs = FentevexTLVParser.ParseTLV(aData, 3);
             for (int i = 0; i < tlvs.Count; i++)

@@ -231,8 +231,8 @@ namespace CalveDex
 						UInt32 uiTmp = BitConverter.ToUInt32(aTmp, 0);
 
 						// Values at or above int.MaxValue are clamped, so 0xFFFFFFFF gives
-						// int.MaxValue. If the segment overruns the array, -1 is still returned as
-						// a non-null value.
+						// int.MaxValue. If the segment overruns the array, -1 is returned and
+						// ReadValueTLV turns it into null.
 						if(uiTmp >= (UInt32)int.MaxValue)
 						{
 							nRetVal = int.MaxValue;
@@ -314,6 +314,12 @@ namespace CalveDex
 				case 1:
 					{
 						objRetVal = ReadIntTLV(aData, nIndex, nTLVLen);
+
+						// -1 marks a value that overruns the data, which ends parsing.
+						if((int)objRetVal < 0)
+						{
+							objRetVal = null;
+						}
 
 						break;
 					}
