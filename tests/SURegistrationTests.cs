@@ -94,6 +94,15 @@ namespace Tests
             Assert.Equal(csIP, m_oSU.DeviceInfoEx("1001", EvrerixConst.m_cnIP));
         }
 
+        [Theory]
+        [InlineData("UNIT7", 4)] // an ID that is no number: registered and answered
+        [InlineData(" ", 0)]     // a blank ID: nothing registered, no reply
+        public void RegistrationIdNotNumeric(string sID, int nLen)
+        {
+            Assert.Equal(nLen, Send(Ars(0x70, -1, sID, "", "")));
+            Assert.Equal(nLen / 4, m_oSU.DeviceCountEx());
+        }
+
         [Fact]
         public void CsbkNotCapableRegistration()
         {

@@ -212,6 +212,20 @@ namespace Tests
             Assert.Equal(Rsp(0x1b, 33, "0"), Reply(new EvrerixQueryRadioActMsg("127.0.0.1", m_nPort, Req(26, true, (13, "127.0.0.9")))));
         }
 
+        [Fact]
+        public void RadioActivityPartialWalkGoesOnFromStart()
+        {
+            // radios 901 to 903 recorded; a walk of two from 901 takes 901 and the next one
+            EvrerixRadioActivity oActivity = EvrerixRadioActivity.getInstance();
+            foreach (int nID in new[] { 901, 902, 903 })
+                oActivity.UpdateRadioActRecord(nID, null);
+            List<int> aWalked = new List<int>();
+            int nLast = oActivity.PartialRadioActivityWalkThrough((nID, oRecord, oParam) => { aWalked.Add(nID); return true; }, 901, 2);
+            Assert.Equal(2, aWalked.Count);
+            Assert.Equal(901, aWalked[0]);
+            Assert.Equal(aWalked[1], nLast);
+        }
+
         // a mobility request (no dialog ID) as the SV2 listener takes it, then its subscriber told
         static string Mobility(byte[] aReq, bool bUpdate)
         {

@@ -120,6 +120,8 @@ namespace CalveDex
                     return "User Deregistration";
                 case m_cbUserAckCmd:
                     return "User Command Acknowledgment";
+                case m_cbKeepAliveCmd:
+                    return "Keep Alive";
                 case m_cbAckCmd:
                     return "General Acknowledgment";
                 default:

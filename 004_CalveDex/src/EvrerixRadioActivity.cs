@@ -199,9 +199,12 @@ namespace CalveDex
 					while(iter.MoveNext())
 					{
 						//엑세스된 element가 i)startkey랑 같거나 ii)startkey가 없으면 or 수행
+						// Once the start key is reached it is cleared, so the records after it
+						// are walked too.
 						if(nStartFromID != 0)
 						{
 							if (nStartFromID != iter.Current.Key) { continue; }
+							nStartFromID = 0;
 						}
 
 						CallBack(iter.Current.Key, iter.Current.Value, oParam);

@@ -122,8 +122,11 @@ namespace CalveDex
                     else
                     {
                         // The false branch counts every device in query-pending state, sent or
-                        // not.
-                        nResult = m_oFileDB.DeviceCount(2);
+                        // not; after Dispose there are none.
+                        if (m_oFileDB != null)
+                        {
+                            nResult = m_oFileDB.DeviceCount(2);
+                        }
                     }
                 }
             }
@@ -662,37 +665,39 @@ namespace CalveDex
                         nIndex = RecordID(sKey, 1);
                         break;
                 }
-            }
 
-            if (nIndex >= 0)
-            {
-                bResult = StatusInfo(nIndex, nRefTicksMin, nRefTicksMax,
-                                         ref bChanged, ref sID, ref sIP, ref sName, ref sTG);
-            }
-            else
-            {
-                bChanged = false;
-                sID = string.Empty;
-                sIP = string.Empty;
-                sName = string.Empty;
-                sTG = string.Empty;
-
-                // A name not bound to any device may still be in the logged-off users list. The
-                // key is echoed back as the name only when that list knows it.
-                switch (bTag)
+                // The index is used under the lock it was found under, so no removal can shift
+                // it to another record in between.
+                if (nIndex >= 0)
                 {
-                    case 11: // device name
-                    case 12: // user name
-                        if (m_oUsers != null)
-                        {
-                            bResult = m_oUsers.StatusInfo(sKey, nRefTicksMin, nRefTicksMax, ref bChanged);
+                    bResult = StatusInfo(nIndex, nRefTicksMin, nRefTicksMax,
+                                             ref bChanged, ref sID, ref sIP, ref sName, ref sTG);
+                }
+                else
+                {
+                    bChanged = false;
+                    sID = string.Empty;
+                    sIP = string.Empty;
+                    sName = string.Empty;
+                    sTG = string.Empty;
 
-                            if (bResult != 0)
+                    // A name not bound to any device may still be in the logged-off users list. The
+                    // key is echoed back as the name only when that list knows it.
+                    switch (bTag)
+                    {
+                        case 11: // device name
+                        case 12: // user name
+                            if (m_oUsers != null)
                             {
-                                sName = sKey;
+                                bResult = m_oUsers.StatusInfo(sKey, nRefTicksMin, nRefTicksMax, ref bChanged);
+
+                                if (bResult != 0)
+                                {
+                                    sName = sKey;
+                                }
                             }
-                        }
-                        break;
+                            break;
+                    }
                 }
             }
 
@@ -955,13 +960,14 @@ namespace CalveDex
 
                         result = Registration(sIP, bUserCmd, encMode, subscriberID, deviceName, teamID, ref aMsgRsp, ref csbkCapable);
 
-                        // The CSBK capability is stored only after a non-negative registration
-                        // result. Both the ID and the flag must parse as integers.
-                        if (result >= 0)
+                        // The CSBK capability is stored only when Registration built a reply (it
+                        // builds none without an ID) and both the ID and the flag parse as integers.
+                        int nSubscriberID, nCsbkCapable;
+                        if (result > 0 && int.TryParse(subscriberID, out nSubscriberID) && int.TryParse(csbkCapable, out nCsbkCapable))
                         {
                             sqlDB.writeSqlCsbk(EvrerixService.getmobilityDBstatus(),
-                                                System.Convert.ToInt32(subscriberID),
-                                                System.Convert.ToInt32(csbkCapable));
+                                                nSubscriberID,
+                                                nCsbkCapable);
                         }
 
                         #endregion
@@ -2516,7 +2522,9 @@ namespace CalveDex
                 // Already absent or unknown devices need no change and report success.
                 if (restDummyIndex >= 0 && IsPresent(restDummyIndex))
                 {   // online
-                    bResult &= UpdateToAbsent(restDummyIndex);
+                    // ChangeDeviceState also uncounts a query-pending device whose query was not
+                    // yet sent.
+                    ChangeDeviceState(restDummyIndex, false);
                     bResult &= UpdateExpireTime(restDummyIndex);
                     bResult &= UpdateChangTime(restDummyIndex);
                     bModified = true;

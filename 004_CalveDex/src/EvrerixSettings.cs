@@ -639,10 +639,10 @@ namespace CalveDex
 					if(m_nRegTimeout > 0)
 					{
 						// Rounds up to the next multiple of 30. For example, 100 becomes (100/30 +
-						// 1)*30 = 120; 90 stays 90.
+						// 1)*30 = 120; 90 stays 90. More than 128 steps are capped at 3840.
 						if((m_nRegTimeout % 30) > 0)
 							m_nRegTimeout = ((m_nRegTimeout/30) + 1)*30;
-						if((m_nRegTimeout % 30) > 128)
+						if((m_nRegTimeout / 30) > 128)
 							m_nRegTimeout = 3840;
 					}
 					return (true);
@@ -652,10 +652,10 @@ namespace CalveDex
 					if(m_nUserTimeout > 0)
 					{
 						// Rounds up to the next multiple of 1800. For example, 2000 becomes
-						// (2000/1800 + 1)*1800 = 3600.
+						// (2000/1800 + 1)*1800 = 3600. More than 128 steps are capped at 230400.
 						if((m_nUserTimeout % 1800) > 0)
 							m_nUserTimeout = ((m_nUserTimeout/1800) + 1)*1800;
-						if((m_nUserTimeout % 1800) > 128)
+						if((m_nUserTimeout / 1800) > 128)
 							m_nUserTimeout = 230400;
 					}
 					return (true);

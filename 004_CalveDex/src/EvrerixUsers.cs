@@ -363,43 +363,46 @@ namespace CalveDex
 			bool bOk = false;
 			if ((sName != null) && (sName.Length > 0))
 			{
-				// An existing name is always accepted because it replaces its own row; a new name
-				// is accepted only while the count is below the max.
-				if ((HasName(sName)) || (UsersCount() < EvrerixSettings.MaxNoUsers()))
-				{ // add as much as allowed by user(s) database
-					string sTick = string.Empty;
-					// A non-empty sTime is kept only if it is no older than PersistTime minutes
-					// before now. A PersistTime of 0 leaves the reference at 0, so any
-					// non-negative time is kept. An empty sTime stamps the current ticks.
-					if (sTime.Length > 0)
-					{
-						int nMinutes = EvrerixSettings.PersistTime();
-						long nRefTicks = 0L;
-						if (nMinutes > 0)
+				lock (this)
+				{
+					// An existing name is always accepted because it replaces its own row; a new name
+					// is accepted only while the count is below the max.
+					if ((HasName(sName)) || (UsersCount() < EvrerixSettings.MaxNoUsers()))
+					{ // add as much as allowed by user(s) database
+						string sTick = string.Empty;
+						// A non-empty sTime is kept only if it is no older than PersistTime minutes
+						// before now. A PersistTime of 0 leaves the reference at 0, so any
+						// non-negative time is kept. An empty sTime stamps the current ticks.
+						if (sTime.Length > 0)
 						{
-							TimeSpan nHowLong = new TimeSpan(0, nMinutes, 0); // hh,mm,ss
-							nRefTicks = (EvrerixUtil.DateTimeNow() - nHowLong).Ticks;
+							int nMinutes = EvrerixSettings.PersistTime();
+							long nRefTicks = 0L;
+							if (nMinutes > 0)
+							{
+								TimeSpan nHowLong = new TimeSpan(0, nMinutes, 0); // hh,mm,ss
+								nRefTicks = (EvrerixUtil.DateTimeNow() - nHowLong).Ticks;
+							}
+							if (Convert.ToInt64(sTime) >= nRefTicks)
+							{
+								sTick = sTime;
+							}
 						}
-						if (Convert.ToInt64(sTime) >= nRefTicks)
+						else
 						{
-							sTick = sTime;
+							sTick = EvrerixUtil.NowTicks().ToString();
 						}
-					}
-					else
-					{
-						sTick = EvrerixUtil.NowTicks().ToString();
-					}
-					if (sTick.Length > 0)
-					{
-						// Removing before appending keeps one row per name and moves the user to
-						// the end, where Trim treats it as newest. The remove and the append take
-						// separate locks, so another thread can act between them.
-						RemoveName(sName); // avoid duplicates
-						lock (this)
+						if (sTick.Length > 0)
 						{
-							AddEx(sName, sIP, sTick);
+							// Removing before appending keeps one row per name and moves the user to
+							// the end, where Trim treats it as newest. The check, the remove and the
+							// append run under one lock, so no other thread can act between them.
+							RemoveName(sName); // avoid duplicates
+							lock (this)
+							{
+								AddEx(sName, sIP, sTick);
+							}
+							bOk = true; // variable set on success
 						}
-						bOk = true; // variable set on success
 					}
 				}
 			}

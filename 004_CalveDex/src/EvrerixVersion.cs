@@ -11,9 +11,10 @@ namespace CalveDex
         // get service version number
         public static Double ServiceVersionInfo() {
             // version number must be only composed of 2 digits
+            // the minor version gives the two decimals: 1 gives .01, 10 gives .10
             Version vAssemblyVersion = Assembly.GetCallingAssembly().GetName().Version;
             Double dtMajorVersion    = Convert.ToDouble(vAssemblyVersion.Major);
-            Double dtMinorVersion    = Convert.ToDouble(vAssemblyVersion.Minor);
+            Double dtMinorVersion    = Convert.ToDouble(vAssemblyVersion.Minor) / 100;
 
             while( dtMinorVersion >= 1 ) dtMinorVersion = dtMinorVersion / 10;
             return dtMajorVersion + dtMinorVersion;
