@@ -92,6 +92,12 @@ namespace Tests
             SelectStringList chosen = (SelectStringList)listConverter.ConvertFrom(context, null, list.lzValuesList[0]);
             Assert.Equal(0, chosen.Value);
             Assert.Equal(1, list.Value);
+
+            // A list made with its index shows and takes the translated texts too.
+            SelectStringList made = new SelectStringList(1, new[] { "MSG_RULE_LENGTH_FAIL", "MSG_IP_NOT_VALID" });
+            Assert.Equal(UILangMsg.Instance().GetMsg(SupportedMsg.MSG_IP_NOT_VALID), made.ToString());
+            made.StrValue = UILangMsg.Instance().GetMsg(SupportedMsg.MSG_RULE_LENGTH_FAIL);
+            Assert.Equal(0, made.Value);
         }
 
         [Fact]

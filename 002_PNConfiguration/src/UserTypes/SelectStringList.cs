@@ -23,7 +23,7 @@ namespace PNConfiguration.UserTypes
         /// </summary>
         public SelectStringList(int value, string[] valuesList)
         {
-            _valuesList = valuesList;
+            this.valuesList = valuesList;
             Value = value;
         }
 
@@ -50,9 +50,9 @@ namespace PNConfiguration.UserTypes
             {
                 // Value is checked against the incoming list, so during deserialization the value
                 // element must be read before the list; with the default 0, an empty list throws.
-                _lzValuesList = new string[value.Length];
                 if (Value >= 0 && Value < value.Length)
                 {
+                    _lzValuesList = new string[value.Length];
                     _valuesList = value;
                     for (int i = 0; i < _valuesList.Length; i++)
                     {
