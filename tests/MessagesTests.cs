@@ -25,5 +25,32 @@ namespace Tests
                 messages.UIMsgCultureInfo = before;
             }
         }
+
+        [Fact]
+        public void ListenerThatAppliesTheCultureAgainIsCalledOnce()
+        {
+            UILangMsg messages = UILangMsg.Instance();
+            string before = messages.UIMsgCultureInfo;
+            int calls = 0;
+            // A refresh handler that sets the current culture again (stopped at 3 calls).
+            UILangMsg.CultureChangeHandler refresh = delegate
+            {
+                if (++calls < 3)
+                {
+                    messages.UIMsgCultureInfo = messages.UIMsgCultureInfo;
+                }
+            };
+            messages.CultureChange += refresh;
+            try
+            {
+                messages.UIMsgCultureInfo = before == "de-DE" ? "en-US" : "de-DE";
+                Assert.Equal(1, calls);
+            }
+            finally
+            {
+                messages.CultureChange -= refresh;
+                messages.UIMsgCultureInfo = before;
+            }
+        }
     }
 }

@@ -187,11 +187,11 @@ namespace SoltaVo.LanguageData
                 //process Culture Change
                 if (mCurrentUICulture != _UIMsgCultureInfo.ToString())
                 {
+                    // Remembered before the listeners run, so a handler that sets
+                    // UIMsgCultureInfo to the same culture again raises no second change.
+                    mCurrentUICulture = _UIMsgCultureInfo.ToString();
                     //recalulate dictionary for supported languages
                     OnCultureChange();
-                    // Remembered only after the listeners have run, so a handler that sets
-                    // UIMsgCultureInfo to the same culture again raises a second change.
-                    mCurrentUICulture = _UIMsgCultureInfo.ToString();
                 }
             }
         }
