@@ -239,9 +239,13 @@ namespace Tests
             ((ToolStripItem)Field("mnuImport")).Text = string.Empty;
             language.PerformClick();
 
-            Assert.Equal(language.Tag, Registry.GetValue("HKEY_CURRENT_USER", @"SOFTWARE\Pritatro\Presence Notifier\PNAdminClient", null));
+            Assert.Equal(language.Tag, Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\Pritatro\Presence Notifier\PNAdminClient", "Language", null));
             Assert.True(language.Checked);
             Assert.Equal(Msg(SupportedMsgAdmin.MNU_IMPORT), ((ToolStripItem)Field("mnuImport")).Text);
+            // The next window starts in the stored language.
+            UILangMsg.Instance().UIMsgCultureInfo = "de-DE";
+            new MainWindow().Dispose();
+            Assert.Equal(language.Tag, UILangMsg.Instance().UIMsgCultureInfo);
         }
 
         [Fact]
@@ -265,6 +269,19 @@ namespace Tests
             Assert.False(window.Visible);
             Assert.Equal(Msg(SupportedMsgAdmin.MSG_CONFIG_UPDATE_SERVICE_SETTINGS_ONQUIT_QUESTION), boxes.Texts.Last());
             Assert.Contains("3100", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void ServiceGoneAfterItsKeyWasFoundShowsTheErrorAndDisablesStart()
+        {
+            CServiceControl service = (CServiceControl)Field("mServObj");
+            // The service key was found, then the service was removed.
+            typeof(CServiceControl).GetField("mServiceExist", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, true);
+            typeof(MainWindow).GetMethod("ServiceStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { null, EventArgs.Empty });
+
+            Assert.Equal(new[] { Msg(SupportedMsgAdmin.MSG_SERVICE_CANNOT_START) }, boxes.Texts);
+            Assert.False(service.IsServerInstalled());
+            Assert.False(((ToolStripItem)Field("tsBtnSStart")).Enabled);
         }
 
         [Fact]

@@ -43,6 +43,8 @@ namespace PNAdminClient
         private ManualResetEvent mSuspendChangedEvent = new ManualResetEvent(false);
 
         private ServiceController mObjServiceControl;
+        // Guards mObjServiceControl and the cached status; never replaced, unlike the controller.
+        private readonly object mLock = new object();
 
         private ISynchronizeInvoke mSynchObj;
 
@@ -80,7 +82,10 @@ namespace PNAdminClient
         {
             // Existence is judged by the service key under HKLM, not by the service manager, so a
             // key left after removal still counts as existing.
-            return (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SERVICE_REGISTRY + name) != null);
+            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SERVICE_REGISTRY + name))
+            {
+                return (key != null);
+            }
         }
 
         /// <summary>
@@ -138,9 +143,9 @@ namespace PNAdminClient
         /// <returns>Returns if the service exist</returns>
         public bool ChangeServiceName(string newService)
         {
-            // Locks the old controller instance; other threads that already hold a reference to it
-            // are serialized, but after the swap new callers lock the new instance.
-            lock (mObjServiceControl)
+            // The poll thread and the service actions take the same lock, so none of them sees the
+            // controller while it is swapped.
+            lock (mLock)
             {
                 try
                 {
@@ -204,10 +209,11 @@ namespace PNAdminClient
             // Zero timeout: only checks for a pending suspend or resume request without waiting.
             if (mSuspendChangedEvent.WaitOne(0, true)) // signaled
             {
-                bool isSuspended = Interlocked.Read(ref mSuspended) != 0;
-
-                // Reset before waiting so the next Set from ResumeAutoUpdate wakes the thread.
+                // Reset before reading the flag, so a Set from ResumeAutoUpdate after the read
+                // still wakes the thread.
                 mSuspendChangedEvent.Reset();
+
+                bool isSuspended = Interlocked.Read(ref mSuspended) != 0;
 
                 if (isSuspended) // if suspension was requested
                 {
@@ -236,7 +242,7 @@ namespace PNAdminClient
 
                 if (mObjServiceControl != null)
                 {
-                    lock (mObjServiceControl)
+                    lock (mLock)
                     {
                         try
                         {
@@ -301,7 +307,7 @@ namespace PNAdminClient
                 // error text and returns false.
                 if (!mServiceExist) throw new System.Exception();
 
-                lock (mObjServiceControl)
+                lock (mLock)
                 {
                     mObjServiceControl.Refresh();
                     // Any status other than Stopped or Paused, including Running, leaves the
@@ -340,7 +346,7 @@ namespace PNAdminClient
             {
                 if (!mServiceExist) throw new System.Exception();
 
-                lock (mObjServiceControl)
+                lock (mLock)
                 {
                     mObjServiceControl.Refresh();
 
@@ -374,7 +380,7 @@ namespace PNAdminClient
             {
                 if (!mServiceExist) throw new System.Exception();
 
-                lock (mObjServiceControl)
+                lock (mLock)
                 {
                     mObjServiceControl.Refresh();
 
@@ -432,7 +438,7 @@ namespace PNAdminClient
             try
             {
                 ManagementPath managementPath = new ManagementPath("Win32_Service.Name='" + mServiceName + "'");
-                ManagementObject managementObject = new ManagementObject(managementPath);
+                using ManagementObject managementObject = new ManagementObject(managementPath);
 
                 // WMI reports "Auto", which is mapped to Automatic; any other mode string drops
                 // through to -1.
@@ -466,11 +472,22 @@ namespace PNAdminClient
                 return;
             }
 
-            lock (mObjServiceControl)
+            lock (mLock)
             {
-                mObjServiceControl.Refresh();
+                try
+                {
+                    mObjServiceControl.Refresh();
 
-                mStatus = mObjServiceControl.Status;
+                    mStatus = mObjServiceControl.Status;
+                }
+                catch
+                {
+                    // The service went away while the flag still said it exists: report it as
+                    // missing, as the poll thread does.
+                    mServiceExist = false;
+                    StatusRefresh();
+                    return;
+                }
                 mStartMode = StartMode();
 
                 ExecOnStatusChange();

@@ -75,6 +75,7 @@ namespace PNAdminClient
 		/// </summary>
 		private readonly string REGISTRY_USERROOT      = "HKEY_CURRENT_USER";
 		private readonly string REGISTRY_SUBKEY        = @"SOFTWARE\Pritatro\Presence Notifier\PNAdminClient";
+		private readonly string REGISTRY_LANGUAGE      = "Language";
 
 		private string    PNCaCertFile      = null;
 		private string    PNServerKeyFile   = null;
@@ -382,7 +383,7 @@ namespace PNAdminClient
 			// change messages culture
 			mUILangMsg.UIMsgCultureInfo = (string)menu.Tag;
 
-			Registry.SetValue(REGISTRY_USERROOT, REGISTRY_SUBKEY, mUILangMsg.UIMsgCultureInfo);
+			Registry.SetValue(REGISTRY_USERROOT + @"\" + REGISTRY_SUBKEY, REGISTRY_LANGUAGE, mUILangMsg.UIMsgCultureInfo);
 			
 			this.XMLToTreeView(mSaveLoadFileStream);
 			PopulateLabels();
@@ -469,6 +470,11 @@ namespace PNAdminClient
 		{
 			foreach( NodeProperty node in List)
 			{
+				// DrawNodes left unavailable nodes out of the tree.
+				if(node.Availability != EAvailability.True)
+				{
+					continue;
+				}
 				TreeNode treeNode = treeNodes.Find(UILangMsg.Instance().GetMsg(node.Name), true)[0];
 
 				CustomProperties properties = new CustomProperties();
@@ -1001,7 +1007,7 @@ namespace PNAdminClient
 			mPNConfigObj.AlwaysDownOK = false;
 
 			// The result is null when no language has been stored for this user.
-			UILangMsg.Instance().UIMsgCultureInfo = Registry.GetValue(REGISTRY_USERROOT, REGISTRY_SUBKEY, null) as string;
+			UILangMsg.Instance().UIMsgCultureInfo = Registry.GetValue(REGISTRY_USERROOT + @"\" + REGISTRY_SUBKEY, REGISTRY_LANGUAGE, null) as string;
 			
 			//Populate menus
 			foreach( SoltaVo.Name.Language lang in SoltaVo.Name.LanguageDictionary.Instance().GetLanguageList() )
