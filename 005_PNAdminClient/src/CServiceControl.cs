@@ -417,8 +417,8 @@ namespace PNAdminClient
                 ManagementPath managementPath = new ManagementPath("Win32_Service.Name='" + mServiceName + "'");
                 ManagementObject mObject = new ManagementObject(managementPath);
                 // The enum name is passed as the WMI argument; Automatic, Manual and Disabled are
-                // the names sent.
-                mObject.InvokeMethod("ChangeStartMode", new object[] { startMode.ToString() });
+                // the names sent. A nonzero return code is a refusal.
+                if (Convert.ToUInt32(mObject.InvokeMethod("ChangeStartMode", new object[] { startMode.ToString() })) != 0) throw new System.Exception();
             }
             catch
             {
