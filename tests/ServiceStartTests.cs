@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using CalveDex;
 using Xunit;
@@ -95,6 +96,31 @@ namespace Tests
                 Assert.True(File.GetLastWriteTimeUtc(EvrerixWatchers.GetStorageFile()) >= started);
                 Assert.False(UdpListening(4005));
             });
+        }
+
+        [Fact]
+        public void DispatcherTakesAMessageAfterItsStop()
+        {
+            // a dispatcher of its own, its managers alone on the message handlers while the test runs
+            FieldInfo[] aHandlers = Array.FindAll(Array.ConvertAll(typeof(MessageBase).Assembly.GetTypes(),
+                t => t.GetField("m_Handler", BindingFlags.Public | BindingFlags.Static)), f => f != null);
+            object[] aSaved = Array.ConvertAll(aHandlers, f => f.GetValue(null));
+            Array.ForEach(aHandlers, f => f.SetValue(null, null));
+            try
+            {
+                FentevexMessageDispatcher oDispatcher = (FentevexMessageDispatcher)Activator.CreateInstance(typeof(FentevexMessageDispatcher), true);
+                Thread oThread = new Thread(oDispatcher.ThreadStart);
+                oThread.Start();
+                // the service stop, then a message another thread still sends
+                oDispatcher.SendMessage(new ServiceStopMessage());
+                Assert.True(oThread.Join(5000));
+                oDispatcher.SendMessage(new ServiceStopMessage());
+            }
+            finally
+            {
+                for (int i = 0; i < aHandlers.Length; i++)
+                    aHandlers[i].SetValue(null, aSaved[i]);
+            }
         }
 
         [Fact]

@@ -238,6 +238,21 @@ namespace Tests
         }
 
         [Fact]
+        public void MobilitySubscriptionOverRangeReportsStoredData()
+        {
+            new ManagedSqliteClass().updateSqlInfo(EvrerixService.mobilityDBstatus, 7, 1, 2, 0, 0, 0, 0, 0, 0);
+            using (UdpClient oUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Assert.True(WatcherTests.Subscribe(new EvrerixWatcherList(), oUdp, "6-8", "3", new EvrerixSU()));
+                WatcherTests.Receive(oUdp); // device 6: nothing stored
+                // device 7 with the values stored for it
+                Assert.EndsWith(string.Join("-", WatcherTests.Tlv(10, "7"), WatcherTests.Tlv(14, "0"), WatcherTests.Tlv(21, "1"),
+                    WatcherTests.Tlv(22, "2"), WatcherTests.Tlv(23, "0.0.0.0"), WatcherTests.Tlv(24, "0"), WatcherTests.Tlv(25, "0"),
+                    WatcherTests.Tlv(26, "0"), WatcherTests.Tlv(27, "0"), WatcherTests.Tlv(28, "0")), BitConverter.ToString(WatcherTests.Receive(oUdp)));
+            }
+        }
+
+        [Fact]
         public void MobilityDeleteRemovedAndNotified()
         {
             new ManagedSqliteClass().updateSqlInfo(EvrerixService.mobilityDBstatus, 7, 1, 2, 0, 0, 0, 0, 0, 0);

@@ -120,6 +120,33 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ConfirmedWatchersEqualHashAlike()
+        {
+            // advanced watcher mode: confirmed watchers (SUBSCRIBE-EX) are told apart by their TCP port
+            MethodInfo oSet = typeof(EvrerixSettings).GetMethod("SetParamValue", BindingFlags.NonPublic | BindingFlags.Static);
+            string sMode = EvrerixSettings.WatcherMode() ? "1" : "0";
+            oSet.Invoke(null, new object[] { "WatcherMode", "1" });
+            try
+            {
+                byte[] aSub = Sub("101", "1");
+                byte[] aSubEx = new byte[aSub.Length + 6];
+                Array.Copy(aSub, aSubEx, 9); // header and expires
+                FentevexTLVEncoder.EncodeIntTLV(4000, EvrerixConst.m_cbPortTag, ref aSubEx, 9);
+                Array.Copy(aSub, 9, aSubEx, 15, aSub.Length - 9);
+                aSubEx[0] = EvrerixConst.m_cbSubscribeEx;
+                EvrerixWatcher oFirst = new EvrerixWatcher("127.0.0.1", 5001, aSubEx, false, false);
+                EvrerixWatcher oSecond = new EvrerixWatcher("127.0.0.1", 5002, aSubEx, false, false);
+                Assert.True(oFirst.Subscribe() && oSecond.Subscribe() && oFirst.IsConfirmed());
+                Assert.True(oFirst.Equals(oSecond));
+                Assert.Equal(oFirst.GetHashCode(), oSecond.GetHashCode());
+            }
+            finally
+            {
+                oSet.Invoke(null, new object[] { "WatcherMode", sMode });
+            }
+        }
+
         // An SV2 link as the service's listener hands it to HandleIncomingSV2Connection
         static TcpClient Sv2Link()
         {

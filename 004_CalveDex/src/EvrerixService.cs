@@ -374,11 +374,18 @@ namespace CalveDex
                         }
                         oService.Refresh();
                     }
-                    oService = null;
                 }
                 catch( Exception e )
                 {
                     EvrerixLog.LogEventMain( "Error executing SCM command: " + e.ToString() );
+                }
+                finally
+                {
+                    if( oService != null )
+                    {
+                        oService.Dispose();
+                        oService = null;
+                    }
                 }
             }
         }
@@ -423,11 +430,18 @@ namespace CalveDex
                         break;
                     }
                 }
-                oSC = null;
             }
             catch
             {
                 nStat = m_cnServiceMissing;
+            }
+            finally
+            {
+                if( oSC != null )
+                {
+                    oSC.Dispose();
+                    oSC = null;
+                }
             }
 
             return( nStat );
@@ -694,9 +708,13 @@ namespace CalveDex
                 StopThread( m_cnThreadAuth );
                 m_oThreadAuth = null;
 
+                m_oStopEv.Close();
                 m_oStopEv = null;
+                m_oSuspendEv.Close();
                 m_oSuspendEv = null;
+                m_oSUEv.Close();
                 m_oSUEv = null;
+                m_oWatcherEv.Close();
                 m_oWatcherEv = null;
 
                 // Saves with close only after all listener threads have stopped, so no new data
@@ -800,9 +818,13 @@ namespace CalveDex
         {
             try
             {
-                if (watcherUdpServer != null)
+                // The field is cleared before the close, so the listener that wakes on it builds
+                // a new server instead of reading the closed one.
+                EvrerixUDP oServer = watcherUdpServer;
+                if (oServer != null)
                 {
-                    watcherUdpServer.Close();
+                    watcherUdpServer = null;
+                    oServer.Close();
                 }
             }
             catch (Exception e)
@@ -854,9 +876,11 @@ namespace CalveDex
         {
             try
             {
-                if (suUdpServer != null)
+                EvrerixUDP oServer = suUdpServer;
+                if (oServer != null)
                 {
-                    suUdpServer.Close();
+                    suUdpServer = null;
+                    oServer.Close();
                 }
             }
             catch (Exception e)
@@ -1920,7 +1944,12 @@ namespace CalveDex
                         aData = watcherUdpServer.DoListen();
                         oSubWatcher = null;
                         // A null datagram, or cleared flags, ends the watcher thread rather than
-                        // skipping one packet.
+                        // skipping one packet. A server that DoResetParams closed and cleared is
+                        // built anew on the next pass.
+                        if( m_bRun && m_bListen && aData == null && watcherUdpServer == null )
+                        {
+                            continue;
+                        }
                         if( !m_bRun || !m_bListen || aData == null )
                         {
                             break;

@@ -562,7 +562,7 @@ namespace CalveDex
                       StringBuilder objects = new StringBuilder("");
                       if (nEntities > 0)
                       {
-                          sEntities = m_stringObjects;
+                          sEntities = ObjectsList();
                           objects.Append(sEntities);
                           objects.Append(",");
                           int start = 0;
@@ -1097,13 +1097,14 @@ namespace CalveDex
             sqlDB = new ManagedSqliteClass();
 
             // Solicited reports to an accepted watcher go out as registered; with two-event mode a
-            // reassign report is sent first.
+            // reassign report is sent first. It is sent as registered too (a power-up report has
+            // the same bytes), so the nested call does not come back into this branch.
             if (!bNotify && bState == EvrerixConst.m_cbPowerUpSt && IsAccepted())
             { // solicited reports are sent as registered
                 if (EvrerixConst.TwoNotifyEvents() && EvrerixSettings.CompatibleVersion() >= 2)
                 {
                     bState = EvrerixConst.m_cbPowerUpSt;
-                    Notify(sObject, false, true, bStateSt, sID, sIP, sName, sTG, null); //update on new status if any change happen
+                    Notify(sObject, false, true, EvrerixConst.m_cbPresentSt, sID, sIP, sName, sTG, null); //update on new status if any change happen
                 }
                 bState = EvrerixConst.m_cbPresentSt;
             }
@@ -2630,7 +2631,7 @@ namespace CalveDex
 					// by Equals.
 					sResult = m_nDlgID.ToString() + m_sAddressIP;
 					if (EvrerixSettings.WatcherMode())
-						sResult += m_nPortUDP.ToString();
+						sResult += (IsConfirmed() ? m_nPortTCP : m_nPortUDP).ToString();
 					break;
 
 				case EvrerixConst.m_cnWIP:

@@ -155,10 +155,10 @@ namespace CalveDex
 
         public override Boolean Equals(Object obj)
         {
-            // Throws InvalidCastException for objects of other types and NullReferenceException
-            // for null; it does not return false.
-            EvrerixSubscribedWatcher sw = (EvrerixSubscribedWatcher)obj;
-            if (this.DialogID == sw.DialogID &&
+            // Null and objects of other types are not equal.
+            EvrerixSubscribedWatcher sw = obj as EvrerixSubscribedWatcher;
+            if (sw != null &&
+                this.DialogID == sw.DialogID &&
                 this.IPAddress == sw.IPAddress &&
                 this.PortTCP == sw.PortTCP)
             {

@@ -81,7 +81,7 @@ namespace CalveDex
 
         /// <summary>
         /// Runs on the worker thread; clearing m_bRun ends ThreadStart after this pass. A
-        /// SendMessage after this finds the event null.
+        /// SendMessage after this finds the event null and only queues the message.
         /// </summary>
         Object HandleSerivceStop(MessageBase msg)
         {
@@ -110,7 +110,11 @@ namespace CalveDex
                 m_pMsgQueue.Enqueue(msg);
             }
 
-            m_eMsgAvailableEvent.Set();
+            ManualResetEvent eMsgAvailableEvent = m_eMsgAvailableEvent;
+            if (eMsgAvailableEvent != null)
+            {
+                eMsgAvailableEvent.Set();
+            }
         }
 
 
