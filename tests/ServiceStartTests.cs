@@ -101,7 +101,9 @@ namespace Tests
         [Fact]
         public void DispatcherTakesAMessageAfterItsStop()
         {
-            // a dispatcher of its own, its managers alone on the message handlers while the test runs
+            // a dispatcher of its own, its managers alone on the message handlers while the test runs;
+            // the shared radio activity manager registers its handlers once, so it is built before the save
+            EvrerixRadioActivity.getInstance();
             FieldInfo[] aHandlers = Array.FindAll(Array.ConvertAll(typeof(MessageBase).Assembly.GetTypes(),
                 t => t.GetField("m_Handler", BindingFlags.Public | BindingFlags.Static)), f => f != null);
             object[] aSaved = Array.ConvertAll(aHandlers, f => f.GetValue(null));
