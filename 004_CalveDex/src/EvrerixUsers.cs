@@ -397,10 +397,7 @@ namespace CalveDex
 							// the end, where Trim treats it as newest. The check, the remove and the
 							// append run under one lock, so no other thread can act between them.
 							RemoveName(sName); // avoid duplicates
-							lock (this)
-							{
-								AddEx(sName, sIP, sTick);
-							}
+							AddEx(sName, sIP, sTick);
 							bOk = true; // variable set on success
 						}
 					}
