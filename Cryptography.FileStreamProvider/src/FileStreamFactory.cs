@@ -6,16 +6,14 @@ namespace Cryptography.FileStreamProvider {
 
         public override Stream CreateReadStream() {
             // Throws if the file is missing.
-            FileStream fileStream = new FileStream(mFilePath, FileMode.Open, FileAccess.Read);
-            return fileStream;
+            return new FileStream(mFilePath, FileMode.Open, FileAccess.Read);
         }
 
         public override Stream CreateWriteStream() {
             // FileMode.Create truncates an existing file but throws on a read-only one, so the
             // flag is cleared first.
             SetReadOnly(false);
-            FileStream fileStream = new FileStream(mFilePath, FileMode.Create, FileAccess.Write);
-            return fileStream;
+            return new FileStream(mFilePath, FileMode.Create, FileAccess.Write);
         }
     }
 }
