@@ -20,7 +20,7 @@ namespace Tests
         [Fact]
         public void ShippedFileHoldsEveryServiceParameter()
         {
-            string src = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../CalveDex/src/Evrerix.EvrerixOpt.cs"));
+            string src = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../CalveDex/src/EvrerixOpt.cs"));
             string rows = Regex.Match(src, @"m_caParamsRows = new String\[\]\{(.*?)\};", RegexOptions.Singleline).Groups[1].Value;
             MatchCollection names = Regex.Matches(rows, "\"(\\w+)\"");
             Assert.Equal(33, names.Count);
