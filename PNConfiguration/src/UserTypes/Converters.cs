@@ -37,7 +37,7 @@ namespace PNConfiguration.UserTypes
     /// SelectStringList to the text of its chosen item (or its index as int), and from an item text
     /// to a copy of the edited list with that item chosen; the item texts are the grid's pick list.
     /// </summary>
-    public class StringList : TypeConverter
+    public class SelectStringListConverter : TypeConverter
     {
         private static SelectStringList Current(ITypeDescriptorContext context)
         {

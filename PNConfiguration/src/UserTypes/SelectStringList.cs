@@ -7,10 +7,10 @@ using LanguageData = SoltaVo.LanguageData;
 namespace PNConfiguration.UserTypes
 {
     /// <summary>
-    /// Conversion to and from text goes through StringList, so a property grid can show this as a
-    /// pick list.
+    /// Conversion to and from text goes through SelectStringListConverter, so a property grid
+    /// can show this as a pick list.
     /// </summary>
-    [TypeConverter(typeof(StringList))]
+    [TypeConverter(typeof(SelectStringListConverter))]
     public class SelectStringList : ICloneable
     {
         private string[] _lzValuesList;
