@@ -435,14 +435,14 @@ namespace PNConfiguration
         /// <summary>
         /// Rules are assigned first so that the Value and DefaultValue setters check against them.
         /// </summary>
-        public Property(string name, object value, object defaultValue, RuleBase[] rule, string desctiption, string note, string category,
+        public Property(string name, object value, object defaultValue, RuleBase[] rules, string description, string note, string category,
             EReadOnly readOnly, EAvailability availability)
         {
-            Rules = rule;
+            Rules = rules;
             Name = name;
             Value = value;
             DefaultValue = defaultValue;
-            Description = desctiption;
+            Description = description;
             Note = note;
             Category = category;
             ReadOnly = readOnly;
