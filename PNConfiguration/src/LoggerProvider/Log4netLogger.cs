@@ -267,14 +267,14 @@ namespace PNConfiguration.LoggerProvider
                 {
                     // casting the appender to the correct type (the default file logging).
                     // What we recieve is in KB, while the file logger appender setting is in bytes
-                    RollingFileAppender roleFileAppender = appenderList[0] as log4net.Appender.RollingFileAppender;
+                    RollingFileAppender rollingFileAppender = appenderList[0] as log4net.Appender.RollingFileAppender;
 
-                    roleFileAppender.MaxFileSize = maxFileSize * 1024;
+                    rollingFileAppender.MaxFileSize = maxFileSize * 1024;
 
                     // The value is assigned only when it differs from the current one.
-                    if (roleFileAppender.MaxSizeRollBackups != maxSizeRollBackups)
+                    if (rollingFileAppender.MaxSizeRollBackups != maxSizeRollBackups)
                     {
-                        roleFileAppender.MaxSizeRollBackups = maxSizeRollBackups;
+                        rollingFileAppender.MaxSizeRollBackups = maxSizeRollBackups;
                     }
                 }
                 else
