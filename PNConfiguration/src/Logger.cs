@@ -34,8 +34,8 @@ namespace PNConfiguration
         {
             if (mDebugHandle != null)
             {
-                string callerName = Assembly.GetExecutingAssembly().GetName().Name;
-                mDebugHandle("[" + callerName + "] " + msg);
+                string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                mDebugHandle("[" + assemblyName + "] " + msg);
             }
         }
 
@@ -47,8 +47,8 @@ namespace PNConfiguration
         {
             if (mErrorHandle != null)
             {
-                string callerName = Assembly.GetExecutingAssembly().GetName().Name;
-                mErrorHandle("[" + callerName + "] " + msg);
+                string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
+                mErrorHandle("[" + assemblyName + "] " + msg);
             }
             else
             {
