@@ -7,7 +7,7 @@ namespace PNNativeMethods
     /// </summary>
     public static class NativeMethods
     {
-        // Service helpers (the service, 004).
+        // Service helpers (the service).
 
         // service states as the service manager reports them
         public const int m_cnSerSrvStopped = 1;
@@ -155,7 +155,7 @@ namespace PNNativeMethods
             return AccountsLogon.Logon(sDomain, sName, sPassword);
         }
 
-        // Admin client helpers (005).
+        // Admin client helpers.
 
         /// <summary>
         /// Called first when the admin client's window is built. Its callers pass nothing and use
