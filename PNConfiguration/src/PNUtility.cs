@@ -9,7 +9,7 @@ namespace PNConfiguration
     /// <summary>
     /// Helpers for exposing internal lists as arrays for XmlSerializer.
     /// </summary>
-    public class BaseClass
+    public class XmlListBase
     {
         /// <summary>
         /// Returns a fresh copy; changing the returned array does not change the list.
@@ -45,7 +45,7 @@ namespace PNConfiguration
     /// Tree of nodes. NodeProperty derives from this class, so each node holds both its own
     /// properties and child nodes, and every lookup recurses depth first.
     /// </summary>
-    public class PNServiceConfig : BaseClass
+    public class PNServiceConfig : XmlListBase
     {
         private List<NodeProperty> nodes;
 
