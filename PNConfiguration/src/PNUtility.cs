@@ -14,11 +14,11 @@ namespace PNConfiguration
         /// <summary>
         /// Returns a fresh copy; changing the returned array does not change the list.
         /// </summary>
-        protected T[] ConvertFromList<T>(List<T> par)
+        protected T[] ConvertFromList<T>(List<T> list)
         {
             // Copies the elements of the List<T> to a new array of type T
-            T[] arrToRet = new T[par.Count];
-            par.CopyTo(arrToRet);
+            T[] arrToRet = new T[list.Count];
+            list.CopyTo(arrToRet);
             return arrToRet;
         }
 
@@ -26,15 +26,15 @@ namespace PNConfiguration
         /// A null array leaves the list untouched instead of clearing it, so a missing XML element
         /// keeps the existing contents.
         /// </summary>
-        protected void ConvertToList<T>(T[] par, List<T> list)
+        protected void ConvertToList<T>(T[] array, List<T> list)
         {
-            if (par == null)
+            if (array == null)
             {
                 return;
             }
 
             list.Clear();
-            foreach (T item in par)
+            foreach (T item in array)
             {
                 list.Add(item);
             }
