@@ -110,8 +110,7 @@ namespace PNConfiguration.UserTypes
             {
                 // Matches against the translated texts; an unknown text gives -1, which Value
                 // rejects by throwing.
-                List<string> temp = new List<string>(_lzValuesList);
-                this.Value = temp.IndexOf(value);
+                this.Value = new List<string>(_lzValuesList).IndexOf(value);
             }
         }
 
