@@ -20,7 +20,7 @@ public class ManagedSqliteClass : IDisposable
 	public unsafe IntPtr initSqlDB(string path)
 	{
 		// Native code gets no path mapping from the runtime, so the separators are the platform's.
-		return (IntPtr)Module1.openDatabase(path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+		return (IntPtr)DBStore.openDatabase(path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
 	}
 
 	/// <summary>
@@ -37,19 +37,19 @@ public class ManagedSqliteClass : IDisposable
 				ids.Add(value);
 			}
 		}
-		return ids.Count == 0 ? 0 : Module1.readDeviceInfo((void*)vp, ids.ToArray(), ndata);
+		return ids.Count == 0 ? 0 : DBStore.readDeviceInfo((void*)vp, ids.ToArray(), ndata);
 	}
 
 	public unsafe int readSqlInfoAll(IntPtr vp, List<mobility_param_t> ndata)
 	{
-		return Module1.readDeviceInfo((void*)vp, null, ndata);
+		return DBStore.readDeviceInfo((void*)vp, null, ndata);
 	}
 
 	public unsafe int updateSqlInfo(IntPtr vp, int deviceID, int system, int systemConfig, uint leDomainIP, int leDomainPort, int siteID, int slotNum, int slotType, int peerID)
 	{
 		// Each int argument except deviceID and peerID is cast to ushort unchecked, so values
 		// outside 0..65535 wrap silently, e.g. 65536 becomes 0.
-		int result = Module1.insertDeviceInfo((void*)vp, deviceID, (ushort)system, (ushort)systemConfig, leDomainIP, (ushort)leDomainPort, (ushort)siteID, (ushort)slotNum, (ushort)slotType, peerID);
+		int result = DBStore.insertDeviceInfo((void*)vp, deviceID, (ushort)system, (ushort)systemConfig, leDomainIP, (ushort)leDomainPort, (ushort)siteID, (ushort)slotNum, (ushort)slotType, peerID);
 		return result;
 	}
 
@@ -59,24 +59,24 @@ public class ManagedSqliteClass : IDisposable
 	/// </summary>
 	public unsafe int deleteSqlInfo(IntPtr vp, int deviceID)
 	{
-		int result = Module1.deleteDeviceInfo((void*)vp, deviceID);
+		int result = DBStore.deleteDeviceInfo((void*)vp, deviceID);
 		return result;
 	}
 
 	public unsafe void writeSqlCsbk(IntPtr vp, int deviceID, int csbkData)
 	{
-		Module1.writeDeviceCsbk((void*)vp, deviceID, csbkData);
+		DBStore.writeDeviceCsbk((void*)vp, deviceID, csbkData);
 	}
 
 	public unsafe int readSqlCsbk(IntPtr vp, int deviceID)
 	{
-		int result = Module1.readDeviceCsbk((void*)vp, deviceID);
+		int result = DBStore.readDeviceCsbk((void*)vp, deviceID);
 		return result;
 	}
 
 	public unsafe void deleteSqlCsbk(IntPtr vp, int deviceID)
 	{
-		Module1.deleteDeviceCsbk((void*)vp, deviceID);
+		DBStore.deleteDeviceCsbk((void*)vp, deviceID);
 	}
 
 	/// <summary>

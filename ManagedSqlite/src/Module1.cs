@@ -9,7 +9,7 @@ namespace ManagedSqlite;
 /// The mobility store on the SQLite C library: one row per device in MOBILITY and its CSBK
 /// capability in CSBK. Every call works on the raw sqlite3* handle that initSqlDB opened.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class DBStore
 {
 	private const string Lib = "sqlite3";
 	private const int SQLITE_OK = 0;
