@@ -424,9 +424,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msgKey.ToString(), culture);
+                result = Messages.ResourceManager.GetString(msgKey.ToString(), new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -444,9 +442,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msgKey.ToString(), culture);
+                result = Messages.ResourceManager.GetString(msgKey.ToString(), new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -466,9 +462,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msg, culture);
+                result = Messages.ResourceManager.GetString(msg, new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
