@@ -364,7 +364,7 @@ namespace SoltaVo.LanguageData
             // in FillLangDict would pass here and fail the indexer lookup.
             if (IsSupportedCult(Culture))
             {
-                return (string)this.langDict[Culture];
+                return this.langDict[Culture];
             }
 
             return string.Empty;
