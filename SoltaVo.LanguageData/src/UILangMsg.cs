@@ -364,7 +364,7 @@ namespace SoltaVo.LanguageData
             // in FillLangDict would pass here and fail the indexer lookup.
             if (IsSupportedCult(Culture))
             {
-                return (string)this.langDict[Culture];
+                return this.langDict[Culture];
             }
 
             return string.Empty;
@@ -424,9 +424,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msgKey.ToString(), culture);
+                result = Messages.ResourceManager.GetString(msgKey.ToString(), new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -444,9 +442,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msgKey.ToString(), culture);
+                result = Messages.ResourceManager.GetString(msgKey.ToString(), new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
@@ -466,9 +462,7 @@ namespace SoltaVo.LanguageData
             if (string.IsNullOrEmpty(result))
             {
                 // load default 
-                CultureInfo culture = null;
-                culture = new CultureInfo(DEFAULT_CULTURE);
-                result = Messages.ResourceManager.GetString(msg, culture);
+                result = Messages.ResourceManager.GetString(msg, new CultureInfo(DEFAULT_CULTURE));
 
                 if (string.IsNullOrEmpty(result))
                 {
