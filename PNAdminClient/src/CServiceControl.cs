@@ -407,7 +407,7 @@ namespace PNAdminClient
             return true;
         }
 
-        public bool ServiceStrtupMode(ServiceStartMode startMode)
+        public bool ServiceStartupMode(ServiceStartMode startMode)
         {
             try
             {

@@ -562,9 +562,9 @@ namespace PNAdminClient
 				{
 					switch ( param )
 					{
-					  case 0 : ret = mServObj.ServiceStrtupMode( ServiceStartMode.Manual );
+					  case 0 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Manual );
 						break;
-					  case 1 : ret = mServObj.ServiceStrtupMode( ServiceStartMode.Automatic );
+					  case 1 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Automatic );
 						break;
 					  default : 
 						mLoggerObj.LogMsg( "ServiceEnable: "+ param +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
@@ -592,7 +592,7 @@ namespace PNAdminClient
 		{    
 			if( mServObj != null )
 			{
-				if( !mServObj.ServiceStrtupMode( ServiceStartMode.Disabled ) )
+				if( !mServObj.ServiceStartupMode( ServiceStartMode.Disabled ) )
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
