@@ -415,10 +415,10 @@ namespace PNAdminClient
 
                 // The name is inserted into the WMI path between single quotes as it stands.
                 ManagementPath managementPath = new ManagementPath("Win32_Service.Name='" + mServiceName + "'");
-                ManagementObject mObject = new ManagementObject(managementPath);
+                ManagementObject managementObject = new ManagementObject(managementPath);
                 // The enum name is passed as the WMI argument; Automatic, Manual and Disabled are
                 // the names sent. A nonzero return code is a refusal.
-                if (Convert.ToUInt32(mObject.InvokeMethod("ChangeStartMode", new object[] { startMode.ToString() })) != 0) throw new System.Exception();
+                if (Convert.ToUInt32(managementObject.InvokeMethod("ChangeStartMode", new object[] { startMode.ToString() })) != 0) throw new System.Exception();
             }
             catch
             {
