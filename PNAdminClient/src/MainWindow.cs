@@ -552,22 +552,22 @@ namespace PNAdminClient
 		/// </summary>
 		private void ServiceEnable(object sender, EventArgs e)
 		{
-			int param = -1;
+			int serviceMode = -1;
             bool ret = true;
 
 			if( mServObj != null )
 			{
 				if ( mPNConfigObj.ServiceConfiguration.GetValueByName(
-										this.SERVICE_MODE_PROPERTY, out param) )
+										this.SERVICE_MODE_PROPERTY, out serviceMode) )
 				{
-					switch ( param )
+					switch ( serviceMode )
 					{
 					  case 0 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Manual );
 						break;
 					  case 1 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Automatic );
 						break;
 					  default : 
-						mLoggerObj.LogMsg( "ServiceEnable: "+ param +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
+						mLoggerObj.LogMsg( "ServiceEnable: "+ serviceMode +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
 						break;
 					}
                     
