@@ -424,7 +424,7 @@ namespace PNAdminClient
 		}
 
 		/// <summary>
-		/// Only Available nodes and properties are shown. Every node must be a PNServiceConfig so
+		/// Only Available nodes and properties are shown. Every node is a PNServiceConfig, so
 		/// that its children can be drawn. Tag always holds { description, CustomProperties }, the
 		/// layout refreshNode reads.
 		/// </summary>
@@ -453,7 +453,7 @@ namespace PNAdminClient
 					treeNode.Tag = new object[] { UILangMsg.Instance().GetMsg(node.Description), 
 													properties };
 								
-					DrawNodes(((PNServiceConfig)node).Nodes, treeNode.Nodes);
+					DrawNodes(node.Nodes, treeNode.Nodes);
 				}
 				continue;
 			}
@@ -489,7 +489,7 @@ namespace PNAdminClient
 
 				treeNode.Tag = new object[] { UILangMsg.Instance().GetMsg(node.Description), properties };
 
-				this.FillNodes(((PNServiceConfig)node).Nodes, treeNode.Nodes);
+				this.FillNodes(node.Nodes, treeNode.Nodes);
 				continue;
 			}
 			return;
