@@ -1020,9 +1020,7 @@ namespace PNAdminClient
 				if( lang.LangAbbrev.Equals( UILangMsg.Instance().GetFirstApplicableLanguage() ) )
 				{
 					// The Help menu shows the icon of the first applicable language.
-					Image img = Bitmap.FromStream(PNConfiguration.Properties.Resources.Color16.value(lang.IconIndex));
-					
-					mnuHelp.Image = img;
+					mnuHelp.Image = Bitmap.FromStream(PNConfiguration.Properties.Resources.Color16.value(lang.IconIndex));
 				}
 				ToolStripMenuItem tsMenuItem = mnuLanguage.DropDownItems.Add(			
                         lang.LangFull,
