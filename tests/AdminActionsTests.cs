@@ -287,7 +287,7 @@ namespace Tests
         [Fact]
         public void ServiceButtonsStayDisabledWithoutAServiceAndShowTheirOwnError()
         {
-            string[] buttons = { "tsBtnSStart", "tsBtnSStop", "tsBtnSSPause", "tsBtnSEnable", "tsBtnSDisable", "mnuServiceStart", "mnuServiceStop", "mnuServicePause", "mnuServiceEnable", "mnuServiceDisable" };
+            string[] buttons = { "tsBtnSStart", "tsBtnSStop", "tsBtnSPause", "tsBtnSEnable", "tsBtnSDisable", "mnuServiceStart", "mnuServiceStop", "mnuServicePause", "mnuServiceEnable", "mnuServiceDisable" };
             foreach (string button in buttons)
             {
                 ((ToolStripItem)Field(button)).Enabled = true;

@@ -99,7 +99,7 @@ namespace PNAdminClient
 		private System.Windows.Forms.ToolStripMenuItem mnuFile;
 		private System.Windows.Forms.ToolStripStatusLabel statusNodeDescription;
 		private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
-		private System.Windows.Forms.ToolStripButton tsBtnSSPause;
+		private System.Windows.Forms.ToolStripButton tsBtnSPause;
 		private System.Windows.Forms.ToolStripButton tsBtnSStop;
 		private System.Windows.Forms.ToolStripButton tsBtnSEnable;
 		private System.Windows.Forms.ToolStripButton tsBtnSDisable;
@@ -278,14 +278,14 @@ namespace PNAdminClient
 		/// </summary>
 		public void ServObj_OnStatusChange(ServiceControllerStatus status, ServiceStartMode startMode) 
 		{															       
-			tsBtnSSPause.Enabled = mServObj.BtnServicePause;
+			tsBtnSPause.Enabled  = mServObj.BtnServicePause;
 			tsBtnSStart.Enabled  = mServObj.BtnServiceStart || mServObj.BtnServiceContinue; 
 			tsBtnSStop.Enabled   = mServObj.BtnServiceStop;
 
 			tsBtnSEnable.Enabled  = mServObj.BtnServiceEnable;
 			tsBtnSDisable.Enabled = mServObj.BtnServiceDisable;
 
-			tsBtnSSPause.Checked = (status == ServiceControllerStatus.Paused);
+			tsBtnSPause.Checked  = (status == ServiceControllerStatus.Paused);
 			tsBtnSStart.Checked  = (status == ServiceControllerStatus.Running);	
 			tsBtnSStop.Checked   = (status == ServiceControllerStatus.Stopped); 
 			tsBtnSEnable.Checked  = (startMode != ServiceStartMode.Disabled);
@@ -334,7 +334,7 @@ namespace PNAdminClient
 
 			tsBtnSStart.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_START);
 			tsBtnSStop.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_STOP);
-			tsBtnSSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
+			tsBtnSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
 			tsBtnSEnable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_ENABLE);
 			tsBtnSDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_DISABLE);
 			tsBtnHelp.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.LBL_HELP);
@@ -1087,7 +1087,7 @@ namespace PNAdminClient
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainWindow));
 			this.toolStrip = new System.Windows.Forms.ToolStrip();
 			this.tsBtnSStart = new System.Windows.Forms.ToolStripButton();
-			this.tsBtnSSPause = new System.Windows.Forms.ToolStripButton();
+			this.tsBtnSPause = new System.Windows.Forms.ToolStripButton();
 			this.tsBtnSStop = new System.Windows.Forms.ToolStripButton();
 			this.toolStripSeparator5 = new System.Windows.Forms.ToolStripSeparator();
 			this.tsBtnSEnable = new System.Windows.Forms.ToolStripButton();
@@ -1146,7 +1146,7 @@ namespace PNAdminClient
 			this.toolStrip.GripStyle = System.Windows.Forms.ToolStripGripStyle.Hidden;
 			this.toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.tsBtnSStart,
-            this.tsBtnSSPause,
+            this.tsBtnSPause,
             this.tsBtnSStop,
             this.toolStripSeparator5,
             this.tsBtnSEnable,
@@ -1174,16 +1174,16 @@ namespace PNAdminClient
 			this.tsBtnSStart.Text = "Start Service";
 			this.tsBtnSStart.Click += new System.EventHandler(this.ServiceStart);
 			// 
-			// tsBtnSSPause
+			// tsBtnSPause
 			// 
-			this.tsBtnSSPause.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.tsBtnSSPause.Enabled = false;
-			this.tsBtnSSPause.Image = global::PNAdminClient.Properties.Resources.imgSPause;
-			this.tsBtnSSPause.ImageTransparentColor = System.Drawing.Color.Silver;
-			this.tsBtnSSPause.Name = "tsBtnSSPause";
-			this.tsBtnSSPause.Size = new System.Drawing.Size(23, 22);
-			this.tsBtnSSPause.Text = "Pause Service";
-			this.tsBtnSSPause.Click += new System.EventHandler(this.ServicePause);
+			this.tsBtnSPause.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
+			this.tsBtnSPause.Enabled = false;
+			this.tsBtnSPause.Image = global::PNAdminClient.Properties.Resources.imgSPause;
+			this.tsBtnSPause.ImageTransparentColor = System.Drawing.Color.Silver;
+			this.tsBtnSPause.Name = "tsBtnSPause";
+			this.tsBtnSPause.Size = new System.Drawing.Size(23, 22);
+			this.tsBtnSPause.Text = "Pause Service";
+			this.tsBtnSPause.Click += new System.EventHandler(this.ServicePause);
 			// 
 			// tsBtnSStop
 			// 
