@@ -99,7 +99,7 @@ namespace PNAdminClient
 		private System.Windows.Forms.ToolStripMenuItem mnuFile;
 		private System.Windows.Forms.ToolStripStatusLabel statusNodeDescription;
 		private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
-		private System.Windows.Forms.ToolStripButton tsBtnSSPause;
+		private System.Windows.Forms.ToolStripButton tsBtnSPause;
 		private System.Windows.Forms.ToolStripButton tsBtnSStop;
 		private System.Windows.Forms.ToolStripButton tsBtnSEnable;
 		private System.Windows.Forms.ToolStripButton tsBtnSDisable;
@@ -278,14 +278,14 @@ namespace PNAdminClient
 		/// </summary>
 		public void ServObj_OnStatusChange(ServiceControllerStatus status, ServiceStartMode startMode) 
 		{															       
-			tsBtnSSPause.Enabled = mServObj.BtnServicePause;
+			tsBtnSPause.Enabled  = mServObj.BtnServicePause;
 			tsBtnSStart.Enabled  = mServObj.BtnServiceStart || mServObj.BtnServiceContinue; 
 			tsBtnSStop.Enabled   = mServObj.BtnServiceStop;
 
 			tsBtnSEnable.Enabled  = mServObj.BtnServiceEnable;
 			tsBtnSDisable.Enabled = mServObj.BtnServiceDisable;
 
-			tsBtnSSPause.Checked = (status == ServiceControllerStatus.Paused);
+			tsBtnSPause.Checked  = (status == ServiceControllerStatus.Paused);
 			tsBtnSStart.Checked  = (status == ServiceControllerStatus.Running);	
 			tsBtnSStop.Checked   = (status == ServiceControllerStatus.Stopped); 
 			tsBtnSEnable.Checked  = (startMode != ServiceStartMode.Disabled);
@@ -334,7 +334,7 @@ namespace PNAdminClient
 
 			tsBtnSStart.Text	= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_START);
 			tsBtnSStop.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_STOP);
-			tsBtnSSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
+			tsBtnSPause.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_PAUSE);
 			tsBtnSEnable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_ENABLE);
 			tsBtnSDisable.Text		= mUILangMsg.GetMsg(SupportedMsgAdmin.SERVICE_DISABLE);
 			tsBtnHelp.Text			= mUILangMsg.GetMsg(SupportedMsgAdmin.LBL_HELP);
@@ -424,7 +424,7 @@ namespace PNAdminClient
 		}
 
 		/// <summary>
-		/// Only Available nodes and properties are shown. Every node must be a PNServiceConfig so
+		/// Only Available nodes and properties are shown. Every node is a PNServiceConfig, so
 		/// that its children can be drawn. Tag always holds { description, CustomProperties }, the
 		/// layout refreshNode reads.
 		/// </summary>
@@ -453,7 +453,7 @@ namespace PNAdminClient
 					treeNode.Tag = new object[] { UILangMsg.Instance().GetMsg(node.Description), 
 													properties };
 								
-					DrawNodes(((PNServiceConfig)node).Nodes, treeNode.Nodes);
+					DrawNodes(node.Nodes, treeNode.Nodes);
 				}
 				continue;
 			}
@@ -489,7 +489,7 @@ namespace PNAdminClient
 
 				treeNode.Tag = new object[] { UILangMsg.Instance().GetMsg(node.Description), properties };
 
-				this.FillNodes(((PNServiceConfig)node).Nodes, treeNode.Nodes);
+				this.FillNodes(node.Nodes, treeNode.Nodes);
 				continue;
 			}
 			return;
@@ -552,22 +552,22 @@ namespace PNAdminClient
 		/// </summary>
 		private void ServiceEnable(object sender, EventArgs e)
 		{
-			int param = -1;
+			int serviceMode = -1;
             bool ret = true;
 
 			if( mServObj != null )
 			{
 				if ( mPNConfigObj.ServiceConfiguration.GetValueByName(
-										this.SERVICE_MODE_PROPERTY, out param) )
+										this.SERVICE_MODE_PROPERTY, out serviceMode) )
 				{
-					switch ( param )
+					switch ( serviceMode )
 					{
-					  case 0 : ret = mServObj.ServiceStrtupMode( ServiceStartMode.Manual );
+					  case 0 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Manual );
 						break;
-					  case 1 : ret = mServObj.ServiceStrtupMode( ServiceStartMode.Automatic );
+					  case 1 : ret = mServObj.ServiceStartupMode( ServiceStartMode.Automatic );
 						break;
 					  default : 
-						mLoggerObj.LogMsg( "ServiceEnable: "+ param +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
+						mLoggerObj.LogMsg( "ServiceEnable: "+ serviceMode +" service mode not supported.", ILoggerProvider.ELogLevel.Warn);
 						break;
 					}
                     
@@ -592,7 +592,7 @@ namespace PNAdminClient
 		{    
 			if( mServObj != null )
 			{
-				if( !mServObj.ServiceStrtupMode( ServiceStartMode.Disabled ) )
+				if( !mServObj.ServiceStartupMode( ServiceStartMode.Disabled ) )
 				{
 					MessageBox.Show( 
 						mServObj.ErrorMessage, 
@@ -1020,9 +1020,7 @@ namespace PNAdminClient
 				if( lang.LangAbbrev.Equals( UILangMsg.Instance().GetFirstApplicableLanguage() ) )
 				{
 					// The Help menu shows the icon of the first applicable language.
-					Image img = Bitmap.FromStream(PNConfiguration.Properties.Resources.Color16.value(lang.IconIndex));
-					
-					mnuHelp.Image = img;
+					mnuHelp.Image = Bitmap.FromStream(PNConfiguration.Properties.Resources.Color16.value(lang.IconIndex));
 				}
 				ToolStripMenuItem tsMenuItem = mnuLanguage.DropDownItems.Add(			
                         lang.LangFull,
@@ -1089,7 +1087,7 @@ namespace PNAdminClient
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainWindow));
 			this.toolStrip = new System.Windows.Forms.ToolStrip();
 			this.tsBtnSStart = new System.Windows.Forms.ToolStripButton();
-			this.tsBtnSSPause = new System.Windows.Forms.ToolStripButton();
+			this.tsBtnSPause = new System.Windows.Forms.ToolStripButton();
 			this.tsBtnSStop = new System.Windows.Forms.ToolStripButton();
 			this.toolStripSeparator5 = new System.Windows.Forms.ToolStripSeparator();
 			this.tsBtnSEnable = new System.Windows.Forms.ToolStripButton();
@@ -1148,7 +1146,7 @@ namespace PNAdminClient
 			this.toolStrip.GripStyle = System.Windows.Forms.ToolStripGripStyle.Hidden;
 			this.toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.tsBtnSStart,
-            this.tsBtnSSPause,
+            this.tsBtnSPause,
             this.tsBtnSStop,
             this.toolStripSeparator5,
             this.tsBtnSEnable,
@@ -1176,16 +1174,16 @@ namespace PNAdminClient
 			this.tsBtnSStart.Text = "Start Service";
 			this.tsBtnSStart.Click += new System.EventHandler(this.ServiceStart);
 			// 
-			// tsBtnSSPause
+			// tsBtnSPause
 			// 
-			this.tsBtnSSPause.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
-			this.tsBtnSSPause.Enabled = false;
-			this.tsBtnSSPause.Image = global::PNAdminClient.Properties.Resources.imgSPause;
-			this.tsBtnSSPause.ImageTransparentColor = System.Drawing.Color.Silver;
-			this.tsBtnSSPause.Name = "tsBtnSSPause";
-			this.tsBtnSSPause.Size = new System.Drawing.Size(23, 22);
-			this.tsBtnSSPause.Text = "Pause Service";
-			this.tsBtnSSPause.Click += new System.EventHandler(this.ServicePause);
+			this.tsBtnSPause.DisplayStyle = System.Windows.Forms.ToolStripItemDisplayStyle.Image;
+			this.tsBtnSPause.Enabled = false;
+			this.tsBtnSPause.Image = global::PNAdminClient.Properties.Resources.imgSPause;
+			this.tsBtnSPause.ImageTransparentColor = System.Drawing.Color.Silver;
+			this.tsBtnSPause.Name = "tsBtnSPause";
+			this.tsBtnSPause.Size = new System.Drawing.Size(23, 22);
+			this.tsBtnSPause.Text = "Pause Service";
+			this.tsBtnSPause.Click += new System.EventHandler(this.ServicePause);
 			// 
 			// tsBtnSStop
 			// 
