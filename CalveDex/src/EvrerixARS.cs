@@ -77,7 +77,7 @@ namespace CalveDex
         public const byte m_cbRefreshEvent = 0x40;		// Refresh Event type
 
         // length of appended RSSI report
-        private const int m_rssiRaportLength = 25;
+        private const int m_rssiReportLength = 25;
 
         // outbound UDP socket - used when RNI
         private static UdpClient m_oUdpClient;
@@ -176,7 +176,7 @@ namespace CalveDex
                 else
                 {
                     // Command type not used in pipe lined messages (suffix is missing).
-                    if ((nLenMsg != (aMsgData.Length - nIndex)) && (nLenMsg != (aMsgData.Length - nIndex - m_rssiRaportLength)))
+                    if ((nLenMsg != (aMsgData.Length - nIndex)) && (nLenMsg != (aMsgData.Length - nIndex - m_rssiReportLength)))
                     {
                         // The declared length counts from the type byte onward. It must cover the
                         // rest of the buffer exactly, or leave exactly one 25-byte RSSI report

@@ -57,7 +57,7 @@ namespace CalveDex
             // Length holds the bytes actually used.
             m_pData = new byte[256];
 
-            m_pData[0] = (byte)MessageID.ACTIVITY_NOTIFICATIOAN_NEW;
+            m_pData[0] = (byte)MessageID.ACTIVITY_NOTIFICATION_NEW;
 
             nLen++;
 

@@ -9,7 +9,7 @@ namespace CalveDex
     public enum MessageID
     {
         NONE = 0,
-        ACTIVITY_NOTIFICATIOAN_NEW = EvrerixConst.m_cbNotifyEx,
+        ACTIVITY_NOTIFICATION_NEW = EvrerixConst.m_cbNotifyEx,
         ARS_QUERY = EvrerixConst.m_cbARSQueryRequest,
         ARS_QUERY_ACK = EvrerixConst.m_cbARSQueryResponse,
         UPDATE_RADIO_ACTIVITY = EvrerixConst.m_cbActivityUpdate,

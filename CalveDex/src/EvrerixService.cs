@@ -79,7 +79,7 @@ namespace CalveDex
         /// Buffer size for each TCP read in the SV2 handler.
         /// </summary>
         private const int dhParamsSize = 1024; // size increased to support dh param exchange
-        private const string PNRegPasPhraze = "Passphrase";
+        private const string PNRegPassPhrase = "Passphrase";
         private const string PNRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Pritatro\\PresenceNotifier";
         #endregion
         #region UdpServer
@@ -110,11 +110,11 @@ namespace CalveDex
         private Thread m_oThreadSU;
         private Thread m_oThreadWatcher;
         private Thread m_oThreadWatcherSV2;
-        private Thread m_oThreadMessageDispather;
+        private Thread m_oThreadMessageDispatcher;
         private Thread m_oThreadAuth;
 
         
-        private EvrerixAuthentication m_oAuthenListner;
+        private EvrerixAuthentication m_oAuthenListener;
         private EvrerixNonARS m_oNonARSManager;
         private EvrerixTcpSV2 watcherSV2Server;
 
@@ -703,7 +703,7 @@ namespace CalveDex
                 m_oThreadWatcherSV2 = null;        
 
                 StopThread( m_cnThreadMessageDispatcher );
-                m_oThreadMessageDispather = null;
+                m_oThreadMessageDispatcher = null;
                 
                 StopThread( m_cnThreadAuth );
                 m_oThreadAuth = null;
@@ -858,13 +858,13 @@ namespace CalveDex
                 EvrerixLog.LogDebugInfo("error on closing the message dispatcher thread: " + e.ToString());
             }
         }
-        private void ShutdownAuthenListnerThread()
+        private void ShutdownAuthenListenerThread()
         {
             try
             {
-                if (m_oAuthenListner != null)
+                if (m_oAuthenListener != null)
                 {
-                    m_oAuthenListner.Shutdown();
+                    m_oAuthenListener.Shutdown();
                 } 
             }
             catch (Exception e)
@@ -1023,8 +1023,8 @@ namespace CalveDex
            case m_cnThreadMessageDispatcher:
                Op = new ThreadStart(FentevexServiceMain);
 
-               m_oThreadMessageDispather = new Thread(Op);
-               m_oThreadMessageDispather.Start();
+               m_oThreadMessageDispatcher = new Thread(Op);
+               m_oThreadMessageDispatcher.Start();
                Thread.Sleep(0);
 
                break;
@@ -1064,7 +1064,7 @@ namespace CalveDex
                break;
 
            case m_cnThreadMessageDispatcher:
-               oThread = m_oThreadMessageDispather;
+               oThread = m_oThreadMessageDispatcher;
                break;
 
            case m_cnThreadAuth:
@@ -1138,7 +1138,7 @@ namespace CalveDex
                        EvrerixLog.LogEventService("stopping Message Dispatcher thread...");
                        
                        csThreadType = "Message Dispatcher Thread";
-                       oThread = m_oThreadMessageDispather;
+                       oThread = m_oThreadMessageDispatcher;
 
                        ShutdownMessageDispatcherThread();
                    }
@@ -1152,7 +1152,7 @@ namespace CalveDex
                        csThreadType = "Authentication listener thread";
                        oThread = m_oThreadAuth;
 
-                       ShutdownAuthenListnerThread();
+                       ShutdownAuthenListenerThread();
                    }
                    break;
            }
@@ -1470,9 +1470,9 @@ namespace CalveDex
             {
                 // Hands the shared SU store and SU event to the auth and non-ARS managers before
                 // the dispatcher starts, so their updates can wake ServiceMain.
-                m_oAuthenListner = FentevexMessageDispatcher.getInstance().GetAuthManager();
-                m_oAuthenListner.SetFentevexSU(m_oSU);
-                m_oAuthenListner.SetSUEv(m_oSUEv);
+                m_oAuthenListener = FentevexMessageDispatcher.getInstance().GetAuthManager();
+                m_oAuthenListener.SetFentevexSU(m_oSU);
+                m_oAuthenListener.SetSUEv(m_oSUEv);
 
                 m_oNonARSManager = FentevexMessageDispatcher.getInstance().GetNonARSManager();
                 m_oNonARSManager.SetFentevexSU(m_oSU);
@@ -1505,11 +1505,11 @@ namespace CalveDex
             EvrerixLog.LogEventService("AuthListener thread started");
             try
             {
-                m_oAuthenListner = FentevexMessageDispatcher.getInstance().GetAuthManager();
+                m_oAuthenListener = FentevexMessageDispatcher.getInstance().GetAuthManager();
 
-                if (m_oAuthenListner != null)
+                if (m_oAuthenListener != null)
                 {
-                    m_oAuthenListner.AuthListener();
+                    m_oAuthenListener.AuthListener();
                 }
 
             }

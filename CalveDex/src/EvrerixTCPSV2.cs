@@ -37,7 +37,7 @@ namespace CalveDex
         private int port;
 
         private TcpClient tcpClient;
-        private TcpListener sv2Listerner;
+        private TcpListener sv2Listener;
         private NetworkStream sv2Stream;
 
         private bool writeInFlight = false;
@@ -68,8 +68,8 @@ namespace CalveDex
 				addrIp = IPAddress.Parse(serverAddress);
 			}
 
-			sv2Listerner = new TcpListener(addrIp, port);
-			sv2Listerner.Start();
+			sv2Listener = new TcpListener(addrIp, port);
+			sv2Listener.Start();
 		}
 
 
@@ -84,7 +84,7 @@ namespace CalveDex
 		/// </summary>
 		public TcpClient DoListen()
 		{
-			TcpClient acceptedClient = sv2Listerner.AcceptTcpClient();
+			TcpClient acceptedClient = sv2Listener.AcceptTcpClient();
 		
 			return acceptedClient;
 		}
@@ -543,12 +543,12 @@ namespace CalveDex
                 EvrerixLog.TraceMessage("SV2 server connection terminated", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
             }
 
-            if (sv2Listerner != null)
+            if (sv2Listener != null)
             {
                 try
                 {
-                    sv2Listerner.Stop();
-                    sv2Listerner = null;
+                    sv2Listener.Stop();
+                    sv2Listener = null;
                 }
                 catch (Exception ex)
                 {

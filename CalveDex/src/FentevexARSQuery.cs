@@ -218,9 +218,9 @@ namespace CalveDex
         {
             get { return m_nDialogID; }
         }
-        public string QueryedDeviceIP
+        public string QueriedDeviceIP
         {
-            get { return m_sQueryedDeviceIP; }
+            get { return m_sQueriedDeviceIP; }
         }
 
         public string AddressIP
@@ -240,7 +240,7 @@ namespace CalveDex
         private string m_sAddressIP = string.Empty;
         private int m_nPortTCP;
         private short m_nDialogID;
-        private string m_sQueryedDeviceIP = string.Empty;
+        private string m_sQueriedDeviceIP = string.Empty;
         private DateTime m_tTimeOutTime;
 
         public ARSQueryer(string sIP, int nPort, short nDialogID, DateTime tTimeOutTime,
@@ -250,7 +250,7 @@ namespace CalveDex
             m_nPortTCP = nPort;
             m_nDialogID = nDialogID;
             m_tTimeOutTime = tTimeOutTime;
-            m_sQueryedDeviceIP = sDeviceIP;
+            m_sQueriedDeviceIP = sDeviceIP;
         }
         /// <summary>
         /// Exact string comparison, so the device IP must be written the same way in the query and
@@ -258,7 +258,7 @@ namespace CalveDex
         /// </summary>
         public bool match(string sDeviceIP)
         {
-            return sDeviceIP == m_sQueryedDeviceIP;
+            return sDeviceIP == m_sQueriedDeviceIP;
         }
     }
 

@@ -154,14 +154,14 @@ namespace CalveDex
 
         public string m_sIP;
 
-        public UserLoginNackPDU(int nFailReson, string sIP)
+        public UserLoginNackPDU(int nFailReason, string sIP)
         {
             /* Type Length Value */
             m_userRegNack = new byte[4];
             m_userRegNack[0] = 0;
             m_userRegNack[1] = 2;
             m_userRegNack[2] = 247;
-            m_userRegNack[3] = Convert.ToByte(nFailReson);/* registration fail reason*/
+            m_userRegNack[3] = Convert.ToByte(nFailReason);/* registration fail reason*/
             m_sIP = sIP;
         }
     }

@@ -10,13 +10,13 @@ namespace CalveDex
 		/// <summary>
 		/// Length is stored but has no getter, so only Type and Value are exposed.
 		/// </summary>
-		private int m_nLenght;
+		private int m_nLength;
 		private object m_oValue;
 
-		public FentevexTLV(int nType, int nLenght, object oValue)
+		public FentevexTLV(int nType, int nLength, object oValue)
 		{
 			m_nType = nType;
-			m_nLenght = nLenght;
+			m_nLength = nLength;
 			m_oValue = oValue;
 		}
 

@@ -76,14 +76,14 @@ namespace CalveDex
             // the other managers.
             m_oRadioActivity = EvrerixRadioActivity.getInstance();
 
-            ServiceStopMessage.m_Handler += HandleSerivceStop;
+            ServiceStopMessage.m_Handler += HandleServiceStop;
         }
 
         /// <summary>
         /// Runs on the worker thread; clearing m_bRun ends ThreadStart after this pass. A
         /// SendMessage after this finds the event null and only queues the message.
         /// </summary>
-        Object HandleSerivceStop(MessageBase msg)
+        Object HandleServiceStop(MessageBase msg)
         {
             m_bRun = false;
 
