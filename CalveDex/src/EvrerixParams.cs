@@ -52,12 +52,12 @@ namespace CalveDex
         /// Returns whether the settings loaded. A non-empty error text is logged in place of the
         /// generic failure message, so only one message is written.
         /// </summary>
-        public static Boolean LoadParams(Boolean sRequest)
+        public static Boolean LoadParams(Boolean bRequest)
         {
             String sError = String.Empty;
             Boolean bLoaded = false;
 
-            bLoaded = EvrerixSettings.Load(ref sError, sRequest);
+            bLoaded = EvrerixSettings.Load(ref sError, bRequest);
             if (sError.Length > 0)
             {
                 EvrerixLog.LogEventMain("Error on loading config parameters: " + sError);

@@ -1778,10 +1778,10 @@ namespace CalveDex
                                 }
                                 else if (sMsgType == EvrerixConst.m_cbDDMSVersionQuery)
                                 {
-                                    MessageBase oLogoutMessage = new DDMSVersionMessage(sIPAddr, nPort, CompleteDataBytes);
-                                    if (oLogoutMessage != null)
+                                    MessageBase oVersionMessage = new DDMSVersionMessage(sIPAddr, nPort, CompleteDataBytes);
+                                    if (oVersionMessage != null)
                                     {
-                                        SendVerQueryResp(oLogoutMessage);
+                                        SendVerQueryResp(oVersionMessage);
                                     }
                                 }
                             }

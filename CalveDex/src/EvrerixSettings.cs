@@ -819,16 +819,16 @@ namespace CalveDex
         }
 
         /// <summary>
-        /// Reads PNConfig.xml and applies each known parameter in order. When sRequest is true,
+        /// Reads PNConfig.xml and applies each known parameter in order. When bRequest is true,
         /// settings that SetParamValue guards with m_bsRequest are refused and the refusal is
         /// logged. Returns false on a missing property, a failed read, or any exception, and adds
         /// the exception message to sErrorMsg. Values applied before the failure stay in effect.
         /// </summary>
-        public static bool Load(ref string sErrorMsg, bool sRequest)
+        public static bool Load(ref string sErrorMsg, bool bRequest)
 		{
 			// Must be set before any SetParamValue call, because it decides which settings are
 			// refused during this load.
-			m_bsRequest = sRequest;
+			m_bsRequest = bRequest;
             string sParamsFilePath = ParamsFilePath();
 			bool bRes = true;
 
