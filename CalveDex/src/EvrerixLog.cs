@@ -197,28 +197,28 @@ namespace CalveDex
 				// Status values other than 1 to 4 add no status text.
 				switch (bStatus)
 				{
-					case 1:
+					case EvrerixConst.m_cbRejected:
 					{
 						sMessage = sMessage + " /Rejected";
 
 						break;
 					}
 
-					case 2:
+					case EvrerixConst.m_cbAccepted:
 					{
 						sMessage = sMessage + " /Accepted";
 
 						break;
 					}
 
-					case 3:
+					case EvrerixConst.m_cbTerminated:
 					{
 						sMessage = sMessage + " /Terminated";
 
 						break;
 					}
 
-					case 4:
+					case EvrerixConst.m_cbRefreshed:
 					{
 						sMessage = sMessage + " /Refresh Accepted";
 
@@ -356,63 +356,63 @@ namespace CalveDex
 					// bDecode false, only the hex dump is logged.
 					switch (aMsgData[0])
 					{
-						case 1:
+						case EvrerixConst.m_cbSubscribe:
 						{
 							sLog.Append ("Unreliable Subscribe");
 
 							break;
 						}
 
-						case 2:
+						case EvrerixConst.m_cbNotify:
 						{
 							sLog.Append ("Unconfirmed Notify");
 
 							break;
 						}
 
-						case 3:
+						case EvrerixConst.m_cbSubscribeEx:
 						{
 							sLog.Append ("Reliable Subscribe");
 
 							break;
 						}
 
-						case 4:
+						case EvrerixConst.m_cbNotifyEx:
 						{
 							sLog.Append ("Confirmed Notify");
 
 							break;
 						}
 
-						case 10:
+						case EvrerixConst.m_cbKeepAlive:
 						{
 							sLog.Append ("Keep-Alive");
 
 							break;
 						}
 
-						case 11:
+						case EvrerixConst.m_cbKeepAliveAck:
 						{
 							sLog.Append ("Keep-Alive Ack");
 
 							break;
 						}
 
-						case 20:
+						case EvrerixConst.m_cbSubscribeV2:
 						{
 							sLog.Append ("SV2 Subscribe");
 
 							break;
 						}
 
-						case 22:
+						case EvrerixConst.m_cbMobilityUpdate:
 						{
 							sLog.Append ("Mobility Update");
 
 							break;
 						}
 
-						case 21:
+						case EvrerixConst.m_cbMobilityDelete:
 						{
 							sLog.Append ("Mobility Delete");
 
@@ -524,15 +524,15 @@ namespace CalveDex
 		{
 			// Trace OS memory statistics
 
-			EvrerixLog.TraceMessage("Memory Load (%): " + EvrerixUtil.MemoryStatus(0).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
+			EvrerixLog.TraceMessage("Memory Load (%): " + EvrerixUtil.MemoryStatus(EvrerixUtil.m_cnMemLoad).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Total Physical Memory (MB): " + EvrerixUtil.MemoryStatus(1).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
+			EvrerixLog.TraceMessage("Total Physical Memory (MB): " + EvrerixUtil.MemoryStatus(EvrerixUtil.m_cnMemTotPhys).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Available Physical Memory (MB): " + EvrerixUtil.MemoryStatus(2).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
+			EvrerixLog.TraceMessage("Available Physical Memory (MB): " + EvrerixUtil.MemoryStatus(EvrerixUtil.m_cnMemAvailPhys).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Total Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(3).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
+			EvrerixLog.TraceMessage("Total Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(EvrerixUtil.m_cnMemTotVirt).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 
-			EvrerixLog.TraceMessage("Available Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(4).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
+			EvrerixLog.TraceMessage("Available Virtual Memory (MB): " + EvrerixUtil.MemoryStatus(EvrerixUtil.m_cnMemAvailVirt).ToString(), PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);	
 		}
 
 		public static void TraceServiceStatus()

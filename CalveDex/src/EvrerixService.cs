@@ -1192,7 +1192,7 @@ namespace CalveDex
             const int cnWaitEventCEN = 3;
             // 258 equals WaitHandle.WaitTimeout, which is what WaitAny returns when no event is
             // set in time.
-            const int cnWaitEventTimeout = 258;   // WAIT_TIMEOUT
+            const int cnWaitEventTimeout = WaitHandle.WaitTimeout;   // WAIT_TIMEOUT
 
             // The event order must match the cnWaitEvent indices. WaitAny reports the lowest
             // signalled index, so stop wins when several events are set together.
@@ -1250,7 +1250,7 @@ namespace CalveDex
             EvrerixLog.LogEventMain( m_csStarted );
 
             /* Create the PNLite DB when the service starts */
-            mobilityDBstatus = sqlDB.initSqlDB(Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexMobility.db"));
+            mobilityDBstatus = sqlDB.initSqlDB(Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csMobilityDatabase));
 
             UpdateEventTime();
             if( bAllOK )
@@ -1554,7 +1554,7 @@ namespace CalveDex
                                 
                             // Same rule as the other listeners: an empty, wildcard or loopback
                             // address selects the port-only constructor.
-                            if( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                            if( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                             {
                                 suUdpServer = new EvrerixUDP( nPort );
                             }
@@ -1851,7 +1851,7 @@ namespace CalveDex
 
                     if( watcherSV2Server == null )
                     {
-                        if ( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                        if ( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                         {
                             watcherSV2Server = new EvrerixTcpSV2( string.Empty, nPort );
                         }
@@ -1924,7 +1924,7 @@ namespace CalveDex
                         {
                             int nPort = EvrerixSettings.PortWatcher();
 
-                            if( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                            if( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                             {
                                 watcherUdpServer = new EvrerixUDP( nPort );
                             }
@@ -2323,7 +2323,7 @@ namespace CalveDex
 
             // The reply is built in a fixed 256-byte buffer and trimmed to the bytes actually
             // written before sending.
-            byte[] queryRespBytes = new byte[256];
+            byte[] queryRespBytes = new byte[EvrerixConst.m_cnDataBuffer];
             int istart = 0;
             queryRespBytes[istart++] = EvrerixConst.m_cbDDMSVersionResp;
             byte[] sdidBytes = BitConverter.GetBytes(verMessage.DialogID);

@@ -251,7 +251,7 @@ namespace CalveDex
         public static bool isDebugLock()
         {
             // Tests only the lowest bit of the mask, so a mask of 0x3 also counts as locked.
-            if ((m_nDebugMask & 0x1UL) == 0)
+            if ((m_nDebugMask & EvrerixOpt.m_nDebugLocks) == 0)
                 return (false);
             return (true);
         }
@@ -503,7 +503,7 @@ namespace CalveDex
 				case ("AddressPN"):
 					// The file value is ignored and the loopback address is always kept. A
 					// different value in the file is logged by Load as an internal change.
-					m_sAddressPN = "127.0.0.1";
+					m_sAddressPN = EvrerixOpt.m_csLocalHost;
 					return true;
 				case ("AddressProxy"):
 					if(!m_bsRequest)
@@ -511,7 +511,7 @@ namespace CalveDex
                         // An address that EvrerixUtil.IsValidIP rejects falls back to loopback rather
                         // than failing the load.
                         if (!EvrerixUtil.IsValidIP(sValue))
-                            m_sAddressProxy = ("127.0.0.1");
+                            m_sAddressProxy = EvrerixOpt.m_csLocalHost;
                         else
                             m_sAddressProxy = sValue;
                         return true;
@@ -559,7 +559,7 @@ namespace CalveDex
 					if(!m_bsRequest)
 					{
                         if (!EvrerixUtil.IsValidIP(sValue))
-                            m_sAuthenticationServerIP = ("127.0.0.1");
+                            m_sAuthenticationServerIP = EvrerixOpt.m_csLocalHost;
                         else
                             m_sAuthenticationServerIP = sValue;
                         return true;
@@ -700,7 +700,7 @@ namespace CalveDex
                     return (true);
                 case ("WatcherEncoding"):
                     // Capped at 2, so 5 is stored as 2. Negative values are kept.
-                    m_nEncodingMode = Math.Min(2,Convert.ToInt32(sValue));
+                    m_nEncodingMode = Math.Min(EvrerixOpt.m_cnMaxUTF,Convert.ToInt32(sValue));
 					return (true);
                 case ("WatcherMode"):
                     m_bWatcherMode = (Convert.ToInt32(sValue) != 0);
@@ -779,7 +779,7 @@ namespace CalveDex
 
         public static string ParamsFilePath()
         {
-            return Path.Combine(EvrerixOpt.m_csConfigFilesDir, "PNConfig.xml");
+            return Path.Combine(EvrerixOpt.m_csConfigFilesDir, EvrerixOpt.m_csParamsFileName);
         }
 
         public static bool GetNoteConfigValue(string paramName, out string strValue)
@@ -922,12 +922,12 @@ namespace CalveDex
 		static string m_sDescription = "Presence Notifier server for Pritatro network";
 		static bool m_bServiceMode = true;
 		static bool m_bPassivePNMode = false;
-        static string m_sAuthenticationServerIP = ("127.0.0.1");
+        static string m_sAuthenticationServerIP = EvrerixOpt.m_csLocalHost;
 		static int m_nAuthenticationServerPort = 5055;
 		static bool m_bAuthenticationWithFullInfo = true;
 		
-		static string m_sAddressPN = ("127.0.0.1");
-        static string m_sAddressProxy = ("127.0.0.1");
+		static string m_sAddressPN = EvrerixOpt.m_csLocalHost;
+        static string m_sAddressProxy = EvrerixOpt.m_csLocalHost;
 		static bool m_bModeRNI = false;
 		static bool m_bProxyEncoding = false;
 
@@ -961,10 +961,10 @@ namespace CalveDex
         static bool m_bDebugMode = false;
         static bool m_bTestMode = false;
         static int m_nLogLevel = 0;
-        static int m_nLogFileSize = 1024;
-        static int m_nSizeRollBackups = 25;
+        static int m_nLogFileSize = EvrerixOpt.m_cnMaxLogSize;
+        static int m_nSizeRollBackups = EvrerixOpt.m_cnMaxSizeRollBackups;
 
-        static ulong m_nDebugMask = 0x0;
+        static ulong m_nDebugMask = EvrerixOpt.m_nDebugNone;
 
 		static int m_nWatchTimeout = 4*60*60;
 		static int m_nRegTimeout = 4*60*60; //only OMATimers

@@ -59,7 +59,7 @@ namespace CalveDex
 			// loopback included, binds to that address only. A null address throws at the Length
 			// check.
 			if(serverAddress.Length == 0
-				|| serverAddress == "0.0.0.0")
+				|| serverAddress == EvrerixOpt.m_csAnyHost)
 			{
 				addrIp = IPAddress.Any;
 			}
