@@ -134,24 +134,24 @@ namespace CalveDex
                     // Supported types
                     switch (bTag)
                     {
-                        case 1:
-                        case 2:
-                        case 6:
-                        case 10:
-                        case 11:
-                        case 12:
-                        case 13:
-                        case 14:
-                        case 21:
-                        case 22:
-                        case 23:
-                        case 24:
-                        case 25:
-                        case 26:
-                        case 27:
-                        case 28:
-                        case 31:
-                        case 44:
+                        case EvrerixConst.m_cbExpiresTag:
+                        case EvrerixConst.m_cbEventsTag:
+                        case EvrerixConst.m_cbPortTag:
+                        case EvrerixConst.m_cbIdTag:
+                        case EvrerixConst.m_cbNameTag:
+                        case EvrerixConst.m_cbUserTag:
+                        case EvrerixConst.m_cbIpTag:
+                        case EvrerixConst.m_cbPresenceTag:
+                        case EvrerixConst.m_cbSystemTag:
+                        case EvrerixConst.m_cbSystemConfigTag:
+                        case EvrerixConst.m_cbLeDomainIpTag:
+                        case EvrerixConst.m_cbLeDomainPortTag:
+                        case EvrerixConst.m_cbSiteIdTag:
+                        case EvrerixConst.m_cbSlotNumTag:
+                        case EvrerixConst.m_cbSlotTypeTag:
+                        case EvrerixConst.m_cbPeerIdTag:
+                        case EvrerixConst.m_cbARSQueryTimeout:
+                        case EvrerixConst.m_ResponseCodeTag:
                             break;
                         default:
                             bTag = 0;
@@ -311,7 +311,7 @@ namespace CalveDex
 
 			switch(bTag)
 			{
-				case 1:
+				case EvrerixConst.m_cbExpiresTag:
 					{
 						objRetVal = ReadIntTLV(aData, nIndex, nTLVLen);
 
@@ -324,23 +324,23 @@ namespace CalveDex
 						break;
 					}
 		
-				case 2:
-				case 6:
-				case 10:
-				case 11:
-				case 12:
-				case 13:
-				case 14:
-				case 21:
-				case 22:
-				case 23:
-				case 24:
-				case 25:
-				case 26:
-				case 27:
-				case 28:
-				case 31:
-				case 44:
+				case EvrerixConst.m_cbEventsTag:
+				case EvrerixConst.m_cbPortTag:
+				case EvrerixConst.m_cbIdTag:
+				case EvrerixConst.m_cbNameTag:
+				case EvrerixConst.m_cbUserTag:
+				case EvrerixConst.m_cbIpTag:
+				case EvrerixConst.m_cbPresenceTag:
+				case EvrerixConst.m_cbSystemTag:
+				case EvrerixConst.m_cbSystemConfigTag:
+				case EvrerixConst.m_cbLeDomainIpTag:
+				case EvrerixConst.m_cbLeDomainPortTag:
+				case EvrerixConst.m_cbSiteIdTag:
+				case EvrerixConst.m_cbSlotNumTag:
+				case EvrerixConst.m_cbSlotTypeTag:
+				case EvrerixConst.m_cbPeerIdTag:
+				case EvrerixConst.m_cbARSQueryTimeout:
+				case EvrerixConst.m_ResponseCodeTag:
                     {						
 						objRetVal = ReadDataTLV(aData, nIndex, nTLVLen);
 

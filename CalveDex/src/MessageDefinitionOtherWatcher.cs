@@ -37,19 +37,19 @@ namespace CalveDex
             {
                 // Only types 13, 12 and 14 are read; other types are skipped, and when a type
                 // repeats, the last value wins.
-                if (aTLV[i].Type == 13)
+                if (aTLV[i].Type == EvrerixConst.m_cbIpTag)
                 {
                     m_sDevIP = (string)aTLV[i].Value;
                     // Whitespace is trimmed from the device IP so it can be compared, and a null
                     // value here throws.
                     m_sDevIP = m_sDevIP.Trim();
                 }
-                else if (aTLV[i].Type == 12)
+                else if (aTLV[i].Type == EvrerixConst.m_cbUserTag)
                 {
                     m_bHasName = true;
                     m_sName = (string)aTLV[i].Value;
                 }
-                else if (aTLV[i].Type == 14)
+                else if (aTLV[i].Type == EvrerixConst.m_cbPresenceTag)
                 {
                     // m_bHasPresence is set even when the value is invalid, so m_sPresence can
                     // stay null while the flag is true.
@@ -96,7 +96,7 @@ namespace CalveDex
 
             for (int i = 0; i < aTLV.Count; i++)
             {
-                if (aTLV[i].Type == 13)
+                if (aTLV[i].Type == EvrerixConst.m_cbIpTag)
                 {
                     m_sDevIP = (string)aTLV[i].Value;
                     m_sDevIP = m_sDevIP.Trim();
@@ -140,13 +140,13 @@ namespace CalveDex
 
             for (int i = 0; i < aTLV.Count; i++)
             {
-                if (aTLV[i].Type == 13)
+                if (aTLV[i].Type == EvrerixConst.m_cbIpTag)
                 {
                     m_bHasDevIP = true;
                     m_sDevIP = (string)aTLV[i].Value;
                     m_sDevIP = m_sDevIP.Trim();
                 }
-                else if (aTLV[i].Type == 12)
+                else if (aTLV[i].Type == EvrerixConst.m_cbUserTag)
                 {
                     // Unlike the device IP, the name is not trimmed.
                     m_sName = (string)aTLV[i].Value;
