@@ -630,7 +630,7 @@ namespace CalveDex
                         int nValue = System.Convert.ToInt32(aMsgData[nStartIndex + 1]);
 
                         // valid TLV - CSBK Capable
-                        if ((nValue & 0x80) == 0x80)
+                        if ((nValue & EvrerixConst.m_cbCsbkEnableMask) == EvrerixConst.m_cbCsbkEnable)
                         {
                             // capable
                             csbkCapable = EvrerixConst.m_ccCsbkCapable.ToString();

@@ -36,7 +36,7 @@ namespace CalveDex
                 if (arsQueryMsg.InvalidPara)
                 {
                     // Bad parameters are answered immediately and no queryer is stored.
-                    ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(arsQueryMsg.DialogID, '2');
+                    ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(arsQueryMsg.DialogID, EvrerixConst.m_ccARSQueryReject);
                     EvrerixTcpSV2.SendData2Watcher(arsQueryMsg.WatcherIP, arsQueryMsg.PortTCP, oARSQueryAck.m_aQueryRes,
                                                 0);
                     return MessageID.NONE;
@@ -131,7 +131,7 @@ namespace CalveDex
 
             foreach (ARSQueryer oRemove in oTobeRemove)
             {
-                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, '1');
+                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, EvrerixConst.m_ccARSQueryTimeout);
                 EvrerixTcpSV2.SendData2Watcher(oRemove.AddressIP, oRemove.PortTCP, oARSQueryAck.m_aQueryRes, 0);
 
                 //remove
@@ -146,13 +146,13 @@ namespace CalveDex
         public void sendARSQuery2Subscriber(string sDeviceIP, int nDeviceID)
         {
             int nArsLocationOption = 0;
-            byte[] aData = new byte[256];
+            byte[] aData = new byte[EvrerixConst.m_cnDataBuffer];
 
             aData[0] = 0x00;//Length MSB
             aData[1] = 0x00;//Length LSB
             nArsLocationOption += 2;
 
-            aData[nArsLocationOption] = 0x74;// MessageID ARS_LOCATION
+            aData[nArsLocationOption] = EvrerixARS.m_cbQuery;// MessageID ARS_LOCATION
             nArsLocationOption++;
 
             ManagedSqlite.ManagedSqliteClass ManagedSqliteClassObj = new ManagedSqlite.ManagedSqliteClass();
@@ -162,8 +162,8 @@ namespace CalveDex
             // returns 1.
             if (mobilityDB_status == "1")
             {
-                aData[nArsLocationOption++] = 0x10;
-                aData[nArsLocationOption++] = 0x80;
+                aData[nArsLocationOption++] = EvrerixConst.m_cbCsbkLenType;
+                aData[nArsLocationOption++] = EvrerixConst.m_cbCsbkEnable;
             }
 
             // Length excludes its own two bytes; bytes are swapped into big-endian order: with 3
@@ -203,7 +203,7 @@ namespace CalveDex
 
             foreach (ARSQueryer oRemove in oToBeRemove)
             {
-                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, '0');
+                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, EvrerixConst.m_ccARSQueryAck);
                 EvrerixTcpSV2.SendData2Watcher(oRemove.AddressIP, oRemove.PortTCP, oARSQueryAck.m_aQueryRes, 0);
 
                 //remove
@@ -467,7 +467,7 @@ namespace CalveDex
         public ARSQueryAckPDU(short nDialogID, char cQueryRes)
         {
             int nOffset = 0;
-            byte[] aQueryResFull = new byte[256];
+            byte[] aQueryResFull = new byte[EvrerixConst.m_cnDataBuffer];
 
             aQueryResFull[nOffset] = (byte)MessageID.ARS_QUERY_ACK;
             nOffset++;

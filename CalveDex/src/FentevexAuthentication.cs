@@ -171,7 +171,7 @@ namespace CalveDex
                     UserAuthRespPDUBase oUserAuthResp = null;
                     if (bytes != null && bytes.Length > 0)
                     {
-                        if (bytes[0] == (byte)46)
+                        if (bytes[0] == EvrerixConst.m_cbAuthenticationResponse)
                         {
                             // double check it's full info authentication PDU or not
                             if (bytes.Length >= 3)

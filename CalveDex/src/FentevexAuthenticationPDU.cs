@@ -66,19 +66,18 @@ namespace CalveDex
         public UserAuthFullInfoRequestPDU(String sName, String sID, Int16 authID)
             : base(authID)
         {
-            const byte cbAuthRequest = 45;
             byte[] data = new byte[3 + 2 * (2 + 255)]; /* type, ID, then name and ID items of at most 255 bytes each */
             int nIndex = 0;
 
-            data[nIndex++] = cbAuthRequest;
+            data[nIndex++] = EvrerixConst.m_cbAuthenticationRequest;
             byte[] temp = BitConverter.GetBytes(authID);
             for (int i = 0; i < temp.Length; i++)
             {
                 data[nIndex++] = temp[i];
             }
 
-            nIndex += FentevexTLVEncoder.WriteDataTLV(sName, 12, ref data, nIndex); /* name tag */
-            nIndex += FentevexTLVEncoder.WriteDataTLV(sID, 10, ref data, nIndex); /* ID tag */
+            nIndex += FentevexTLVEncoder.WriteDataTLV(sName, EvrerixConst.m_cbUserTag, ref data, nIndex); /* name tag */
+            nIndex += FentevexTLVEncoder.WriteDataTLV(sID, EvrerixConst.m_cbIdTag, ref data, nIndex); /* ID tag */
 
             m_aAuthReq = new byte[nIndex];
             Array.Copy(data, m_aAuthReq, nIndex);
@@ -118,7 +117,7 @@ namespace CalveDex
             for (int i = 0; i < tlvs.Count; i++)
             {
                 FentevexTLV tlv = tlvs[i];
-                if (tlv.Type == 44) /* auth status tag */
+                if (tlv.Type == EvrerixConst.m_ResponseCodeTag) /* auth status tag */
                 {
                     m_bResult = Convert.ToByte((String)tlv.Value);
                 }
@@ -139,7 +138,7 @@ namespace CalveDex
             m_userRegAck = new byte[4];
             m_userRegAck[0] = 0;
             m_userRegAck[1] = 2;
-            m_userRegAck[2] = 183;
+            m_userRegAck[2] = EvrerixARS.m_cbUserAckOk;
             m_userRegAck[3] = Convert.ToByte(nSessionTime);
             m_sIP = sIP;
         }
@@ -160,7 +159,7 @@ namespace CalveDex
             m_userRegNack = new byte[4];
             m_userRegNack[0] = 0;
             m_userRegNack[1] = 2;
-            m_userRegNack[2] = 247;
+            m_userRegNack[2] = EvrerixARS.m_cbUserAckErr;
             m_userRegNack[3] = Convert.ToByte(nFailReason);/* registration fail reason*/
             m_sIP = sIP;
         }
@@ -179,7 +178,7 @@ namespace CalveDex
             m_userDeRegAck = new byte[3];
             m_userDeRegAck[0] = 0;
             m_userDeRegAck[1] = 1;
-            m_userDeRegAck[2] = 0x37;
+            m_userDeRegAck[2] = EvrerixARS.m_cbDeregAck;
             /* de-registration is always successful */
             m_sIP = sIP;
         }
