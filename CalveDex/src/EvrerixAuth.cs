@@ -43,11 +43,11 @@ namespace CalveDex
         public static int AuthCode(string sName, string sPwd, bool bLog)
         {
             // Code 0 is returned only when AuthMode is off; no check is made then.
-            int nRes = 0;
+            int nRes = EvrerixConst.m_cnAuthNone;
             if (EvrerixSettings.AuthMode())
             {
                 // Code 3 is returned when the name is null or empty or the password is null.
-                nRes = 3;
+                nRes = EvrerixConst.m_cnAuthFail;
                 if (sName != null && sPwd != null && sName.Length > 0)
                 {
                     int nAuthRes = 0;
@@ -82,7 +82,7 @@ namespace CalveDex
                     switch (nAuthRes)
                     {
                         case 0:
-                            nRes = 1;
+                            nRes = EvrerixConst.m_cnAuthOk;
                             if (bLog && EvrerixLog.IsLoggingUser())
                             {
                                 EvrerixLog.LogEventUser("logon succeeded", sName);
@@ -93,7 +93,7 @@ namespace CalveDex
                             {
                                 // Code 2 marks a retryable failure only when retry is enabled;
                                 // otherwise the result stays 3.
-                                nRes = 2;
+                                nRes = EvrerixConst.m_cnAuthPending;
                             }
                             if (bLog && EvrerixLog.IsLoggingUser())
                             {
@@ -109,14 +109,14 @@ namespace CalveDex
                             break;
                         // The external codes 3 and 4 map to results 5 and 4.
                         case 3:
-                            nRes = 5;
+                            nRes = EvrerixConst.m_cnAuthDisabled;
                             if (bLog && EvrerixLog.IsLoggingUser())
                             {
                                 EvrerixLog.LogEventUser("logon failure: privileges expired or disabled", sName);
                             }
                             break;
                         case 4:
-                            nRes = 4;
+                            nRes = EvrerixConst.m_cnAuthReject;
                             if (bLog && EvrerixLog.IsLoggingUser())
                             {
                                 EvrerixLog.LogEventUser("logon failure: user has not been granted the requested logon type at this computer", sName);
@@ -141,10 +141,10 @@ namespace CalveDex
         public int AuthName(string sName)
         {
             // The result stays 3 when retry is off or the name is not remembered.
-            int nRes = 3;
+            int nRes = EvrerixConst.m_cnAuthFail;
             if (!EvrerixSettings.AuthMode())
             {
-                nRes = 0;
+                nRes = EvrerixConst.m_cnAuthNone;
             }
             else if (EvrerixConst.AuthRetry() && sName != null && sName.Length > 0)
             {
@@ -166,7 +166,7 @@ namespace CalveDex
             }
             // Result 2 is not logged, so a retryable failure can be tried again without writing a
             // failure line.
-            if (EvrerixLog.IsLoggingUser() && nRes != 2)
+            if (EvrerixLog.IsLoggingUser() && nRes != EvrerixConst.m_cnAuthPending)
             {
                 if (EvrerixConst.IsAuthenticated(nRes))
                 {

@@ -417,7 +417,7 @@ namespace CalveDex
 				if (m_nXmitTime > 0 && EvrerixSettings.ShutdownDelay() > 0 && IsOperational())
 				{
 					long nTicks = EvrerixUtil.NowTicks() - m_nXmitTime;
-					long nMils = nTicks / 10000;
+					long nMils = nTicks / TimeSpan.TicksPerMillisecond;
 
 					// Ticks / 10000 gives milliseconds. For example, a 5 s delay with 2000 ms
 					// since the last send leaves a 3000 ms wait, and a negative value means the
@@ -500,7 +500,7 @@ namespace CalveDex
 						var timeInterval = EvrerixUtil.NowTicks() - m_nXmitTime;
 
 						// Ticks / 10,000,000 gives whole seconds of idle time since the last send.
-						if (timeInterval / 10000000 > EvrerixSettings.WatcherNotificationTimeout())
+						if (timeInterval / TimeSpan.TicksPerSecond > EvrerixSettings.WatcherNotificationTimeout())
 						{
 							ShutdownEx();
 						}
@@ -508,7 +508,7 @@ namespace CalveDex
 						{
 							// This is the remaining time in milliseconds. For example, a 60 s
 							// timeout with 15 s idle re-arms the timer for 45000 ms.
-							int difTime = (int)((EvrerixSettings.WatcherNotificationTimeout() * 10000000L - timeInterval)/10000);
+							int difTime = (int)((EvrerixSettings.WatcherNotificationTimeout() * TimeSpan.TicksPerSecond - timeInterval)/TimeSpan.TicksPerMillisecond);
 
 							if(difTime<0)
 							{
