@@ -84,16 +84,13 @@ namespace CalveDex
 		/// </summary>
 		public TcpClient DoListen()
 		{
-			TcpClient acceptedClient = sv2Listener.AcceptTcpClient();
-		
-			return acceptedClient;
+			return sv2Listener.AcceptTcpClient();
 		}
 
 		public int Read(byte[] buffer, int offset, int size)
 		{
 			// Returns 0 once the peer has closed, and may return fewer than size bytes.
-			int len = sv2Stream.Read(buffer, offset, size);
-			return len;
+			return sv2Stream.Read(buffer, offset, size);
 		}
 
 		private void BequeathConnection(TcpClient client)

@@ -60,7 +60,7 @@ namespace CalveDex
 
                 sendARSQuery2Subscriber(arsQueryMsg.DeviceIP, arsQueryMsg.DeviceID);
 
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
             else
             {
@@ -75,7 +75,7 @@ namespace CalveDex
                 ARSQueryAckMessage arsQueryAckMsg = (ARSQueryAckMessage)msg;
                 travelARSQueryerList(arsQueryAckMsg.m_sSuIP);
 
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
             else
             {
@@ -359,8 +359,7 @@ namespace CalveDex
 
         private bool checkDeviceIP(string sDeviceIP)
         {
-            bool bRes = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return bRes;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
         }
         /// <summary>
         /// Accepts a timeout in seconds from 5 to 300 inclusive; 60 is used when the TLV is absent.

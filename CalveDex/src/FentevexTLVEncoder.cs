@@ -21,15 +21,11 @@ namespace CalveDex
 		/// <returns>encoded length</returns>
 		public static int EncodeIntTLV(int nData, byte bTag, ref byte[] aData, int nDataIndex)
 		{
-			int nRetVal = 0;
-		
 			// Four bytes in machine order, so six bytes are written. For example, 300 gives tag,
 			// 4, 0x2C 0x01 0x00 0x00 on a little-endian machine.
 			byte[] aInData = BitConverter.GetBytes(nData);
 
-			nRetVal = EncodeBytesTLV(aInData, bTag, ref aData, nDataIndex);			
-			
-			return nRetVal;
+			return EncodeBytesTLV(aInData, bTag, ref aData, nDataIndex);
 		}
 
 		/// <summary>
@@ -42,14 +38,10 @@ namespace CalveDex
 		/// <returns>encoded length</returns>
 		public static int EncodeShortTLV(short nData, byte bTag, ref byte[] aData, int nDataIndex)
 		{
-			int nRetVal = 0;
-		
 			// Two bytes in machine order, so four bytes are written.
 			byte[] aInData = BitConverter.GetBytes(nData);
 
-			nRetVal = EncodeBytesTLV(aInData, bTag, ref aData, nDataIndex);			
-			
-			return nRetVal;
+			return EncodeBytesTLV(aInData, bTag, ref aData, nDataIndex);
 		}
 
 		/// <summary>
