@@ -897,7 +897,7 @@ namespace CalveDex
         /// </summary>
         private void DoResetParams()
         {
-            string OldRestIP = EvrerixSettings.AddressPN();
+            string sOldAddressPN = EvrerixSettings.AddressPN();
             int nOldSpPort = EvrerixSettings.PortSU();
             int nOldWPort = EvrerixSettings.PortWatcher();
 
@@ -916,14 +916,14 @@ namespace CalveDex
             if( IsRunning() )
             {
                 //restart only if IP or PORT has changed
-                if( nOldSpPort != EvrerixSettings.PortSU() || OldRestIP != EvrerixSettings.AddressPN() )
+                if( nOldSpPort != EvrerixSettings.PortSU() || sOldAddressPN != EvrerixSettings.AddressPN() )
                 {
                     // Only the UDP servers are closed here. The SV2 TCP listener keeps its old
                     // endpoint.
                     ShutdownSuUdpServer();
                 }
 
-                if (nOldWPort != EvrerixSettings.PortWatcher() || OldRestIP != EvrerixSettings.AddressPN())
+                if (nOldWPort != EvrerixSettings.PortWatcher() || sOldAddressPN != EvrerixSettings.AddressPN())
                 {
                     ShutdownWatcherUdpServer();
                 }

@@ -133,7 +133,7 @@ namespace CalveDex
 		*/
 		public static EvrerixTCP OpenConnection(string sIP, int nPortNo)
 		{
-			EvrerixTCP oTco = null;
+			EvrerixTCP oTcp = null;
 
 			if (sIP != null && nPortNo > 0)
 			{
@@ -172,7 +172,7 @@ namespace CalveDex
 										// zero.
 										oEach.m_nConnectCount++;
 										oEach.m_bActive = true;
-										oTco = oEach;
+										oTcp = oEach;
 									}
 									else
 									{
@@ -180,7 +180,7 @@ namespace CalveDex
 									}
 								}
 
-								if (oTco != null)
+								if (oTcp != null)
 								{
 									if (EvrerixLog.IsLoggingIP())
 									{
@@ -192,25 +192,25 @@ namespace CalveDex
 						}
 					}
 
-					if (oTco == null)
+					if (oTcp == null)
 					{
-						oTco = new EvrerixTCP(sIP, nPortNo);
+						oTcp = new EvrerixTCP(sIP, nPortNo);
 					}
 				}
 				catch (Exception oEx)
 				{
 					EvrerixLog.LogEventIP(oEx.ToString(), sIP, nPortNo);
-					if (oTco != null)
+					if (oTcp != null)
 					{
-						oTco.Shutdown();
-						oTco = null;
+						oTcp.Shutdown();
+						oTcp = null;
 					}
 				}
 
 				LockTCP(false);
 			}
 
-			return oTco;
+			return oTcp;
 		}
 
 		public static void UpdateConnectionList()

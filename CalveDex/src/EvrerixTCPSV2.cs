@@ -169,7 +169,7 @@ namespace CalveDex
 		*/
 		public static EvrerixTcpSV2 OpenConnection(string sIP, int nPortNo)
 		{
-			EvrerixTcpSV2 oTco = null;
+			EvrerixTcpSV2 oTcp = null;
 
 			if (sIP != null && nPortNo > 0)
 			{
@@ -206,7 +206,7 @@ namespace CalveDex
 										{
 											// No use count is kept, unlike EvrerixTCP, so every
 											// caller for this peer gets the same object.
-											oTco = oEach;
+											oTcp = oEach;
 										}
 										else
 										{
@@ -214,7 +214,7 @@ namespace CalveDex
 										}
 									}
 
-									if (oTco != null)
+									if (oTcp != null)
 									{
 										if (EvrerixLog.IsLoggingIP())
 										{
@@ -229,16 +229,16 @@ namespace CalveDex
 					catch (Exception oEx)
 					{
 						EvrerixLog.LogEventIP(oEx.ToString(), sIP, nPortNo);
-						if (oTco != null)
+						if (oTcp != null)
 						{
-							oTco.Shutdown();
-							oTco = null;
+							oTcp.Shutdown();
+							oTcp = null;
 						}
 					}
 				}
 			}
 
-			return oTco;
+			return oTcp;
 		}
 
 		public static void RemoveConnectionList(IPAddress addrRemove, int portRemove)

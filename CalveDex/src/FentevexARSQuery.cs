@@ -88,15 +88,15 @@ namespace CalveDex
         {
             bool bRes = false;
 
-            ARSQueryer newNode = null;
+            ARSQueryer existingNode = null;
 
             // In watcher mode the port is part of the match, so a duplicate behind another
             // port's entry is found too.
-            newNode = m_pQueryerList.Find(Queryer => Queryer.AddressIP == sWatcherIP &&
+            existingNode = m_pQueryerList.Find(Queryer => Queryer.AddressIP == sWatcherIP &&
                                                      Queryer.DialogID == nDialogID &&
                                                      (!EvrerixSettings.WatcherMode() || Queryer.PortTCP == nPortTCP));
 
-            if (newNode != null)
+            if (existingNode != null)
             {
                 if (!EvrerixSettings.WatcherMode())
                 {
@@ -106,7 +106,7 @@ namespace CalveDex
                 }
                 else
                 {
-                    if (newNode.PortTCP == nPortTCP)
+                    if (existingNode.PortTCP == nPortTCP)
                     {
                         bRes = true;
                         EvrerixLog.LogDebugInfo("Duplicate node! WatcherIP: " + sWatcherIP +
