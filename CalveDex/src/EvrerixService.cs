@@ -79,7 +79,7 @@ namespace CalveDex
         /// Buffer size for each TCP read in the SV2 handler.
         /// </summary>
         private const int dhParamsSize = 1024; // size increased to support dh param exchange
-        private const string PNRegPasPhraze = "Passphrase";
+        private const string PNRegPassPhrase = "Passphrase";
         private const string PNRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Pritatro\\PresenceNotifier";
         #endregion
         #region UdpServer
@@ -110,11 +110,11 @@ namespace CalveDex
         private Thread m_oThreadSU;
         private Thread m_oThreadWatcher;
         private Thread m_oThreadWatcherSV2;
-        private Thread m_oThreadMessageDispather;
+        private Thread m_oThreadMessageDispatcher;
         private Thread m_oThreadAuth;
 
         
-        private EvrerixAuthentication m_oAuthenListner;
+        private EvrerixAuthentication m_oAuthenListener;
         private EvrerixNonARS m_oNonARSManager;
         private EvrerixTcpSV2 watcherSV2Server;
 
@@ -703,7 +703,7 @@ namespace CalveDex
                 m_oThreadWatcherSV2 = null;        
 
                 StopThread( m_cnThreadMessageDispatcher );
-                m_oThreadMessageDispather = null;
+                m_oThreadMessageDispatcher = null;
                 
                 StopThread( m_cnThreadAuth );
                 m_oThreadAuth = null;
@@ -858,13 +858,13 @@ namespace CalveDex
                 EvrerixLog.LogDebugInfo("error on closing the message dispatcher thread: " + e.ToString());
             }
         }
-        private void ShutdownAuthenListnerThread()
+        private void ShutdownAuthenListenerThread()
         {
             try
             {
-                if (m_oAuthenListner != null)
+                if (m_oAuthenListener != null)
                 {
-                    m_oAuthenListner.Shutdown();
+                    m_oAuthenListener.Shutdown();
                 } 
             }
             catch (Exception e)
@@ -897,7 +897,7 @@ namespace CalveDex
         /// </summary>
         private void DoResetParams()
         {
-            string OldRestIP = EvrerixSettings.AddressPN();
+            string sOldAddressPN = EvrerixSettings.AddressPN();
             int nOldSpPort = EvrerixSettings.PortSU();
             int nOldWPort = EvrerixSettings.PortWatcher();
 
@@ -916,14 +916,14 @@ namespace CalveDex
             if( IsRunning() )
             {
                 //restart only if IP or PORT has changed
-                if( nOldSpPort != EvrerixSettings.PortSU() || OldRestIP != EvrerixSettings.AddressPN() )
+                if( nOldSpPort != EvrerixSettings.PortSU() || sOldAddressPN != EvrerixSettings.AddressPN() )
                 {
                     // Only the UDP servers are closed here. The SV2 TCP listener keeps its old
                     // endpoint.
                     ShutdownSuUdpServer();
                 }
 
-                if (nOldWPort != EvrerixSettings.PortWatcher() || OldRestIP != EvrerixSettings.AddressPN())
+                if (nOldWPort != EvrerixSettings.PortWatcher() || sOldAddressPN != EvrerixSettings.AddressPN())
                 {
                     ShutdownWatcherUdpServer();
                 }
@@ -1023,8 +1023,8 @@ namespace CalveDex
            case m_cnThreadMessageDispatcher:
                Op = new ThreadStart(FentevexServiceMain);
 
-               m_oThreadMessageDispather = new Thread(Op);
-               m_oThreadMessageDispather.Start();
+               m_oThreadMessageDispatcher = new Thread(Op);
+               m_oThreadMessageDispatcher.Start();
                Thread.Sleep(0);
 
                break;
@@ -1064,7 +1064,7 @@ namespace CalveDex
                break;
 
            case m_cnThreadMessageDispatcher:
-               oThread = m_oThreadMessageDispather;
+               oThread = m_oThreadMessageDispatcher;
                break;
 
            case m_cnThreadAuth:
@@ -1138,7 +1138,7 @@ namespace CalveDex
                        EvrerixLog.LogEventService("stopping Message Dispatcher thread...");
                        
                        csThreadType = "Message Dispatcher Thread";
-                       oThread = m_oThreadMessageDispather;
+                       oThread = m_oThreadMessageDispatcher;
 
                        ShutdownMessageDispatcherThread();
                    }
@@ -1152,7 +1152,7 @@ namespace CalveDex
                        csThreadType = "Authentication listener thread";
                        oThread = m_oThreadAuth;
 
-                       ShutdownAuthenListnerThread();
+                       ShutdownAuthenListenerThread();
                    }
                    break;
            }
@@ -1192,7 +1192,7 @@ namespace CalveDex
             const int cnWaitEventCEN = 3;
             // 258 equals WaitHandle.WaitTimeout, which is what WaitAny returns when no event is
             // set in time.
-            const int cnWaitEventTimeout = 258;   // WAIT_TIMEOUT
+            const int cnWaitEventTimeout = WaitHandle.WaitTimeout;   // WAIT_TIMEOUT
 
             // The event order must match the cnWaitEvent indices. WaitAny reports the lowest
             // signalled index, so stop wins when several events are set together.
@@ -1250,7 +1250,7 @@ namespace CalveDex
             EvrerixLog.LogEventMain( m_csStarted );
 
             /* Create the PNLite DB when the service starts */
-            mobilityDBstatus = sqlDB.initSqlDB(Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexMobility.db"));
+            mobilityDBstatus = sqlDB.initSqlDB(Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csMobilityDatabase));
 
             UpdateEventTime();
             if( bAllOK )
@@ -1470,9 +1470,9 @@ namespace CalveDex
             {
                 // Hands the shared SU store and SU event to the auth and non-ARS managers before
                 // the dispatcher starts, so their updates can wake ServiceMain.
-                m_oAuthenListner = FentevexMessageDispatcher.getInstance().GetAuthManager();
-                m_oAuthenListner.SetFentevexSU(m_oSU);
-                m_oAuthenListner.SetSUEv(m_oSUEv);
+                m_oAuthenListener = FentevexMessageDispatcher.getInstance().GetAuthManager();
+                m_oAuthenListener.SetFentevexSU(m_oSU);
+                m_oAuthenListener.SetSUEv(m_oSUEv);
 
                 m_oNonARSManager = FentevexMessageDispatcher.getInstance().GetNonARSManager();
                 m_oNonARSManager.SetFentevexSU(m_oSU);
@@ -1505,11 +1505,11 @@ namespace CalveDex
             EvrerixLog.LogEventService("AuthListener thread started");
             try
             {
-                m_oAuthenListner = FentevexMessageDispatcher.getInstance().GetAuthManager();
+                m_oAuthenListener = FentevexMessageDispatcher.getInstance().GetAuthManager();
 
-                if (m_oAuthenListner != null)
+                if (m_oAuthenListener != null)
                 {
-                    m_oAuthenListner.AuthListener();
+                    m_oAuthenListener.AuthListener();
                 }
 
             }
@@ -1554,7 +1554,7 @@ namespace CalveDex
                                 
                             // Same rule as the other listeners: an empty, wildcard or loopback
                             // address selects the port-only constructor.
-                            if( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                            if( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                             {
                                 suUdpServer = new EvrerixUDP( nPort );
                             }
@@ -1778,10 +1778,10 @@ namespace CalveDex
                                 }
                                 else if (sMsgType == EvrerixConst.m_cbDDMSVersionQuery)
                                 {
-                                    MessageBase oLogoutMessage = new DDMSVersionMessage(sIPAddr, nPort, CompleteDataBytes);
-                                    if (oLogoutMessage != null)
+                                    MessageBase oVersionMessage = new DDMSVersionMessage(sIPAddr, nPort, CompleteDataBytes);
+                                    if (oVersionMessage != null)
                                     {
-                                        SendVerQueryResp(oLogoutMessage);
+                                        SendVerQueryResp(oVersionMessage);
                                     }
                                 }
                             }
@@ -1851,7 +1851,7 @@ namespace CalveDex
 
                     if( watcherSV2Server == null )
                     {
-                        if ( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                        if ( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                         {
                             watcherSV2Server = new EvrerixTcpSV2( string.Empty, nPort );
                         }
@@ -1924,7 +1924,7 @@ namespace CalveDex
                         {
                             int nPort = EvrerixSettings.PortWatcher();
 
-                            if( csHost.Length == 0 || csHost == "0.0.0.0" || csHost == "127.0.0.1" )
+                            if( csHost.Length == 0 || csHost == EvrerixOpt.m_csAnyHost || csHost == EvrerixOpt.m_csLocalHost )
                             {
                                 watcherUdpServer = new EvrerixUDP( nPort );
                             }
@@ -2323,7 +2323,7 @@ namespace CalveDex
 
             // The reply is built in a fixed 256-byte buffer and trimmed to the bytes actually
             // written before sending.
-            byte[] queryRespBytes = new byte[256];
+            byte[] queryRespBytes = new byte[EvrerixConst.m_cnDataBuffer];
             int istart = 0;
             queryRespBytes[istart++] = EvrerixConst.m_cbDDMSVersionResp;
             byte[] sdidBytes = BitConverter.GetBytes(verMessage.DialogID);

@@ -37,7 +37,7 @@ namespace CalveDex
         private int port;
 
         private TcpClient tcpClient;
-        private TcpListener sv2Listerner;
+        private TcpListener sv2Listener;
         private NetworkStream sv2Stream;
 
         private bool writeInFlight = false;
@@ -59,7 +59,7 @@ namespace CalveDex
 			// loopback included, binds to that address only. A null address throws at the Length
 			// check.
 			if(serverAddress.Length == 0
-				|| serverAddress == "0.0.0.0")
+				|| serverAddress == EvrerixOpt.m_csAnyHost)
 			{
 				addrIp = IPAddress.Any;
 			}
@@ -68,8 +68,8 @@ namespace CalveDex
 				addrIp = IPAddress.Parse(serverAddress);
 			}
 
-			sv2Listerner = new TcpListener(addrIp, port);
-			sv2Listerner.Start();
+			sv2Listener = new TcpListener(addrIp, port);
+			sv2Listener.Start();
 		}
 
 
@@ -84,16 +84,13 @@ namespace CalveDex
 		/// </summary>
 		public TcpClient DoListen()
 		{
-			TcpClient acceptedClient = sv2Listerner.AcceptTcpClient();
-		
-			return acceptedClient;
+			return sv2Listener.AcceptTcpClient();
 		}
 
 		public int Read(byte[] buffer, int offset, int size)
 		{
 			// Returns 0 once the peer has closed, and may return fewer than size bytes.
-			int len = sv2Stream.Read(buffer, offset, size);
-			return len;
+			return sv2Stream.Read(buffer, offset, size);
 		}
 
 		private void BequeathConnection(TcpClient client)
@@ -172,7 +169,7 @@ namespace CalveDex
 		*/
 		public static EvrerixTcpSV2 OpenConnection(string sIP, int nPortNo)
 		{
-			EvrerixTcpSV2 oTco = null;
+			EvrerixTcpSV2 oTcp = null;
 
 			if (sIP != null && nPortNo > 0)
 			{
@@ -209,7 +206,7 @@ namespace CalveDex
 										{
 											// No use count is kept, unlike EvrerixTCP, so every
 											// caller for this peer gets the same object.
-											oTco = oEach;
+											oTcp = oEach;
 										}
 										else
 										{
@@ -217,7 +214,7 @@ namespace CalveDex
 										}
 									}
 
-									if (oTco != null)
+									if (oTcp != null)
 									{
 										if (EvrerixLog.IsLoggingIP())
 										{
@@ -232,16 +229,16 @@ namespace CalveDex
 					catch (Exception oEx)
 					{
 						EvrerixLog.LogEventIP(oEx.ToString(), sIP, nPortNo);
-						if (oTco != null)
+						if (oTcp != null)
 						{
-							oTco.Shutdown();
-							oTco = null;
+							oTcp.Shutdown();
+							oTcp = null;
 						}
 					}
 				}
 			}
 
-			return oTco;
+			return oTcp;
 		}
 
 		public static void RemoveConnectionList(IPAddress addrRemove, int portRemove)
@@ -543,12 +540,12 @@ namespace CalveDex
                 EvrerixLog.TraceMessage("SV2 server connection terminated", PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Debug);
             }
 
-            if (sv2Listerner != null)
+            if (sv2Listener != null)
             {
                 try
                 {
-                    sv2Listerner.Stop();
-                    sv2Listerner = null;
+                    sv2Listener.Stop();
+                    sv2Listener = null;
                 }
                 catch (Exception ex)
                 {

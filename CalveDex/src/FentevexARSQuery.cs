@@ -36,7 +36,7 @@ namespace CalveDex
                 if (arsQueryMsg.InvalidPara)
                 {
                     // Bad parameters are answered immediately and no queryer is stored.
-                    ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(arsQueryMsg.DialogID, '2');
+                    ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(arsQueryMsg.DialogID, EvrerixConst.m_ccARSQueryReject);
                     EvrerixTcpSV2.SendData2Watcher(arsQueryMsg.WatcherIP, arsQueryMsg.PortTCP, oARSQueryAck.m_aQueryRes,
                                                 0);
                     return MessageID.NONE;
@@ -60,7 +60,7 @@ namespace CalveDex
 
                 sendARSQuery2Subscriber(arsQueryMsg.DeviceIP, arsQueryMsg.DeviceID);
 
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
             else
             {
@@ -75,7 +75,7 @@ namespace CalveDex
                 ARSQueryAckMessage arsQueryAckMsg = (ARSQueryAckMessage)msg;
                 travelARSQueryerList(arsQueryAckMsg.m_sSuIP);
 
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
             else
             {
@@ -88,15 +88,15 @@ namespace CalveDex
         {
             bool bRes = false;
 
-            ARSQueryer newNode = null;
+            ARSQueryer existingNode = null;
 
             // In watcher mode the port is part of the match, so a duplicate behind another
             // port's entry is found too.
-            newNode = m_pQueryerList.Find(Queryer => Queryer.AddressIP == sWatcherIP &&
+            existingNode = m_pQueryerList.Find(Queryer => Queryer.AddressIP == sWatcherIP &&
                                                      Queryer.DialogID == nDialogID &&
                                                      (!EvrerixSettings.WatcherMode() || Queryer.PortTCP == nPortTCP));
 
-            if (newNode != null)
+            if (existingNode != null)
             {
                 if (!EvrerixSettings.WatcherMode())
                 {
@@ -106,7 +106,7 @@ namespace CalveDex
                 }
                 else
                 {
-                    if (newNode.PortTCP == nPortTCP)
+                    if (existingNode.PortTCP == nPortTCP)
                     {
                         bRes = true;
                         EvrerixLog.LogDebugInfo("Duplicate node! WatcherIP: " + sWatcherIP +
@@ -131,7 +131,7 @@ namespace CalveDex
 
             foreach (ARSQueryer oRemove in oTobeRemove)
             {
-                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, '1');
+                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, EvrerixConst.m_ccARSQueryTimeout);
                 EvrerixTcpSV2.SendData2Watcher(oRemove.AddressIP, oRemove.PortTCP, oARSQueryAck.m_aQueryRes, 0);
 
                 //remove
@@ -146,13 +146,13 @@ namespace CalveDex
         public void sendARSQuery2Subscriber(string sDeviceIP, int nDeviceID)
         {
             int nArsLocationOption = 0;
-            byte[] aData = new byte[256];
+            byte[] aData = new byte[EvrerixConst.m_cnDataBuffer];
 
             aData[0] = 0x00;//Length MSB
             aData[1] = 0x00;//Length LSB
             nArsLocationOption += 2;
 
-            aData[nArsLocationOption] = 0x74;// MessageID ARS_LOCATION
+            aData[nArsLocationOption] = EvrerixARS.m_cbQuery;// MessageID ARS_LOCATION
             nArsLocationOption++;
 
             ManagedSqlite.ManagedSqliteClass ManagedSqliteClassObj = new ManagedSqlite.ManagedSqliteClass();
@@ -162,8 +162,8 @@ namespace CalveDex
             // returns 1.
             if (mobilityDB_status == "1")
             {
-                aData[nArsLocationOption++] = 0x10;
-                aData[nArsLocationOption++] = 0x80;
+                aData[nArsLocationOption++] = EvrerixConst.m_cbCsbkLenType;
+                aData[nArsLocationOption++] = EvrerixConst.m_cbCsbkEnable;
             }
 
             // Length excludes its own two bytes; bytes are swapped into big-endian order: with 3
@@ -203,7 +203,7 @@ namespace CalveDex
 
             foreach (ARSQueryer oRemove in oToBeRemove)
             {
-                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, '0');
+                ARSQueryAckPDU oARSQueryAck = new ARSQueryAckPDU(oRemove.DialogID, EvrerixConst.m_ccARSQueryAck);
                 EvrerixTcpSV2.SendData2Watcher(oRemove.AddressIP, oRemove.PortTCP, oARSQueryAck.m_aQueryRes, 0);
 
                 //remove
@@ -218,9 +218,9 @@ namespace CalveDex
         {
             get { return m_nDialogID; }
         }
-        public string QueryedDeviceIP
+        public string QueriedDeviceIP
         {
-            get { return m_sQueryedDeviceIP; }
+            get { return m_sQueriedDeviceIP; }
         }
 
         public string AddressIP
@@ -240,7 +240,7 @@ namespace CalveDex
         private string m_sAddressIP = string.Empty;
         private int m_nPortTCP;
         private short m_nDialogID;
-        private string m_sQueryedDeviceIP = string.Empty;
+        private string m_sQueriedDeviceIP = string.Empty;
         private DateTime m_tTimeOutTime;
 
         public ARSQueryer(string sIP, int nPort, short nDialogID, DateTime tTimeOutTime,
@@ -250,7 +250,7 @@ namespace CalveDex
             m_nPortTCP = nPort;
             m_nDialogID = nDialogID;
             m_tTimeOutTime = tTimeOutTime;
-            m_sQueryedDeviceIP = sDeviceIP;
+            m_sQueriedDeviceIP = sDeviceIP;
         }
         /// <summary>
         /// Exact string comparison, so the device IP must be written the same way in the query and
@@ -258,7 +258,7 @@ namespace CalveDex
         /// </summary>
         public bool match(string sDeviceIP)
         {
-            return sDeviceIP == m_sQueryedDeviceIP;
+            return sDeviceIP == m_sQueriedDeviceIP;
         }
     }
 
@@ -359,8 +359,7 @@ namespace CalveDex
 
         private bool checkDeviceIP(string sDeviceIP)
         {
-            bool bRes = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return bRes;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
         }
         /// <summary>
         /// Accepts a timeout in seconds from 5 to 300 inclusive; 60 is used when the TLV is absent.
@@ -467,7 +466,7 @@ namespace CalveDex
         public ARSQueryAckPDU(short nDialogID, char cQueryRes)
         {
             int nOffset = 0;
-            byte[] aQueryResFull = new byte[256];
+            byte[] aQueryResFull = new byte[EvrerixConst.m_cnDataBuffer];
 
             aQueryResFull[nOffset] = (byte)MessageID.ARS_QUERY_ACK;
             nOffset++;
