@@ -59,7 +59,7 @@ namespace CalveDex
             if (false == EvrerixUtil.validateIPAddr(sDevIP))
             {
                 SendDeviceUpdateResp(sWatcherIP, nPort, dialogID, '1');
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
 
             if (deviceUpdateMsg.m_bHasPresence)
@@ -113,7 +113,7 @@ namespace CalveDex
                 SendDeviceUpdateResp(sWatcherIP, nPort, dialogID, '1');
             }
 
-            return (MessageID)msg.nMessageID;
+            return msg.nMessageID;
         }
 
         private void HandlePresenceUpdate(string sWatcherIP, int nWatcherPort, short nDialogID,
@@ -228,42 +228,42 @@ namespace CalveDex
             if (false == EvrerixUtil.validateIPAddr(deviceDeleteMsg.m_sDevIP))
             {
                 SendDeviceDeleteResp(sWatcherIP, nPort, dialogID, '1');
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
 
+            string sID = string.Empty;
+            string sIP = string.Empty;
             string sName = string.Empty;
-            string sWatcher = string.Empty;
-            string sDomainName = string.Empty;
-            string sResourceName = string.Empty;
-            string sDevInfo = string.Empty;
-            bool bHasXCAP = false;
-            byte byDataFlag = 0;
-            long nRev = 0;
+            string sTG = string.Empty;
+            string sCsbkCapable = string.Empty;
+            bool bNotify = false;
+            byte bStateSU = 0;
+            long nChangeTime = 0;
 
             string sDevID = FentevexTLVParser.DecodeDeviceID(deviceDeleteMsg.m_sDevIP).ToString();
 
-            m_oSU.DeleteSURecord(sDevID, ref sName, ref sWatcher,
-                                 ref sDomainName, ref sResourceName,
-                                 ref sDevInfo, ref bHasXCAP, ref byDataFlag, ref nRev);
+            m_oSU.DeleteSURecord(sDevID, ref sID, ref sIP,
+                                 ref sName, ref sTG,
+                                 ref sCsbkCapable, ref bNotify, ref bStateSU, ref nChangeTime);
             SendDeviceDeleteResp(sWatcherIP, nPort, dialogID, '0');
 
-            // Only records flagged with XCAP data trigger a notification; the revision is passed
-            // on only when the data flag is 2, otherwise 0.
-            if (bHasXCAP)
+            // Only a device that was registered triggers a notification; the change time is passed
+            // on only when the state is absent, otherwise 0.
+            if (bNotify)
             {
-                if (byDataFlag == 2)
+                if (bStateSU == EvrerixConst.m_cbAbsentSt)
                 {
-                    m_watcherList.Notify(sDevID, sName, sWatcher, sDomainName, sResourceName,
-                                         nRev, sDevInfo);
+                    m_watcherList.Notify(sDevID, sID, sIP, sName, sTG,
+                                         nChangeTime, sCsbkCapable);
                 }
                 else
                 {
-                    m_watcherList.Notify(sDevID, sName, sWatcher, sDomainName, sResourceName,
-                                         0, sDevInfo);
+                    m_watcherList.Notify(sDevID, sID, sIP, sName, sTG,
+                                         0, sCsbkCapable);
                 }
             }
 
-            return (MessageID)msg.nMessageID;
+            return msg.nMessageID;
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace CalveDex
             if (!string.IsNullOrEmpty(logoutWatcherMsg.m_sDevIP) && (false == EvrerixUtil.validateIPAddr(logoutWatcherMsg.m_sDevIP)))
             {
                 SendUserLogoutResp(sWatcherIP, nPort, dialogID, '2');
-                return (MessageID)msg.nMessageID;
+                return msg.nMessageID;
             }
 
             if (!string.IsNullOrEmpty(logoutWatcherMsg.m_sName))
@@ -320,31 +320,22 @@ namespace CalveDex
                 SendUserLogoutResp(sWatcherIP, nPort, dialogID, '1');
             }
 
-            return (MessageID)msg.nMessageID;
+            return msg.nMessageID;
         }
 
         private bool SendDeviceUpdateResp(string sIP, int nPort, short nDialogID, char cResponse)
         {
-            bool bRes = false;
-            bRes = SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.DEVICE_UPDATE, (byte)TLVTag.FENTEVEX_TAG_DEVICE_UPDATE_RESP, cResponse);
-
-            return bRes;
+            return SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.DEVICE_UPDATE, (byte)TLVTag.FENTEVEX_TAG_DEVICE_UPDATE_RESP, cResponse);
         }
 
         private bool SendDeviceDeleteResp(string sIP, int nPort, short nDialogID, char cResponse)
         {
-            bool bRes = false;
-            bRes = SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.DEVICE_DELETE, (byte)TLVTag.FENTEVEX_TAG_DEVICE_DELETE_RESP, cResponse);
-
-            return bRes;
+            return SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.DEVICE_DELETE, (byte)TLVTag.FENTEVEX_TAG_DEVICE_DELETE_RESP, cResponse);
         }
 
         private bool SendUserLogoutResp(string sIP, int nPort, short nDialogID, char cResponse)
         {
-            bool bRes = false;
-
-            bRes = SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.USER_LOGOUT_WATCHER, (byte)TLVTag.FENTEVEX_TAG_USER_LOGOUT_WATCHER_RESP, cResponse);
-            return bRes;
+            return SendNotification2Watcher(sIP, nPort, nDialogID, (byte)MessageID.USER_LOGOUT_WATCHER, (byte)TLVTag.FENTEVEX_TAG_USER_LOGOUT_WATCHER_RESP, cResponse);
         }
 
         /// <summary>
