@@ -170,7 +170,7 @@ namespace CalveDex
 		* ========================================================= */
 		public static string GetStorageFile()
 		{
-			return (Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csEncodedFileSU));
+			return Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csEncodedFileSU);
 		} // GetStorageFile
 
 		private static bool IsColumn(int nTag)
@@ -206,7 +206,7 @@ namespace CalveDex
 					DataSet dataSet = NewDataSet();
 					DataTable table = dataSet.Tables[0];
 					dataSet.AcceptChanges();
-					aStream = (mSUFileStream.CreateReadStream());
+					aStream = mSUFileStream.CreateReadStream();
 					dataSet.ReadXml(aStream);
 					aStream.Close(); aStream = null;
 					foreach (DataRow row in table.Rows)
@@ -239,7 +239,7 @@ namespace CalveDex
 				}
 				finally
 				{
-					if (aStream != (Stream)null)
+					if (aStream != null)
 					{
 						aStream.Close();
 					}
@@ -265,7 +265,7 @@ namespace CalveDex
 					table.Rows.Add(aRecord);
 				}
 				dataSet.AcceptChanges();
-				aStream = (mSUFileStream.CreateWriteStream());
+				aStream = mSUFileStream.CreateWriteStream();
 				dataSet.WriteXml(aStream);
 				aStream.Close(); aStream = null;
 				bOk = true;
@@ -277,7 +277,7 @@ namespace CalveDex
 			}
 			finally
 			{
-				if (aStream != (Stream)null)
+				if (aStream != null)
 				{
 					aStream.Close();
 				}

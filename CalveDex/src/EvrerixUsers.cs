@@ -63,7 +63,7 @@ namespace CalveDex
 			{
 				if (m_aName != null)
 				{
-					nCount = (int)m_aName.Count;
+					nCount = m_aName.Count;
 				}
 			}
 			return nCount;
@@ -476,7 +476,7 @@ namespace CalveDex
 		* ========================================================= */
 		public static string GetStorageFile()
 		{
-			return (Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexUser.xml"));
+			return Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csEncodedFileUser);
 		} // GetStorageFile
 		
 		/* == LoadData ==
@@ -518,7 +518,7 @@ namespace CalveDex
 					}
 					dataSet.Tables.Add(table);
 					dataSet.AcceptChanges();
-					aStream = (mUserFileStream.CreateReadStream());
+					aStream = mUserFileStream.CreateReadStream();
 					dataSet.ReadXml(aStream);
 					aStream.Close(); aStream = null;
 					// we don't want duplicates here...so scan to remove it
@@ -579,7 +579,7 @@ namespace CalveDex
 				}
 				finally
 				{
-					if (aStream != (Stream)null)
+					if (aStream != null)
 					{
 						aStream.Close();
 					}
@@ -630,7 +630,7 @@ namespace CalveDex
 				dataSet.AcceptChanges();
                 // The whole file is rewritten from memory; if WriteXml throws, the finally block
                 // still closes the stream.
-                aStream = (mUserFileStream.CreateWriteStream());
+                aStream = mUserFileStream.CreateWriteStream();
 				dataSet.WriteXml(aStream); 
                 aStream.Close(); aStream = null;
 
@@ -643,7 +643,7 @@ namespace CalveDex
 			}
 			finally
 			{
-				if (aStream != (Stream)null)
+				if (aStream != null)
 				{
 					aStream.Close();
 				}
