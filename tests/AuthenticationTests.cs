@@ -22,7 +22,7 @@ namespace Tests
         static readonly FieldInfo m_oSuUdp = typeof(EvrerixService).GetField("suUdpServer", BindingFlags.NonPublic | BindingFlags.Static);
         readonly object m_oUdp = m_oSuUdp.GetValue(null);
         // the dispatcher's watcher list opens its store file in the folder of its first use
-        static readonly FieldInfo m_oWatchersField = typeof(EvrerixWatchers).GetField("m_oWathers", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly FieldInfo m_oWatchersField = typeof(EvrerixWatchers).GetField("m_oWatchers", BindingFlags.NonPublic | BindingFlags.Static);
         readonly object m_oWatchers = m_oWatchersField.GetValue(null);
         readonly UdpClient m_oServer = new UdpClient(new IPEndPoint(IPAddress.Parse(EvrerixSettings.AuthenticationServerIP()), EvrerixSettings.AuthenticationServerPort()));
         readonly UdpClient m_oRadio = new UdpClient(new IPEndPoint(IPAddress.Parse(m_csRadio), EvrerixSettings.RemotePortSU()));

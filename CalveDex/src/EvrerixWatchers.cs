@@ -11,7 +11,7 @@ namespace CalveDex
     {
         // Store only one per process
         // only one instance is created
-        private static volatile EvrerixWatchers m_oWathers = null;
+        private static volatile EvrerixWatchers m_oWatchers = null;
         /// <summary>
         /// Double-checked locking. The volatile field makes sure that a second thread reading it
         /// outside the lock sees a fully built instance.
@@ -19,17 +19,17 @@ namespace CalveDex
         private static object m_oSingletonLock = new object();
         public static EvrerixWatchers getInstance()
         {
-            if (m_oWathers == null)
+            if (m_oWatchers == null)
             {
                 lock (m_oSingletonLock)
                 {
-                    if (m_oWathers == null)
+                    if (m_oWatchers == null)
                     {
-                        m_oWathers = new EvrerixWatchers();
+                        m_oWatchers = new EvrerixWatchers();
                     }
                 }
             }
-            return m_oWathers;
+            return m_oWatchers;
         }
 
         private AbstractFileStreamFactory mWatcherFileStream;
@@ -107,7 +107,7 @@ namespace CalveDex
 
         public static String GetStorageFile()
         {
-            return Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexApp.xml");
+            return Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csEncodedFileApp);
         }
 
         // load data
