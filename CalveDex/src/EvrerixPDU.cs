@@ -167,8 +167,7 @@ namespace CalveDex
 
        private bool checkPara(string sDeviceIP)
         {
-            bool b = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return b;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
 
         }
         public void ParseUpdateMessage()
@@ -181,7 +180,7 @@ namespace CalveDex
             if (tlvs.Count != 0)
             {
                
-                FentevexTLV tlv = (FentevexTLV)tlvs[0];
+                FentevexTLV tlv = tlvs[0];
                 if (tlv.Type == (byte)MOTTLVType.DEVICE_IP)
                 {
                     deviceIP = (string)tlv.Value;
@@ -258,8 +257,7 @@ namespace CalveDex
 
         private bool checkPara(string sDeviceIP)
         {
-            bool b = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return b;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
 
         }
 
@@ -277,7 +275,7 @@ namespace CalveDex
             if (tlvs.Count != 0)
             {
                
-                FentevexTLV tlv = (FentevexTLV)tlvs[0];
+                FentevexTLV tlv = tlvs[0];
                 if (tlv.Type == (byte)MOTTLVType.DEVICE_IP)
                 {
                     deviceIP = (string)tlv.Value;
