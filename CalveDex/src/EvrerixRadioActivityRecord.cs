@@ -258,7 +258,7 @@ namespace CalveDex
                 ActivityNotificationParam oParam = new ActivityNotificationParam(
                     oWatcher.DialogID, oWatcher.IPAddress, oWatcher.PortTCP,
                     oWatcher.InactivityInterval,
-                    '5', 
+                    EvrerixConst.m_ccDeviceActivity, 
                     (byte)ActivityStatus.Inactive, 0, false);
                 NotifyRadioActivityToOneWatcher(this.DeviceID, oParam);
             }

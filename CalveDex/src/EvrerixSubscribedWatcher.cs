@@ -190,7 +190,7 @@ namespace CalveDex
         private Byte m_bWatcherState = 1;
 
         public ActivityNotificationParam(Int16 nDialogID, UInt32 nAddressIP, UInt16 nPortTCP, Int32 nInactiveInterval,
-            Char ccEvent = '5', Byte bWatcherState = 2, Int32 nExpireTime = 0, Boolean bOneTimeSubscription = false)
+            Char ccEvent = EvrerixConst.m_ccDeviceActivity, Byte bWatcherState = 2, Int32 nExpireTime = 0, Boolean bOneTimeSubscription = false)
         {
             m_oWatcher = new WatcherKey(nDialogID, nAddressIP, nPortTCP);
             m_nInactivityInterval = nInactiveInterval;

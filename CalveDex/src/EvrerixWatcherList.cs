@@ -312,13 +312,13 @@ namespace CalveDex
                         if (mobilityUpdate)
                         {
                             // mobility presence service
-                            nServiceID = 4;
+                            nServiceID = EvrerixConst.m_cbMobilityUpdateEv;
                             oWatcher.Notify(sObject, nServiceID, false);
                         }
                         else
                         {
-                            // activity presence service
-                            nServiceID = 8;
+                            // mobility delete service
+                            nServiceID = EvrerixConst.m_cbMobilityDeleteEv;
                             oWatcher.Notify(sObject, nServiceID, false);
                         }
                         
