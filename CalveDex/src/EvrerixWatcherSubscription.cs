@@ -1459,7 +1459,7 @@ namespace CalveDex
                             // becomes "123," with a count of one.
                             if (sqlDB.readSqlInfoRange(EvrerixService.getmobilityDBstatus(), sObject, 1, ndata) != 0)
                             {
-                                System.Net.IPAddress ip = new IPAddress((long)ndata[0].leDomainIP);
+                                System.Net.IPAddress ip = new IPAddress(ndata[0].leDomainIP);
                                 for (int nIndex = 0; nIndex < 8; nIndex++)
                                 {
                                     switch (nIndex)
@@ -1611,7 +1611,7 @@ namespace CalveDex
 
                                     if (mData != null||notify)
                                     {
-                                        System.Net.IPAddress ip = new IPAddress((long)mData.leDomainIP);
+                                        System.Net.IPAddress ip = new IPAddress(mData.leDomainIP);
                                         for (int nIndex = 0; nIndex < 8; nIndex++)
                                         {
                                             switch (nIndex)
@@ -1820,7 +1820,7 @@ namespace CalveDex
 
 		private bool IsAcceptedInit()
 		{
-			if (IsAccepted() && ((byte)(m_bState & EvrerixConst.m_cbStateInit) == EvrerixConst.m_cbStateInit))
+			if (IsAccepted() && ((m_bState & EvrerixConst.m_cbStateInit) == EvrerixConst.m_cbStateInit))
 				return true;
 
 			return false;
@@ -1828,7 +1828,7 @@ namespace CalveDex
 
         private bool IsRefreshed()
         {
-            if (IsAccepted() && ((byte)(m_bState & EvrerixConst.m_cbRefreshed) == EvrerixConst.m_cbRefreshed))
+            if (IsAccepted() && ((m_bState & EvrerixConst.m_cbRefreshed) == EvrerixConst.m_cbRefreshed))
                 return true;
 
             return false;
@@ -2318,8 +2318,8 @@ namespace CalveDex
 		{
 			// A value longer than four bytes is clamped to int.MaxValue without being read, and
 			// the read index does not advance past it.
-			int nResult = 4;
-			int nMaxLength = nResult;
+			int nIntSize = 4;
+			int nMaxLength = nIntSize;
 			int nDataValue = -1;
 
 			// A zero-length value reads as zero, which Subscribe treats as a cancellation; a
@@ -2337,8 +2337,8 @@ namespace CalveDex
 					int nDataIndex = ReadData(nLength);
 					if (nDataIndex >= 0)
 					{
-						byte[] aData = new byte[nResult];
-						for (int nIndex=0; nIndex<nResult; nIndex++)
+						byte[] aData = new byte[nIntSize];
+						for (int nIndex=0; nIndex<nIntSize; nIndex++)
 						{
 							// Bytes are read as little-endian on the usual platforms and
 							// zero-padded to four bytes, so a two-byte value of 0x10 0x0E becomes
@@ -2682,22 +2682,18 @@ namespace CalveDex
 
 		public WatcherKey GetWatcherKey()
 		{
-			WatcherKey oKey = new WatcherKey(m_nDlgID,
+			return new WatcherKey(m_nDlgID,
 				EvrerixUtil.IPV4Str2UInt32(m_sAddressIP),
                 (UInt16)m_nPortTCP);
-
-			return oKey;
 		}
 
 		public EvrerixSubscribedWatcher BuildSubscribedWatcher()
 		{
-            EvrerixSubscribedWatcher subscribedWatcher = new EvrerixSubscribedWatcher(
+            return new EvrerixSubscribedWatcher(
 				m_nDlgID,
 				EvrerixUtil.IPV4Str2UInt32(m_sAddressIP),
 				(UInt16)m_nPortTCP,
 				this.InactivityInterval);
-
-			return subscribedWatcher;
 		}
 
 		public int GetExpireTime()
@@ -2715,14 +2711,12 @@ namespace CalveDex
 
 		public ActivityNotificationParam GetActivityNotificationParam()
 		{
-			ActivityNotificationParam param = new ActivityNotificationParam(m_nDlgID,
+			return new ActivityNotificationParam(m_nDlgID,
 				EvrerixUtil.IPV4Str2UInt32(m_sAddressIP),
 				(UInt16)m_nPortTCP,
 				this.InactivityInterval,
 				'0',
 				this.WatcherState(), this.GetExpireTime(), false);
-
-			return param;
 		}
 
 		internal bool SubscribedActivityEvent()
