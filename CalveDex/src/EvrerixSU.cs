@@ -81,9 +81,7 @@ namespace CalveDex
         {
             // Never earlier than the newest event timestamp seen, so expiry checks do not run
             // behind a message's own time when the local clock lags.
-            long nNowTime = Math.Max(EvrerixUtil.NowTicks(), m_nEventTime);
-
-            return nNowTime;
+            return Math.Max(EvrerixUtil.NowTicks(), m_nEventTime);
         }
 
         private void UpdateTime(long nEventTime)
@@ -200,10 +198,10 @@ namespace CalveDex
         /// <summary>
         /// Update the SU and corresponding subscriber status
         /// </summary>   
-        /// <param name="m_oWatchers">Instance of EvrerixWatchers to notify of removed SUs</param>      
+        /// <param name="oWatchers">Instance of EvrerixWatchers to notify of removed SUs</param>      
         /// <returns>true - SU database has been modified,false - SU database has NOT been modified</returns>
         ///==========================================================
-        public bool Update(EvrerixWatchers m_oWatchers)
+        public bool Update(EvrerixWatchers oWatchers)
         {// update user list
             int nDevCount = DeviceCountEx();
             bool bModified = false;
@@ -302,12 +300,10 @@ namespace CalveDex
                                 }
 
                                 nTime = DeviceTime(i, 7);
-                                long tempLong = nTime;
-                                DateTime tempDate = DateTime.MinValue;
                                 // A stored query time above DateTime.MinValue ticks (0) means a
                                 // query was already sent. Only then does the QueryTimeout window
                                 // apply.
-                                if (tempLong > tempDate.Ticks)
+                                if (nTime > DateTime.MinValue.Ticks)
                                 {// query already sent
                                     if (nTime <= nRefTime)
                                     {// pending query timeout
@@ -361,19 +357,19 @@ namespace CalveDex
                         if (bRemove)
                         {
                             int results = 0;
-                            string deviceID1 = DeviceInfo(i, 0);
+                            string deviceID = DeviceInfo(i, 0);
 
                             sqlDB = new ManagedSqliteClass();
-                            sqlDB.deleteSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID1));
-                            results = sqlDB.deleteSqlInfo(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID1));
+                            sqlDB.deleteSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID));
+                            results = sqlDB.deleteSqlInfo(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID));
 
                             Remove(i);
 
                             // Only IDs whose row was confirmed deleted in SQLite are reported to
                             // watchers. The in-memory record is removed either way.
-                            if (System.Convert.ToString(results) == deviceID1)
+                            if (System.Convert.ToString(results) == deviceID)
                             {
-                                removeCollection.Add(deviceID1);
+                                removeCollection.Add(deviceID);
                             }
                         }
 
@@ -393,7 +389,7 @@ namespace CalveDex
                 // while this object is locked.
                 foreach (string strID in removeCollection)
                 {
-                    m_oWatchers.Notify(strID, false, null);
+                    oWatchers.Notify(strID, false, null);
                 }
 
                 aMsgQuery = null;
@@ -764,7 +760,7 @@ namespace CalveDex
                                 if (!string.IsNullOrEmpty(sAccountName))
                                 {
                                     UpdateUserName(nIndex, "");
-                                    UpdateChangTime(nIndex);
+                                    UpdateChangeTime(nIndex);
                                     result = 0;
                                 }
                             }
@@ -1718,11 +1714,11 @@ namespace CalveDex
                 else
                 {
                     #region Device Reg Resp
-                    byte b = (byte)(bEncMode & 0x60);
+                    byte bTagED = (byte)(bEncMode & 0x60);
 
                     // Requests with neither tag bit set always get the short 4-byte reply,
                     // whatever the auth result was.
-                    if (nResult >= 0 && b == 0)
+                    if (nResult >= 0 && bTagED == 0)
                     {   // registration request without user name
                         aMsgRsp[2] = 0xBF;
                         aMsgRsp[3] = System.Convert.ToByte(nRegInterval);
@@ -2085,9 +2081,7 @@ namespace CalveDex
 
         private int DeviceState(int nIndex)
         {
-            int nResult = System.Convert.ToInt32(DeviceInfo(nIndex, 9));
-
-            return nResult;
+            return System.Convert.ToInt32(DeviceInfo(nIndex, 9));
         }
 
         private void ChangeDeviceState(int nIndex, bool bPresent)
@@ -2097,8 +2091,7 @@ namespace CalveDex
             if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
             {
                 string sTemp = DeviceInfo(nIndex, 7);
-                DateTime tempDate = DateTime.MinValue;
-                if (sTemp == tempDate.Ticks.ToString())
+                if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
                 }
@@ -2166,8 +2159,7 @@ namespace CalveDex
             if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
             {
                 string sTemp = DeviceInfo(nIndex, 7);
-                DateTime tempDate = DateTime.MinValue;
-                if (sTemp == tempDate.Ticks.ToString())
+                if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
                 }
@@ -2330,7 +2322,7 @@ namespace CalveDex
             return bResult;
         }
 
-        private bool UpdateChangTime(int nIndex)
+        private bool UpdateChangeTime(int nIndex)
         {
             bool bResult = false;
 
@@ -2499,7 +2491,7 @@ namespace CalveDex
                     bResult = UpdateToPresent(restDummyIndex);
                     // All three updates must succeed for a true result; each one runs regardless.
                     bResult &= UpdateMaxEndTime(restDummyIndex);
-                    bResult &= UpdateChangTime(restDummyIndex);
+                    bResult &= UpdateChangeTime(restDummyIndex);
                     bModified = true;
                 }
                 else if (IsPresent(restDummyIndex))
@@ -2526,7 +2518,7 @@ namespace CalveDex
                     // yet sent.
                     ChangeDeviceState(restDummyIndex, false);
                     bResult &= UpdateExpireTime(restDummyIndex);
-                    bResult &= UpdateChangTime(restDummyIndex);
+                    bResult &= UpdateChangeTime(restDummyIndex);
                     bModified = true;
                 }
             }
@@ -2556,7 +2548,7 @@ namespace CalveDex
                             if (sName == sAccountName)
                             {
                                 bResult = UpdateUserName(restDummyIndex, "");
-                                bResult &= UpdateChangTime(restDummyIndex);
+                                bResult &= UpdateChangeTime(restDummyIndex);
                                 bModified = true;
                             }
                         }
@@ -2577,7 +2569,7 @@ namespace CalveDex
                     if (restDummyIndex >= 0)
                     {
                         bResult = UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                     else
@@ -2592,8 +2584,8 @@ namespace CalveDex
 
         public override bool UserLogin(string sDevIP, string sName, ref bool bModified)
         {
-            string sAccountName;
-            string sDevicName;
+            string sStoredIP;
+            string sDeviceName;
 
             bool bResult = true;
             int restDummyIndex;
@@ -2604,14 +2596,14 @@ namespace CalveDex
 
                 if (restDummyIndex >= 0)
                 {
-                    sAccountName = DeviceInfo(restDummyIndex, 1);
+                    sStoredIP = DeviceInfo(restDummyIndex, 1);
 
                     // The name leaves any device at a different IP before being bound to this one,
                     // so a name sits on one device at most.
-                    if (sAccountName != sDevIP)
+                    if (sStoredIP != sDevIP)
                     {   // other IP device
                         bResult &= UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                 }
@@ -2638,13 +2630,13 @@ namespace CalveDex
                     }
                     else
                     {
-                        sDevicName = DeviceInfo(restDummyIndex, 3);
+                        sDeviceName = DeviceInfo(restDummyIndex, 3);
                         // Rewrites the name and change time only when they differ, so a repeated
                         // login does not notify watchers.
-                        if (sDevicName != sName)
+                        if (sDeviceName != sName)
                         {
                             bResult &= UpdateUserName(restDummyIndex, sName);
-                            bResult &= UpdateChangTime(restDummyIndex);
+                            bResult &= UpdateChangeTime(restDummyIndex);
                             bModified = true;
                         }
                     }
@@ -2670,7 +2662,7 @@ namespace CalveDex
                     if (!string.IsNullOrEmpty(sAccountName))
                     {
                         bResult = UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                     else
