@@ -99,7 +99,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 10)
+                if (tag != EvrerixConst.m_cbIdTag)
                 {
                     return null;
                 }
@@ -117,7 +117,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 21)
+                if (tag != EvrerixConst.m_cbSystemTag)
                 {
                     return null;
                 }
@@ -128,7 +128,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 22)
+                if (tag != EvrerixConst.m_cbSystemConfigTag)
                 {
                     return null;
                 }
@@ -139,7 +139,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 23)
+                if (tag != EvrerixConst.m_cbLeDomainIpTag)
                 {
                     return null;
                 }
@@ -151,7 +151,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 24)
+                if (tag != EvrerixConst.m_cbLeDomainPortTag)
                 {
                     return null;
                 }
@@ -162,7 +162,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 25)
+                if (tag != EvrerixConst.m_cbSiteIdTag)
                 {
                     return null;
                 }
@@ -173,7 +173,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 26)
+                if (tag != EvrerixConst.m_cbSlotNumTag)
                 {
                     return null;
                 }
@@ -184,7 +184,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 27)
+                if (tag != EvrerixConst.m_cbSlotTypeTag)
                 {
                     return null;
                 }
@@ -195,14 +195,14 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 28)
+                if (tag != EvrerixConst.m_cbPeerIdTag)
                 {
                     return null;
                 }
                 this.peerID = Convert.ToInt32(ReadDataTLV(nLength));
 
                 // We have parsed the message - next step to update the database 
-                if (this.deviceID == sqlDB.updateSqlInfo(EvrerixService.getmobilityDBstatus(), deviceID, (int)system, (int)systemConfig, leDomainIP, (int)leDomainPort, (int)siteID, (int)slotNum, (int)slotType, peerID))
+                if (this.deviceID == sqlDB.updateSqlInfo(EvrerixService.getmobilityDBstatus(), deviceID, system, systemConfig, leDomainIP, leDomainPort, siteID, slotNum, slotType, peerID))
                 {
                     sResult = this.deviceIDStr;
                 }
@@ -233,7 +233,7 @@ namespace CalveDex
                 {
                     return null;
                 }
-                if (tag != 10)
+                if (tag != EvrerixConst.m_cbIdTag)
                 {
                     return null;
                 }
