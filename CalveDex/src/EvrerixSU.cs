@@ -31,7 +31,7 @@ namespace CalveDex
 
             // Devices already in query-pending state when the file loads seed the count of queries
             // still to send.
-            nNoSU = m_oFileDB.DeviceCount(2);
+            nNoSU = m_oFileDB.DeviceCount(EvrerixConst.m_cnPending);
 
             if (EvrerixSettings.QueryMode())
             {
@@ -123,7 +123,7 @@ namespace CalveDex
                         // not; after Dispose there are none.
                         if (m_oFileDB != null)
                         {
-                            nResult = m_oFileDB.DeviceCount(2);
+                            nResult = m_oFileDB.DeviceCount(EvrerixConst.m_cnPending);
                         }
                     }
                 }
@@ -277,8 +277,8 @@ namespace CalveDex
 
                         switch (DeviceState(i))  // current state
                         {
-                            case 0: // not registered
-                            case 1: // absent
+                            case EvrerixConst.m_cnUnknown: // not registered
+                            case EvrerixConst.m_cnAbsent: // absent
                                 if (nPersistTime > 0)
                                 {
                                     nTime = ExpireTime(i);
@@ -290,7 +290,7 @@ namespace CalveDex
                                 }
                                 break;
 
-                            case 2: // query pending
+                            case EvrerixConst.m_cnPending: // query pending
                                 nTime = ExpireTime(i);
 
                                 if (nTime <= nNowTime)
@@ -299,7 +299,7 @@ namespace CalveDex
                                     break;
                                 }
 
-                                nTime = DeviceTime(i, 7);
+                                nTime = DeviceTime(i, EvrerixConst.m_cnQuery);
                                 // A stored query time above DateTime.MinValue ticks (0) means a
                                 // query was already sent. Only then does the QueryTimeout window
                                 // apply.
@@ -312,7 +312,7 @@ namespace CalveDex
                                 }
                                 else if (nQueryServed > 0)
                                 {
-                                    sSUInfo = DeviceInfo(i, 1);
+                                    sSUInfo = DeviceInfo(i, EvrerixConst.m_cnIP);
 
                                     // Queries to a device
                                     EvrerixLog.LogEventSU("Query", "", sSUInfo);
@@ -325,14 +325,14 @@ namespace CalveDex
                                     // Records the send time so this device is not queried again.
                                     // It also stops the device from being counted in m_nQueryNo
                                     // when ChangeDeviceState or Remove runs later.
-                                    SetDeviceInfo(i, 7, nNowTime.ToString());
+                                    SetDeviceInfo(i, EvrerixConst.m_cnQuery, nNowTime.ToString());
                                     m_nQueryTime = nNowTime;
                                     m_nQueryNo--;
                                     nQueryServed--;
                                 }
                                 break;
 
-                            case 3: // present
+                            case EvrerixConst.m_cnPresent: // present
                                 nTime = ExpireTime(i);
 
                                 if (nTime <= nNowTime)
@@ -357,7 +357,7 @@ namespace CalveDex
                         if (bRemove)
                         {
                             int results = 0;
-                            string deviceID = DeviceInfo(i, 0);
+                            string deviceID = DeviceInfo(i, EvrerixConst.m_cnL2ID);
 
                             sqlDB = new ManagedSqliteClass();
                             sqlDB.deleteSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID));
@@ -414,7 +414,7 @@ namespace CalveDex
                 {
                     if (PowerUpEvent(i, false))
                     {
-                        oList.Add(DeviceInfo(i, 0));
+                        oList.Add(DeviceInfo(i, EvrerixConst.m_cnL2ID));
                     }
                 }
             }
@@ -439,7 +439,7 @@ namespace CalveDex
                     for (i = 0; i < aID.Count; i++)
                     {
                         // IDs with no record are skipped silently.
-                        nIndex = RecordID(aID[i], 0);
+                        nIndex = RecordID(aID[i], EvrerixConst.m_cnL2ID);
 
                         if (nIndex >= 0)
                         {
@@ -468,7 +468,7 @@ namespace CalveDex
 
                 lock (this)
                 {
-                    nIndex = RecordID(sName, 3);
+                    nIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                     if (nIndex >= 0)
                     {
@@ -542,7 +542,7 @@ namespace CalveDex
                 {
                     // Index bounds are checked under the lock, since Update may remove records
                     // between the caller's count and this call.
-                    nChangeTime = DeviceTime(nIndex, 5);
+                    nChangeTime = DeviceTime(nIndex, EvrerixConst.m_cnChange);
 
                     // Changes inside [min, max] are reported now. Changes after max are left for
                     // the next cycle, and changes before min are old news.
@@ -554,12 +554,12 @@ namespace CalveDex
                         }
                         else if (EvrerixLog.IsLoggingSU()) // nChangeTime > nRefTicksMax
                         {
-                            EvrerixLog.LogEventSU("Marked for next update cycle", DeviceInfo(nIndex, 0), DeviceInfo(nIndex, 1));
+                            EvrerixLog.LogEventSU("Marked for next update cycle", DeviceInfo(nIndex, EvrerixConst.m_cnL2ID), DeviceInfo(nIndex, EvrerixConst.m_cnIP));
                         }
                     }
 
-                    sID = DeviceInfo(nIndex, 0);
-                    sIP = DeviceInfo(nIndex, 1);
+                    sID = DeviceInfo(nIndex, EvrerixConst.m_cnL2ID);
+                    sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
 
                     // A name whose auth is still pending is hidden from watchers.
                     if (IsAuthPending(nIndex))
@@ -568,38 +568,38 @@ namespace CalveDex
                     }
                     else
                     {
-                        sName = DeviceInfo(nIndex, 3);
+                        sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                     }
 
-                    sTG = DeviceInfo(nIndex, 4);
+                    sTG = DeviceInfo(nIndex, EvrerixConst.m_cnTG);
 
                     // Returned codes: 0 not registered, 2 absent, 1 present, and 17 present with
                     // the power-up tag set.
                     switch (DeviceState(nIndex))
                     {
-                        case 0: // not registered
+                        case EvrerixConst.m_cnUnknown: // not registered
                             break;
 
-                        case 1: // absent
-                            bResult = 2;
+                        case EvrerixConst.m_cnAbsent: // absent
+                            bResult = EvrerixConst.m_cbAbsentSt;
                             break;
 
-                        case 2: // query pending
-                        case 3: // present
+                        case EvrerixConst.m_cnPending: // query pending
+                        case EvrerixConst.m_cnPresent: // present
                             if (ExpireTime(nIndex) > CurrentTime())
                             {
                                 if (PowerUpEvent(nIndex, false))
                                 {
-                                    bResult = 17;
+                                    bResult = EvrerixConst.m_cbPowerUpSt;
                                 }
                                 else
                                 {
-                                    bResult = 1;
+                                    bResult = EvrerixConst.m_cbPresentSt;
                                 }
                             }
                             else
                             {// registration has expired
-                                bResult = 2;
+                                bResult = EvrerixConst.m_cbAbsentSt;
                                 MarkAsAbsent(nIndex, false);
                             }
 
@@ -639,26 +639,26 @@ namespace CalveDex
                 // lookup misses and falls through to the users list below.
                 switch (bTag)
                 {
-                    case 10: // device ID
-                        nIndex = RecordID(sKey, 0);
+                    case EvrerixConst.m_cbIdTag: // device ID
+                        nIndex = RecordID(sKey, EvrerixConst.m_cnL2ID);
                         break;
 
-                    case 11: // device name
+                    case EvrerixConst.m_cbNameTag: // device name
                         if (EvrerixConst.RegAsDevice())
                         {
-                            nIndex = RecordID(sKey, 3);
+                            nIndex = RecordID(sKey, EvrerixConst.m_cnName);
                         }
                         break;
 
-                    case 12: // user name
+                    case EvrerixConst.m_cbUserTag: // user name
                         if (EvrerixConst.RegAsUser())
                         {
-                            nIndex = RecordID(sKey, 3);
+                            nIndex = RecordID(sKey, EvrerixConst.m_cnName);
                         }
                         break;
 
-                    case 13: // IP address
-                        nIndex = RecordID(sKey, 1);
+                    case EvrerixConst.m_cbIpTag: // IP address
+                        nIndex = RecordID(sKey, EvrerixConst.m_cnIP);
                         break;
                 }
 
@@ -681,8 +681,8 @@ namespace CalveDex
                     // key is echoed back as the name only when that list knows it.
                     switch (bTag)
                     {
-                        case 11: // device name
-                        case 12: // user name
+                        case EvrerixConst.m_cbNameTag: // device name
+                        case EvrerixConst.m_cbUserTag: // user name
                             if (m_oUsers != null)
                             {
                                 bResult = m_oUsers.StatusInfo(sKey, nRefTicksMin, nRefTicksMax, ref bChanged);
@@ -755,7 +755,7 @@ namespace CalveDex
 
                             if (nIndex >= 0)
                             {
-                                string sAccountName = DeviceInfo(nIndex, 3);
+                                string sAccountName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
 
                                 if (!string.IsNullOrEmpty(sAccountName))
                                 {
@@ -1016,7 +1016,7 @@ namespace CalveDex
 
                 lock (this)
                 {
-                    resultRecordID = RecordID(sID, 0);
+                    resultRecordID = RecordID(sID, EvrerixConst.m_cnL2ID);
 
                     // Auth results used here: 3 means a name is missing or already held by another
                     // device, 4 means rejected, and 2 means pending. The code treats 2 as the
@@ -1029,7 +1029,7 @@ namespace CalveDex
                         }
                         else
                         {   // device command, exist same user name with different device ???
-                            result2 = RecordID(sName4Auth, 3);
+                            result2 = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                             // For a device command, a name already bound to a different record is
                             // refused before any password check.
@@ -1062,7 +1062,7 @@ namespace CalveDex
                             {
                                 result = 4;
                             }
-                            else if (DeviceInfo(resultRecordID, 1) != sIP)
+                            else if (DeviceInfo(resultRecordID, EvrerixConst.m_cnIP) != sIP)
                             {
                                 result = 4;
                             }
@@ -1073,7 +1073,7 @@ namespace CalveDex
                                     result = 4;
                                 }
 
-                                sStoredName = DeviceInfo(resultRecordID, 3);
+                                sStoredName = DeviceInfo(resultRecordID, EvrerixConst.m_cnName);
 
                                 if (sStoredName.Length > 0)
                                 {   // currently registered device
@@ -1097,7 +1097,7 @@ namespace CalveDex
                         }
                         else
                         {   // device command
-                            if (DeviceInfo(resultRecordID, 1) != sIP)
+                            if (DeviceInfo(resultRecordID, EvrerixConst.m_cnIP) != sIP)
                             {   // IP address changed
                                 result2 = RecordID(sIP);
 
@@ -1108,16 +1108,16 @@ namespace CalveDex
                                     MarkAsAbsent(result2, true);
                                 }
 
-                                SetDeviceInfo(resultRecordID, 1, sIP);
+                                SetDeviceInfo(resultRecordID, EvrerixConst.m_cnIP, sIP);
 
                                 bSave = true;
                             }
 
-                            SetDeviceInfo(resultRecordID, 6, nEndTime.ToString());
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnExpire, nEndTime.ToString());
 
                             if (bPresent)
                             {// a subscriber can have several presence registrations
-                                if (DeviceState(resultRecordID) == 2)
+                                if (DeviceState(resultRecordID) == EvrerixConst.m_cnPending)
                                 {
                                     ChangeDeviceState(resultRecordID, true);
                                 }
@@ -1140,13 +1140,13 @@ namespace CalveDex
                                 bSave = true;
                             }
 
-                            SetDeviceInfo(resultRecordID, 2, bTypeCode.ToString("X2"));
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnType, bTypeCode.ToString("X2"));
                         }
 
                         if (sName4Auth.Length > 0 && EvrerixConst.IsAuthenticated(result))
                         {   // authenticated
                             // remove from active users
-                            result2 = RecordID(sName4Auth, 3);
+                            result2 = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                             // Authenticating a name on this device logs it off from any other
                             // device and sends that device a deregistration.
@@ -1155,12 +1155,12 @@ namespace CalveDex
                                 Logoff(result2, true);
                             }
 
-                            if (SetDeviceInfo(resultRecordID, 3, sName4Auth))
+                            if (SetDeviceInfo(resultRecordID, EvrerixConst.m_cnName, sName4Auth))
                             {
                                 bSave = true;
                             }
 
-                            if (SetDeviceInfo(resultRecordID, 8, result.ToString()))
+                            if (SetDeviceInfo(resultRecordID, EvrerixConst.m_cnAuth, result.ToString()))
                             {
                                 bSave = true;
 
@@ -1176,7 +1176,7 @@ namespace CalveDex
 
                         if (bSave)
                         {
-                            SetDeviceInfo(resultRecordID, 5, CurrentTime().ToString());
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnChange, CurrentTime().ToString());
 
                             m_bModified = true;
 
@@ -1233,7 +1233,7 @@ namespace CalveDex
                     {   // exist some user name in list more than once ???
                         // A name that is now present and not pending is dropped from the
                         // logged-off users list, so it is not counted twice.
-                        resultRecordID = RecordID(sName4Auth, 3);
+                        resultRecordID = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                         if (resultRecordID >= 0 && IsPresent(resultRecordID) && !IsAuthPending(resultRecordID))
                         {   // remove any duplicate registered user
@@ -1317,20 +1317,20 @@ namespace CalveDex
 
                 // Returns false when the device was already absent, unless the IP has to be
                 // cleared. The caller uses this to decide whether anything changed.
-                if (current == 1)
+                if (current == EvrerixConst.m_cnAbsent)
                 {// already absent
                     bResult = false;
                 }
                 else if (EvrerixConst.IsPresentState(current))
                 {   // set change time to now
-                    SetDeviceInfo(nIndex, 5, nNowTime.ToString());
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, nNowTime.ToString());
 
                     long nOldTime = ExpireTime(nIndex);
 
                     // set registration to expired
                     if (nOldTime > nNowTime)
                     {
-                        SetDeviceInfo(nIndex, 6, nNowTime.ToString());
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, nNowTime.ToString());
                     }
                 }
 
@@ -1340,7 +1340,7 @@ namespace CalveDex
 
                     if (EvrerixLog.IsLoggingSU())
                     {
-                        EvrerixLog.LogEventSU("Deactivation", DeviceInfo(nIndex, 0), DeviceInfo(nIndex, 1));
+                        EvrerixLog.LogEventSU("Deactivation", DeviceInfo(nIndex, EvrerixConst.m_cnL2ID), DeviceInfo(nIndex, EvrerixConst.m_cnIP));
                     }
                 }
 
@@ -1349,9 +1349,9 @@ namespace CalveDex
 
                 if (bResetIP)
                 {
-                    if (DeviceInfo(nIndex, 1).Length > 0)
+                    if (DeviceInfo(nIndex, EvrerixConst.m_cnIP).Length > 0)
                     {
-                        SetDeviceInfo(nIndex, 1, string.Empty);
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnIP, string.Empty);
                         bResult = true;
                     }
                 }
@@ -1375,7 +1375,7 @@ namespace CalveDex
             // auth code is 2.
             if (EvrerixConst.AuthRetry() && EvrerixSettings.AuthMode())
             {
-                if (DeviceInfo(nIndex, 8) == 2.ToString())
+                if (DeviceInfo(nIndex, EvrerixConst.m_cnAuth) == EvrerixConst.m_cnAuthPending.ToString())
                 {
                     return true;
                 }
@@ -1388,7 +1388,7 @@ namespace CalveDex
         {   // denied daemon
             if (nIndex >= 0 && IsAuthPending(nIndex))
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                 int nResult = 0;
 
                 if (sName.Length > 0)
@@ -1405,18 +1405,18 @@ namespace CalveDex
                         if (EvrerixConst.IsAuthenticated(nResult))
                         {   // verified, already logged off
                             m_oUsers.RemoveName(sName);
-                            SetDeviceInfo(nIndex, 5, CurrentTime().ToString());
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString());
                         }
                         else
                         {   // failed verification, device logoff
-                            string sIP = DeviceInfo(nIndex, 1);
+                            string sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
 
                             byte[] aMsgRsp = new Byte[3];
                             aMsgRsp[0] = 0x00;
                             aMsgRsp[1] = 0x01;
                             aMsgRsp[2] = 0x36;
 
-                            SetDeviceInfo(nIndex, 3, "");
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnName, "");
                             EvrerixARS.SendData(aMsgRsp, aMsgRsp.Length, sIP);
                         }
                     }
@@ -1425,7 +1425,7 @@ namespace CalveDex
                 // Stores the settled result, so IsAuthPending stops reporting this record.
                 if (nResult != 2)
                 {
-                    SetDeviceInfo(nIndex, 8, nResult.ToString());
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, nResult.ToString());
                     m_bModified = true;
                 }
             }
@@ -1435,14 +1435,14 @@ namespace CalveDex
         {
             if (nIndex >= 0 && IsAuthPending(nIndex))
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
 
                 // Clears the pending code and the held name, and forgets the stored credentials.
-                SetDeviceInfo(nIndex, 8, 0.ToString());
+                SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, EvrerixConst.m_cnAuthNone.ToString());
 
                 if (sName.Length > 0)
                 {
-                    SetDeviceInfo(nIndex, 3, "");
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnName, "");
                     m_oAuth.RemoveName(sName);
                 }
 
@@ -1458,7 +1458,7 @@ namespace CalveDex
         {
             if (EvrerixConst.AuthRetry() && EvrerixSettings.AuthMode() && sName.Length > 0)
             {
-                if (AuthCancel(RecordID(sName, 3)))
+                if (AuthCancel(RecordID(sName, EvrerixConst.m_cnName)))
                 {
                     return true;
                 }
@@ -1475,7 +1475,7 @@ namespace CalveDex
         /// <returns></returns>
         private bool PowerUpEvent(int nIndex, bool bReset)
         {// power-up event at the CA terminal
-            byte bTag = System.Convert.ToByte(DeviceInfo(nIndex, 2), 16);
+            byte bTag = System.Convert.ToByte(DeviceInfo(nIndex, EvrerixConst.m_cnType), 16);
 
             // The stored type is a two-digit hex string. Bits 0x60 equal to 0x20 mark power-up.
             // Resetting keeps only the low 5 bits. For example, "3A" becomes "1A".
@@ -1484,7 +1484,7 @@ namespace CalveDex
                 if (bReset)
                 {
                     bTag = (byte)(bTag & 0x1F);
-                    SetDeviceInfo(nIndex, 2, bTag.ToString("X2"));
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnType, bTag.ToString("X2"));
                 }
 
                 return true;
@@ -1504,7 +1504,7 @@ namespace CalveDex
         {
             if (sName.Length > 0)
             {
-                int nIndex = RecordID(sName, 3);
+                int nIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                 if (Logoff(nIndex, true))
                 {
@@ -1522,12 +1522,12 @@ namespace CalveDex
 
             if (nIndex >= 0)
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                 sIP = string.Empty;
 
                 if (bSendDereg)
                 {
-                    sIP = DeviceInfo(nIndex, 1);
+                    sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
                 }
 
                 if (sName.Length > 0)
@@ -1539,16 +1539,16 @@ namespace CalveDex
                         m_oUsers.AddName(sName, sIP);
                     }
 
-                    if (SetDeviceInfo(nIndex, 3, ""))
+                    if (SetDeviceInfo(nIndex, EvrerixConst.m_cnName, ""))
                     {
                         // The auth code is reset only when the name was actually cleared.
-                        SetDeviceInfo(nIndex, 8, 0.ToString());
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, EvrerixConst.m_cnAuthNone.ToString());
 
                         // The change time moves only when a deregistration goes out, so a silent
                         // logoff inside AddRec does not trigger its own watcher update.
                         if (bSendDereg)
                         {
-                            SetDeviceInfo(nIndex, 5, CurrentTime().ToString());
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString());
                         }
 
                         bResult = true;
@@ -1895,7 +1895,7 @@ namespace CalveDex
                     {
                         // A miss gives index -1, for which DeviceInfo returns whatever the store
                         // yields for that index.
-                        sID = DeviceInfo(RecordID(sIP), 0);
+                        sID = DeviceInfo(RecordID(sIP), EvrerixConst.m_cnL2ID);
                     }
                 }
 
@@ -1909,11 +1909,11 @@ namespace CalveDex
 
                     if (nIndex >= 0)
                     {
-                        sID = DeviceInfo(nIndex, 0);
+                        sID = DeviceInfo(nIndex, EvrerixConst.m_cnL2ID);
 
                         int nCurrent = DeviceState(nIndex);
 
-                        if (nCurrent == 2)
+                        if (nCurrent == EvrerixConst.m_cnPending)
                         {   // query pending
                             // This uses the raw clock rather than CurrentTime, so it can disagree
                             // with Update by up to the event-time lead.
@@ -1973,7 +1973,7 @@ namespace CalveDex
                 {
                     if (IsPresent(i))
                     {
-                        sName = DeviceInfo(i, 3);
+                        sName = DeviceInfo(i, EvrerixConst.m_cnName);
 
                         if (sName.Length > 0)
                         {
@@ -1998,7 +1998,7 @@ namespace CalveDex
 
         private int RecordID(string sIP)
         {
-            return RecordID(sIP, 1);
+            return RecordID(sIP, EvrerixConst.m_cnIP);
         }
 
         ///==========================================================
@@ -2081,16 +2081,16 @@ namespace CalveDex
 
         private int DeviceState(int nIndex)
         {
-            return System.Convert.ToInt32(DeviceInfo(nIndex, 9));
+            return System.Convert.ToInt32(DeviceInfo(nIndex, EvrerixConst.m_cnStatus));
         }
 
         private void ChangeDeviceState(int nIndex, bool bPresent)
         {
             // A query-pending device whose query was never sent is still counted in m_nQueryNo.
             // Leaving that state must uncount it, or the pending counter drifts upward.
-            if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
+            if (m_nQueryNo > 0 && DeviceState(nIndex) == EvrerixConst.m_cnPending)
             {
-                string sTemp = DeviceInfo(nIndex, 7);
+                string sTemp = DeviceInfo(nIndex, EvrerixConst.m_cnQuery);
                 if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
@@ -2099,11 +2099,11 @@ namespace CalveDex
 
             if (bPresent)
             {
-                SetDeviceInfo(nIndex, 9, 3.ToString());
+                SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnPresent.ToString());
                 return;
             }
 
-            SetDeviceInfo(nIndex, 9, 1.ToString());
+            SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnAbsent.ToString());
         }
 
         private bool IsPresent(int nIndex)
@@ -2119,9 +2119,9 @@ namespace CalveDex
         {
             switch (nTag)
             {
-                case 5:  // Change Time
-                case 6:  // Expire Time
-                case 7:  // Query Time
+                case EvrerixConst.m_cnChange:  // Change Time
+                case EvrerixConst.m_cnExpire:  // Expire Time
+                case EvrerixConst.m_cnQuery:  // Query Time
                     return System.Convert.ToInt64(DeviceInfo(nIndex, nTag));
 
                 default:
@@ -2131,7 +2131,7 @@ namespace CalveDex
 
         private long ExpireTime(int nIndex)
         {
-            return DeviceTime(nIndex, 6);
+            return DeviceTime(nIndex, EvrerixConst.m_cnExpire);
         }
 
         private void Add(string sID, string sIP, string sType, string sName, string sTG, string sStartTime, string sEndTime, string sAuth, bool bReg)
@@ -2156,9 +2156,9 @@ namespace CalveDex
         {
             // Same counter rule as in ChangeDeviceState: removing an unqueried pending device must
             // decrement m_nQueryNo before the record disappears.
-            if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
+            if (m_nQueryNo > 0 && DeviceState(nIndex) == EvrerixConst.m_cnPending)
             {
-                string sTemp = DeviceInfo(nIndex, 7);
+                string sTemp = DeviceInfo(nIndex, EvrerixConst.m_cnQuery);
                 if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
@@ -2313,7 +2313,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 3, sName))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnName, sName))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2326,7 +2326,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 5, CurrentTime().ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2340,7 +2340,7 @@ namespace CalveDex
             bool bResult = false;
             DateTime dtMaxEndTime = DateTime.MaxValue;
 
-            if (SetDeviceInfo(nIndex, 6, dtMaxEndTime.Ticks.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, dtMaxEndTime.Ticks.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2354,7 +2354,7 @@ namespace CalveDex
             bool bResult = false;
             long nCurrentTime = CurrentTime();
 
-            if (SetDeviceInfo(nIndex, 6, nCurrentTime.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, nCurrentTime.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2367,7 +2367,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 9, 3.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnPresent.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2380,7 +2380,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 9, 1.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnAbsent.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2434,7 +2434,7 @@ namespace CalveDex
 
             lock (this)
             {
-                int nRecd = RecordID(sDevID, 0);
+                int nRecd = RecordID(sDevID, EvrerixConst.m_cnL2ID);
                 if (nRecd >= 0)
                 {
                     ManagedSqliteClass sqlDB = new ManagedSqliteClass();
@@ -2445,12 +2445,12 @@ namespace CalveDex
 
                     if (sID != null && sIP != null)
                     {
-                        nChangeTime = DeviceTime(nRecd, 5);
+                        nChangeTime = DeviceTime(nRecd, EvrerixConst.m_cnChange);
                         sCsbkCapable = sqlDB.readSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(sID)).ToString();
                         Remove(nRecd);
 
                         // bNotify is false only for a never-registered (0) state.
-                        if (bStateSU == 0)
+                        if (bStateSU == EvrerixConst.m_cbUnknownSt)
                         {
                             bNotify = false;
                         }
@@ -2540,7 +2540,7 @@ namespace CalveDex
                     restDummyIndex = RecordID(sDevIP);
                     if (restDummyIndex >= 0)
                     {
-                        sAccountName = DeviceInfo(restDummyIndex, 3);
+                        sAccountName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                         if (!string.IsNullOrEmpty(sAccountName))
                         {
                             // Only the matching name is cleared. A different name on the same
@@ -2564,7 +2564,7 @@ namespace CalveDex
                 }
                 else
                 {
-                    restDummyIndex = RecordID(sName, 3);
+                    restDummyIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                     if (restDummyIndex >= 0)
                     {
@@ -2592,11 +2592,11 @@ namespace CalveDex
 
             lock (this)
             {
-                restDummyIndex = RecordID(sName, 3);
+                restDummyIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                 if (restDummyIndex >= 0)
                 {
-                    sStoredIP = DeviceInfo(restDummyIndex, 1);
+                    sStoredIP = DeviceInfo(restDummyIndex, EvrerixConst.m_cnIP);
 
                     // The name leaves any device at a different IP before being bound to this one,
                     // so a name sits on one device at most.
@@ -2630,7 +2630,7 @@ namespace CalveDex
                     }
                     else
                     {
-                        sDeviceName = DeviceInfo(restDummyIndex, 3);
+                        sDeviceName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                         // Rewrites the name and change time only when they differ, so a repeated
                         // login does not notify watchers.
                         if (sDeviceName != sName)
@@ -2658,7 +2658,7 @@ namespace CalveDex
                 restDummyIndex = RecordID(sDevIP);
                 if (restDummyIndex >= 0)
                 {
-                    sAccountName = DeviceInfo(restDummyIndex, 3);
+                    sAccountName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                     if (!string.IsNullOrEmpty(sAccountName))
                     {
                         bResult = UpdateUserName(restDummyIndex, "");

@@ -94,7 +94,7 @@ namespace CalveDex
 					int nIndex = m_aName.IndexOf(sName);
 					if (nIndex >= 0)
 					{
-						nStatus = 2; // at least
+						nStatus = EvrerixConst.m_cbAbsentSt; // at least
 						nTicks = Convert.ToInt64(m_aLogoffTime[nIndex]);
 						if ((nTicks >= nRefTicksMin))
 						{
@@ -140,7 +140,7 @@ namespace CalveDex
 					// that happens.
 					if (nIndex < m_aName.Count)
 					{
-						nStatus = 2; // at least
+						nStatus = EvrerixConst.m_cbAbsentSt; // at least
 						nTicks = Convert.ToInt64(m_aLogoffTime[nIndex]);
 						sName = m_aName[nIndex];
 						if ((nTicks >= nRefTicksMin) && (nTicks <= nRefTicksMax))
@@ -174,7 +174,7 @@ namespace CalveDex
 		* ========================================================= */
 		public bool HasIP(string sIP)
 		{
-			if (RecordID(sIP, 1) < 0)
+			if (RecordID(sIP, EvrerixConst.m_cnIP) < 0)
 			{
 				return false;
 			}
@@ -315,7 +315,7 @@ namespace CalveDex
 		* ========================================================= */
 		private int RecordID(string sName)
 		{
-			return RecordID(sName, 3);
+			return RecordID(sName, EvrerixConst.m_cnName);
 		} // RecordID
 
 		/* == RecordID ==
@@ -333,10 +333,10 @@ namespace CalveDex
 				{
 					switch (nTag)
 					{
-						case 3:                             // name
+						case EvrerixConst.m_cnName:         // name
 							nIndex = m_aName.IndexOf(sKey);
 							break;
-						case 1:                             // ip
+						case EvrerixConst.m_cnIP:           // ip
 							// Returns only the first row with this IP, even when AddName's log-off
 							// path left several rows sharing an IP.
 							nIndex = m_aIP.IndexOf(sKey);   // first entry location - probably a duplicate record...
