@@ -416,8 +416,8 @@ namespace CalveDex
                     {
                         EvrerixLog.LogEventWatcher(
                             "added", oWatcher.WatcherState(),
-                            oWatcher.WatcherInfo(2),
-                            oWatcher.WatcherInfo(3));
+                            oWatcher.WatcherInfo(EvrerixConst.m_cnDlgID),
+                            oWatcher.WatcherInfo(EvrerixConst.m_cnEndTime));
                     }
                     // return success
                     bAccepted = true;
@@ -437,8 +437,8 @@ namespace CalveDex
                 {
                     EvrerixLog.LogEventWatcher(
                         "removed", oWatcher.WatcherState(),
-                        oWatcher.WatcherInfo(2),
-                        oWatcher.WatcherInfo(3));
+                        oWatcher.WatcherInfo(EvrerixConst.m_cnDlgID),
+                        oWatcher.WatcherInfo(EvrerixConst.m_cnEndTime));
                 }
 
                 // release watcher

@@ -143,19 +143,19 @@ namespace CalveDex
                     for (int i = 0; i < oTableIn.Rows.Count; i++)
                     {
                         DataRow oRowIn = oTableIn.Rows[i];
-                        string sIP = oRowIn[EvrerixConst.ColumnWatcher(0)].ToString();
-                        string sPort = oRowIn[EvrerixConst.ColumnWatcher(1)].ToString();
-                        string sID = oRowIn[EvrerixConst.ColumnWatcher(2)].ToString();
-                        string sName = oRowIn[EvrerixConst.ColumnWatcher(3)].ToString();
-                        string sCPort = oRowIn[EvrerixConst.ColumnWatcher(4)].ToString();
-                        string sTGroup = oRowIn[EvrerixConst.ColumnWatcher(5)].ToString();
-                        string sSecret = oRowIn[EvrerixConst.ColumnWatcher(6)].ToString();
-                        string sLimits = oRowIn[EvrerixConst.ColumnWatcher(7)].ToString();
-                        string sLimitsTime = oRowIn[EvrerixConst.ColumnWatcher(8)].ToString();
-                        string sCsbkCapable = oRowIn[EvrerixConst.ColumnWatcher(9)].ToString();
+                        string sIP = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnWIP)].ToString();
+                        string sPort = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnPort)].ToString();
+                        string sDlgID = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnDlgID)].ToString();
+                        string sEndTime = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnEndTime)].ToString();
+                        string sPortTCP = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnPortTCP)].ToString();
+                        string sObjTag = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnObjTag)].ToString();
+                        string sObjects = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnObjects)].ToString();
+                        string sEvent = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnEvent)].ToString();
+                        string sState = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnWState)].ToString();
+                        string sCheckTime = oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnNotifyTime)].ToString();
                         // bool.Parse throws on a missing or malformed value. The catch then ends
                         // the whole load, and the rows after it are not read.
-                        bool bTls = bool.Parse(oRowIn[EvrerixConst.ColumnWatcher(10)].ToString());
+                        bool bTls = bool.Parse(oRowIn[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnSecure)].ToString());
                         // A row is loaded only when its TLS flag matches the current transmission
                         // mode. Rows that do not match are logged and skipped.
                         if(bTls && EvrerixSettings.TransmissionMode() == EvrerixConst.ETransMode.Clear)
@@ -163,8 +163,8 @@ namespace CalveDex
                             if (EvrerixLog.IsLoggingWatcher())
                             {
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" + 
-                                    (sCPort == "0" ? sPort : sCPort) + ":" +
-                                    sID + "] removed. Only TCP and UDP communication available.",
+                                    (sPortTCP == "0" ? sPort : sPortTCP) + ":" +
+                                    sDlgID + "] removed. Only TCP and UDP communication available.",
                                     PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
                         }
@@ -173,19 +173,19 @@ namespace CalveDex
                             if (EvrerixLog.IsLoggingWatcher())
                             {
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" + 
-                                    (sCPort == "0" ? sPort : sCPort) + ":" +
-                                    sID + "] removed. Only TLS communication available.",
+                                    (sPortTCP == "0" ? sPort : sPortTCP) + ":" +
+                                    sDlgID + "] removed. Only TLS communication available.",
                                     PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
                         }
-                        else if (sCPort != "0")
+                        else if (sPortTCP != "0")
                         {
                             // Ignore old ones on reload, do not break here
                             if (EvrerixLog.IsLoggingWatcher())
                             {
                                 EvrerixLog.TraceMessage("Watcher [" + sIP + ":" +
-                                    (sCPort == "0" ? sPort : sCPort) + ":" +
-                                    sID + "] removed. Do not load old reliable/SV2 subscription",
+                                    (sPortTCP == "0" ? sPort : sPortTCP) + ":" +
+                                    sDlgID + "] removed. Do not load old reliable/SV2 subscription",
                                     PNConfiguration.LoggerProvider.ILoggerProvider.ELogLevel.Info);
                             }
 
@@ -199,14 +199,14 @@ namespace CalveDex
                             EvrerixWatcher oWatcher = new EvrerixWatcher(
                                 sIP,
                                 nPort,
-                                sID,
-                                sName,
-                                sCPort,
-                                sTGroup,
-                                sSecret,
-                                sLimits,
-                                sLimitsTime,
-                                sCsbkCapable,
+                                sDlgID,
+                                sEndTime,
+                                sPortTCP,
+                                sObjTag,
+                                sObjects,
+                                sEvent,
+                                sState,
+                                sCheckTime,
                                 bTls);
                             if (oWatcher.IsAccepted())
                             {
@@ -219,7 +219,7 @@ namespace CalveDex
                                     break;
                                 }
                                 // log event
-                                EvrerixLog.LogEventWatcher("loaded", oWatcher.WatcherState(), sID, sName);
+                                EvrerixLog.LogEventWatcher("loaded", oWatcher.WatcherState(), sDlgID, sEndTime);
                             }
                             oWatcher = null;
                         }
@@ -273,17 +273,17 @@ namespace CalveDex
                         && false == oWatcher.IsConfirmed())
                     {
                         DataRow oRowOut = oTableOut.NewRow();
-                        oRowOut[EvrerixConst.ColumnWatcher(0)] = oWatcher.WatcherInfo(0);
-                        oRowOut[EvrerixConst.ColumnWatcher(1)] = oWatcher.WatcherInfo(1);
-                        oRowOut[EvrerixConst.ColumnWatcher(2)] = oWatcher.WatcherInfo(2);
-                        oRowOut[EvrerixConst.ColumnWatcher(3)] = oWatcher.WatcherInfo(3);
-                        oRowOut[EvrerixConst.ColumnWatcher(4)] = oWatcher.WatcherInfo(4);
-                        oRowOut[EvrerixConst.ColumnWatcher(5)] = oWatcher.WatcherInfo(5);
-                        oRowOut[EvrerixConst.ColumnWatcher(6)] = oWatcher.WatcherInfo(6);
-                        oRowOut[EvrerixConst.ColumnWatcher(7)] = oWatcher.WatcherInfo(7);
-                        oRowOut[EvrerixConst.ColumnWatcher(8)] = oWatcher.WatcherInfo(8);
-                        oRowOut[EvrerixConst.ColumnWatcher(9)] = oWatcher.WatcherInfo(9);
-                        oRowOut[EvrerixConst.ColumnWatcher(10)] = oWatcher.WatcherInfo(10);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnWIP)] = oWatcher.WatcherInfo(EvrerixConst.m_cnWIP);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnPort)] = oWatcher.WatcherInfo(EvrerixConst.m_cnPort);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnDlgID)] = oWatcher.WatcherInfo(EvrerixConst.m_cnDlgID);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnEndTime)] = oWatcher.WatcherInfo(EvrerixConst.m_cnEndTime);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnPortTCP)] = oWatcher.WatcherInfo(EvrerixConst.m_cnPortTCP);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnObjTag)] = oWatcher.WatcherInfo(EvrerixConst.m_cnObjTag);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnObjects)] = oWatcher.WatcherInfo(EvrerixConst.m_cnObjects);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnEvent)] = oWatcher.WatcherInfo(EvrerixConst.m_cnEvent);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnWState)] = oWatcher.WatcherInfo(EvrerixConst.m_cnWState);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnNotifyTime)] = oWatcher.WatcherInfo(EvrerixConst.m_cnNotifyTime);
+                        oRowOut[EvrerixConst.ColumnWatcher(EvrerixConst.m_cnSecure)] = oWatcher.WatcherInfo(EvrerixConst.m_cnSecure);
                         
                         oTableOut.Rows.Add(oRowOut);
                     }
