@@ -359,7 +359,7 @@ namespace CalveDex
                         EvrerixLog.Info($"SendNotification2Watcher: WatcherConn lock start");
 
                     int nOffset = 0;
-                    byte[] aResponse = new byte[256];
+                    byte[] aResponse = new byte[EvrerixConst.m_cnDataBuffer];
 
                     aResponse[nOffset] = bMsgID;
                     nOffset++;

@@ -55,7 +55,7 @@ namespace CalveDex
             int nLen = 0;
             // The buffer has a fixed 256 bytes and nothing checks the total length against it.
             // Length holds the bytes actually used.
-            m_pData = new byte[256];
+            m_pData = new byte[EvrerixConst.m_cnDataBuffer];
 
             m_pData[0] = (byte)MessageID.ACTIVITY_NOTIFICATIOAN_NEW;
 
@@ -311,7 +311,7 @@ namespace CalveDex
         {
             int nLen = 0;
 
-            byte[] pData = new byte[256];
+            byte[] pData = new byte[EvrerixConst.m_cnDataBuffer];
 
             pData[nLen] = (byte)MessageID.QUERY_RADIO_ACTIVITY_RESPONSE;
             nLen++;
