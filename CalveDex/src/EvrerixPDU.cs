@@ -55,7 +55,7 @@ namespace CalveDex
             int nLen = 0;
             // The buffer has a fixed 256 bytes and nothing checks the total length against it.
             // Length holds the bytes actually used.
-            m_pData = new byte[256];
+            m_pData = new byte[EvrerixConst.m_cnDataBuffer];
 
             m_pData[0] = (byte)MessageID.ACTIVITY_NOTIFICATION_NEW;
 
@@ -167,8 +167,7 @@ namespace CalveDex
 
        private bool checkPara(string sDeviceIP)
         {
-            bool b = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return b;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
 
         }
         public void ParseUpdateMessage()
@@ -181,7 +180,7 @@ namespace CalveDex
             if (tlvs.Count != 0)
             {
                
-                FentevexTLV tlv = (FentevexTLV)tlvs[0];
+                FentevexTLV tlv = tlvs[0];
                 if (tlv.Type == (byte)MOTTLVType.DEVICE_IP)
                 {
                     deviceIP = (string)tlv.Value;
@@ -258,8 +257,7 @@ namespace CalveDex
 
         private bool checkPara(string sDeviceIP)
         {
-            bool b = EvrerixUtil.validateIPAddr(sDeviceIP);
-            return b;
+            return EvrerixUtil.validateIPAddr(sDeviceIP);
 
         }
 
@@ -277,7 +275,7 @@ namespace CalveDex
             if (tlvs.Count != 0)
             {
                
-                FentevexTLV tlv = (FentevexTLV)tlvs[0];
+                FentevexTLV tlv = tlvs[0];
                 if (tlv.Type == (byte)MOTTLVType.DEVICE_IP)
                 {
                     deviceIP = (string)tlv.Value;
@@ -313,7 +311,7 @@ namespace CalveDex
         {
             int nLen = 0;
 
-            byte[] pData = new byte[256];
+            byte[] pData = new byte[EvrerixConst.m_cnDataBuffer];
 
             pData[nLen] = (byte)MessageID.QUERY_RADIO_ACTIVITY_RESPONSE;
             nLen++;

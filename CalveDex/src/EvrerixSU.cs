@@ -31,7 +31,7 @@ namespace CalveDex
 
             // Devices already in query-pending state when the file loads seed the count of queries
             // still to send.
-            nNoSU = m_oFileDB.DeviceCount(2);
+            nNoSU = m_oFileDB.DeviceCount(EvrerixConst.m_cnPending);
 
             if (EvrerixSettings.QueryMode())
             {
@@ -81,9 +81,7 @@ namespace CalveDex
         {
             // Never earlier than the newest event timestamp seen, so expiry checks do not run
             // behind a message's own time when the local clock lags.
-            long nNowTime = Math.Max(EvrerixUtil.NowTicks(), m_nEventTime);
-
-            return nNowTime;
+            return Math.Max(EvrerixUtil.NowTicks(), m_nEventTime);
         }
 
         private void UpdateTime(long nEventTime)
@@ -125,7 +123,7 @@ namespace CalveDex
                         // not; after Dispose there are none.
                         if (m_oFileDB != null)
                         {
-                            nResult = m_oFileDB.DeviceCount(2);
+                            nResult = m_oFileDB.DeviceCount(EvrerixConst.m_cnPending);
                         }
                     }
                 }
@@ -200,10 +198,10 @@ namespace CalveDex
         /// <summary>
         /// Update the SU and corresponding subscriber status
         /// </summary>   
-        /// <param name="m_oWatchers">Instance of EvrerixWatchers to notify of removed SUs</param>      
+        /// <param name="oWatchers">Instance of EvrerixWatchers to notify of removed SUs</param>      
         /// <returns>true - SU database has been modified,false - SU database has NOT been modified</returns>
         ///==========================================================
-        public bool Update(EvrerixWatchers m_oWatchers)
+        public bool Update(EvrerixWatchers oWatchers)
         {// update user list
             int nDevCount = DeviceCountEx();
             bool bModified = false;
@@ -279,8 +277,8 @@ namespace CalveDex
 
                         switch (DeviceState(i))  // current state
                         {
-                            case 0: // not registered
-                            case 1: // absent
+                            case EvrerixConst.m_cnUnknown: // not registered
+                            case EvrerixConst.m_cnAbsent: // absent
                                 if (nPersistTime > 0)
                                 {
                                     nTime = ExpireTime(i);
@@ -292,7 +290,7 @@ namespace CalveDex
                                 }
                                 break;
 
-                            case 2: // query pending
+                            case EvrerixConst.m_cnPending: // query pending
                                 nTime = ExpireTime(i);
 
                                 if (nTime <= nNowTime)
@@ -301,13 +299,11 @@ namespace CalveDex
                                     break;
                                 }
 
-                                nTime = DeviceTime(i, 7);
-                                long tempLong = nTime;
-                                DateTime tempDate = DateTime.MinValue;
+                                nTime = DeviceTime(i, EvrerixConst.m_cnQuery);
                                 // A stored query time above DateTime.MinValue ticks (0) means a
                                 // query was already sent. Only then does the QueryTimeout window
                                 // apply.
-                                if (tempLong > tempDate.Ticks)
+                                if (nTime > DateTime.MinValue.Ticks)
                                 {// query already sent
                                     if (nTime <= nRefTime)
                                     {// pending query timeout
@@ -316,7 +312,7 @@ namespace CalveDex
                                 }
                                 else if (nQueryServed > 0)
                                 {
-                                    sSUInfo = DeviceInfo(i, 1);
+                                    sSUInfo = DeviceInfo(i, EvrerixConst.m_cnIP);
 
                                     // Queries to a device
                                     EvrerixLog.LogEventSU("Query", "", sSUInfo);
@@ -329,14 +325,14 @@ namespace CalveDex
                                     // Records the send time so this device is not queried again.
                                     // It also stops the device from being counted in m_nQueryNo
                                     // when ChangeDeviceState or Remove runs later.
-                                    SetDeviceInfo(i, 7, nNowTime.ToString());
+                                    SetDeviceInfo(i, EvrerixConst.m_cnQuery, nNowTime.ToString());
                                     m_nQueryTime = nNowTime;
                                     m_nQueryNo--;
                                     nQueryServed--;
                                 }
                                 break;
 
-                            case 3: // present
+                            case EvrerixConst.m_cnPresent: // present
                                 nTime = ExpireTime(i);
 
                                 if (nTime <= nNowTime)
@@ -361,19 +357,19 @@ namespace CalveDex
                         if (bRemove)
                         {
                             int results = 0;
-                            string deviceID1 = DeviceInfo(i, 0);
+                            string deviceID = DeviceInfo(i, EvrerixConst.m_cnL2ID);
 
                             sqlDB = new ManagedSqliteClass();
-                            sqlDB.deleteSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID1));
-                            results = sqlDB.deleteSqlInfo(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID1));
+                            sqlDB.deleteSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID));
+                            results = sqlDB.deleteSqlInfo(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(deviceID));
 
                             Remove(i);
 
                             // Only IDs whose row was confirmed deleted in SQLite are reported to
                             // watchers. The in-memory record is removed either way.
-                            if (System.Convert.ToString(results) == deviceID1)
+                            if (System.Convert.ToString(results) == deviceID)
                             {
-                                removeCollection.Add(deviceID1);
+                                removeCollection.Add(deviceID);
                             }
                         }
 
@@ -393,7 +389,7 @@ namespace CalveDex
                 // while this object is locked.
                 foreach (string strID in removeCollection)
                 {
-                    m_oWatchers.Notify(strID, false, null);
+                    oWatchers.Notify(strID, false, null);
                 }
 
                 aMsgQuery = null;
@@ -418,7 +414,7 @@ namespace CalveDex
                 {
                     if (PowerUpEvent(i, false))
                     {
-                        oList.Add(DeviceInfo(i, 0));
+                        oList.Add(DeviceInfo(i, EvrerixConst.m_cnL2ID));
                     }
                 }
             }
@@ -443,7 +439,7 @@ namespace CalveDex
                     for (i = 0; i < aID.Count; i++)
                     {
                         // IDs with no record are skipped silently.
-                        nIndex = RecordID(aID[i], 0);
+                        nIndex = RecordID(aID[i], EvrerixConst.m_cnL2ID);
 
                         if (nIndex >= 0)
                         {
@@ -472,7 +468,7 @@ namespace CalveDex
 
                 lock (this)
                 {
-                    nIndex = RecordID(sName, 3);
+                    nIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                     if (nIndex >= 0)
                     {
@@ -546,7 +542,7 @@ namespace CalveDex
                 {
                     // Index bounds are checked under the lock, since Update may remove records
                     // between the caller's count and this call.
-                    nChangeTime = DeviceTime(nIndex, 5);
+                    nChangeTime = DeviceTime(nIndex, EvrerixConst.m_cnChange);
 
                     // Changes inside [min, max] are reported now. Changes after max are left for
                     // the next cycle, and changes before min are old news.
@@ -558,12 +554,12 @@ namespace CalveDex
                         }
                         else if (EvrerixLog.IsLoggingSU()) // nChangeTime > nRefTicksMax
                         {
-                            EvrerixLog.LogEventSU("Marked for next update cycle", DeviceInfo(nIndex, 0), DeviceInfo(nIndex, 1));
+                            EvrerixLog.LogEventSU("Marked for next update cycle", DeviceInfo(nIndex, EvrerixConst.m_cnL2ID), DeviceInfo(nIndex, EvrerixConst.m_cnIP));
                         }
                     }
 
-                    sID = DeviceInfo(nIndex, 0);
-                    sIP = DeviceInfo(nIndex, 1);
+                    sID = DeviceInfo(nIndex, EvrerixConst.m_cnL2ID);
+                    sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
 
                     // A name whose auth is still pending is hidden from watchers.
                     if (IsAuthPending(nIndex))
@@ -572,38 +568,38 @@ namespace CalveDex
                     }
                     else
                     {
-                        sName = DeviceInfo(nIndex, 3);
+                        sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                     }
 
-                    sTG = DeviceInfo(nIndex, 4);
+                    sTG = DeviceInfo(nIndex, EvrerixConst.m_cnTG);
 
                     // Returned codes: 0 not registered, 2 absent, 1 present, and 17 present with
                     // the power-up tag set.
                     switch (DeviceState(nIndex))
                     {
-                        case 0: // not registered
+                        case EvrerixConst.m_cnUnknown: // not registered
                             break;
 
-                        case 1: // absent
-                            bResult = 2;
+                        case EvrerixConst.m_cnAbsent: // absent
+                            bResult = EvrerixConst.m_cbAbsentSt;
                             break;
 
-                        case 2: // query pending
-                        case 3: // present
+                        case EvrerixConst.m_cnPending: // query pending
+                        case EvrerixConst.m_cnPresent: // present
                             if (ExpireTime(nIndex) > CurrentTime())
                             {
                                 if (PowerUpEvent(nIndex, false))
                                 {
-                                    bResult = 17;
+                                    bResult = EvrerixConst.m_cbPowerUpSt;
                                 }
                                 else
                                 {
-                                    bResult = 1;
+                                    bResult = EvrerixConst.m_cbPresentSt;
                                 }
                             }
                             else
                             {// registration has expired
-                                bResult = 2;
+                                bResult = EvrerixConst.m_cbAbsentSt;
                                 MarkAsAbsent(nIndex, false);
                             }
 
@@ -643,26 +639,26 @@ namespace CalveDex
                 // lookup misses and falls through to the users list below.
                 switch (bTag)
                 {
-                    case 10: // device ID
-                        nIndex = RecordID(sKey, 0);
+                    case EvrerixConst.m_cbIdTag: // device ID
+                        nIndex = RecordID(sKey, EvrerixConst.m_cnL2ID);
                         break;
 
-                    case 11: // device name
+                    case EvrerixConst.m_cbNameTag: // device name
                         if (EvrerixConst.RegAsDevice())
                         {
-                            nIndex = RecordID(sKey, 3);
+                            nIndex = RecordID(sKey, EvrerixConst.m_cnName);
                         }
                         break;
 
-                    case 12: // user name
+                    case EvrerixConst.m_cbUserTag: // user name
                         if (EvrerixConst.RegAsUser())
                         {
-                            nIndex = RecordID(sKey, 3);
+                            nIndex = RecordID(sKey, EvrerixConst.m_cnName);
                         }
                         break;
 
-                    case 13: // IP address
-                        nIndex = RecordID(sKey, 1);
+                    case EvrerixConst.m_cbIpTag: // IP address
+                        nIndex = RecordID(sKey, EvrerixConst.m_cnIP);
                         break;
                 }
 
@@ -685,8 +681,8 @@ namespace CalveDex
                     // key is echoed back as the name only when that list knows it.
                     switch (bTag)
                     {
-                        case 11: // device name
-                        case 12: // user name
+                        case EvrerixConst.m_cbNameTag: // device name
+                        case EvrerixConst.m_cbUserTag: // user name
                             if (m_oUsers != null)
                             {
                                 bResult = m_oUsers.StatusInfo(sKey, nRefTicksMin, nRefTicksMax, ref bChanged);
@@ -759,12 +755,12 @@ namespace CalveDex
 
                             if (nIndex >= 0)
                             {
-                                string sAccountName = DeviceInfo(nIndex, 3);
+                                string sAccountName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
 
                                 if (!string.IsNullOrEmpty(sAccountName))
                                 {
                                     UpdateUserName(nIndex, "");
-                                    UpdateChangTime(nIndex);
+                                    UpdateChangeTime(nIndex);
                                     result = 0;
                                 }
                             }
@@ -1020,7 +1016,7 @@ namespace CalveDex
 
                 lock (this)
                 {
-                    resultRecordID = RecordID(sID, 0);
+                    resultRecordID = RecordID(sID, EvrerixConst.m_cnL2ID);
 
                     // Auth results used here: 3 means a name is missing or already held by another
                     // device, 4 means rejected, and 2 means pending. The code treats 2 as the
@@ -1033,7 +1029,7 @@ namespace CalveDex
                         }
                         else
                         {   // device command, exist same user name with different device ???
-                            result2 = RecordID(sName4Auth, 3);
+                            result2 = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                             // For a device command, a name already bound to a different record is
                             // refused before any password check.
@@ -1066,7 +1062,7 @@ namespace CalveDex
                             {
                                 result = 4;
                             }
-                            else if (DeviceInfo(resultRecordID, 1) != sIP)
+                            else if (DeviceInfo(resultRecordID, EvrerixConst.m_cnIP) != sIP)
                             {
                                 result = 4;
                             }
@@ -1077,7 +1073,7 @@ namespace CalveDex
                                     result = 4;
                                 }
 
-                                sStoredName = DeviceInfo(resultRecordID, 3);
+                                sStoredName = DeviceInfo(resultRecordID, EvrerixConst.m_cnName);
 
                                 if (sStoredName.Length > 0)
                                 {   // currently registered device
@@ -1101,7 +1097,7 @@ namespace CalveDex
                         }
                         else
                         {   // device command
-                            if (DeviceInfo(resultRecordID, 1) != sIP)
+                            if (DeviceInfo(resultRecordID, EvrerixConst.m_cnIP) != sIP)
                             {   // IP address changed
                                 result2 = RecordID(sIP);
 
@@ -1112,16 +1108,16 @@ namespace CalveDex
                                     MarkAsAbsent(result2, true);
                                 }
 
-                                SetDeviceInfo(resultRecordID, 1, sIP);
+                                SetDeviceInfo(resultRecordID, EvrerixConst.m_cnIP, sIP);
 
                                 bSave = true;
                             }
 
-                            SetDeviceInfo(resultRecordID, 6, nEndTime.ToString());
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnExpire, nEndTime.ToString());
 
                             if (bPresent)
                             {// a subscriber can have several presence registrations
-                                if (DeviceState(resultRecordID) == 2)
+                                if (DeviceState(resultRecordID) == EvrerixConst.m_cnPending)
                                 {
                                     ChangeDeviceState(resultRecordID, true);
                                 }
@@ -1144,13 +1140,13 @@ namespace CalveDex
                                 bSave = true;
                             }
 
-                            SetDeviceInfo(resultRecordID, 2, bTypeCode.ToString("X2"));
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnType, bTypeCode.ToString("X2"));
                         }
 
                         if (sName4Auth.Length > 0 && EvrerixConst.IsAuthenticated(result))
                         {   // authenticated
                             // remove from active users
-                            result2 = RecordID(sName4Auth, 3);
+                            result2 = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                             // Authenticating a name on this device logs it off from any other
                             // device and sends that device a deregistration.
@@ -1159,12 +1155,12 @@ namespace CalveDex
                                 Logoff(result2, true);
                             }
 
-                            if (SetDeviceInfo(resultRecordID, 3, sName4Auth))
+                            if (SetDeviceInfo(resultRecordID, EvrerixConst.m_cnName, sName4Auth))
                             {
                                 bSave = true;
                             }
 
-                            if (SetDeviceInfo(resultRecordID, 8, result.ToString()))
+                            if (SetDeviceInfo(resultRecordID, EvrerixConst.m_cnAuth, result.ToString()))
                             {
                                 bSave = true;
 
@@ -1180,7 +1176,7 @@ namespace CalveDex
 
                         if (bSave)
                         {
-                            SetDeviceInfo(resultRecordID, 5, CurrentTime().ToString());
+                            SetDeviceInfo(resultRecordID, EvrerixConst.m_cnChange, CurrentTime().ToString());
 
                             m_bModified = true;
 
@@ -1237,7 +1233,7 @@ namespace CalveDex
                     {   // exist some user name in list more than once ???
                         // A name that is now present and not pending is dropped from the
                         // logged-off users list, so it is not counted twice.
-                        resultRecordID = RecordID(sName4Auth, 3);
+                        resultRecordID = RecordID(sName4Auth, EvrerixConst.m_cnName);
 
                         if (resultRecordID >= 0 && IsPresent(resultRecordID) && !IsAuthPending(resultRecordID))
                         {   // remove any duplicate registered user
@@ -1321,20 +1317,20 @@ namespace CalveDex
 
                 // Returns false when the device was already absent, unless the IP has to be
                 // cleared. The caller uses this to decide whether anything changed.
-                if (current == 1)
+                if (current == EvrerixConst.m_cnAbsent)
                 {// already absent
                     bResult = false;
                 }
                 else if (EvrerixConst.IsPresentState(current))
                 {   // set change time to now
-                    SetDeviceInfo(nIndex, 5, nNowTime.ToString());
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, nNowTime.ToString());
 
                     long nOldTime = ExpireTime(nIndex);
 
                     // set registration to expired
                     if (nOldTime > nNowTime)
                     {
-                        SetDeviceInfo(nIndex, 6, nNowTime.ToString());
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, nNowTime.ToString());
                     }
                 }
 
@@ -1344,7 +1340,7 @@ namespace CalveDex
 
                     if (EvrerixLog.IsLoggingSU())
                     {
-                        EvrerixLog.LogEventSU("Deactivation", DeviceInfo(nIndex, 0), DeviceInfo(nIndex, 1));
+                        EvrerixLog.LogEventSU("Deactivation", DeviceInfo(nIndex, EvrerixConst.m_cnL2ID), DeviceInfo(nIndex, EvrerixConst.m_cnIP));
                     }
                 }
 
@@ -1353,9 +1349,9 @@ namespace CalveDex
 
                 if (bResetIP)
                 {
-                    if (DeviceInfo(nIndex, 1).Length > 0)
+                    if (DeviceInfo(nIndex, EvrerixConst.m_cnIP).Length > 0)
                     {
-                        SetDeviceInfo(nIndex, 1, string.Empty);
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnIP, string.Empty);
                         bResult = true;
                     }
                 }
@@ -1379,7 +1375,7 @@ namespace CalveDex
             // auth code is 2.
             if (EvrerixConst.AuthRetry() && EvrerixSettings.AuthMode())
             {
-                if (DeviceInfo(nIndex, 8) == 2.ToString())
+                if (DeviceInfo(nIndex, EvrerixConst.m_cnAuth) == EvrerixConst.m_cnAuthPending.ToString())
                 {
                     return true;
                 }
@@ -1392,7 +1388,7 @@ namespace CalveDex
         {   // denied daemon
             if (nIndex >= 0 && IsAuthPending(nIndex))
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                 int nResult = 0;
 
                 if (sName.Length > 0)
@@ -1409,18 +1405,18 @@ namespace CalveDex
                         if (EvrerixConst.IsAuthenticated(nResult))
                         {   // verified, already logged off
                             m_oUsers.RemoveName(sName);
-                            SetDeviceInfo(nIndex, 5, CurrentTime().ToString());
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString());
                         }
                         else
                         {   // failed verification, device logoff
-                            string sIP = DeviceInfo(nIndex, 1);
+                            string sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
 
                             byte[] aMsgRsp = new Byte[3];
                             aMsgRsp[0] = 0x00;
                             aMsgRsp[1] = 0x01;
                             aMsgRsp[2] = 0x36;
 
-                            SetDeviceInfo(nIndex, 3, "");
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnName, "");
                             EvrerixARS.SendData(aMsgRsp, aMsgRsp.Length, sIP);
                         }
                     }
@@ -1429,7 +1425,7 @@ namespace CalveDex
                 // Stores the settled result, so IsAuthPending stops reporting this record.
                 if (nResult != 2)
                 {
-                    SetDeviceInfo(nIndex, 8, nResult.ToString());
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, nResult.ToString());
                     m_bModified = true;
                 }
             }
@@ -1439,14 +1435,14 @@ namespace CalveDex
         {
             if (nIndex >= 0 && IsAuthPending(nIndex))
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
 
                 // Clears the pending code and the held name, and forgets the stored credentials.
-                SetDeviceInfo(nIndex, 8, 0.ToString());
+                SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, EvrerixConst.m_cnAuthNone.ToString());
 
                 if (sName.Length > 0)
                 {
-                    SetDeviceInfo(nIndex, 3, "");
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnName, "");
                     m_oAuth.RemoveName(sName);
                 }
 
@@ -1462,7 +1458,7 @@ namespace CalveDex
         {
             if (EvrerixConst.AuthRetry() && EvrerixSettings.AuthMode() && sName.Length > 0)
             {
-                if (AuthCancel(RecordID(sName, 3)))
+                if (AuthCancel(RecordID(sName, EvrerixConst.m_cnName)))
                 {
                     return true;
                 }
@@ -1479,7 +1475,7 @@ namespace CalveDex
         /// <returns></returns>
         private bool PowerUpEvent(int nIndex, bool bReset)
         {// power-up event at the CA terminal
-            byte bTag = System.Convert.ToByte(DeviceInfo(nIndex, 2), 16);
+            byte bTag = System.Convert.ToByte(DeviceInfo(nIndex, EvrerixConst.m_cnType), 16);
 
             // The stored type is a two-digit hex string. Bits 0x60 equal to 0x20 mark power-up.
             // Resetting keeps only the low 5 bits. For example, "3A" becomes "1A".
@@ -1488,7 +1484,7 @@ namespace CalveDex
                 if (bReset)
                 {
                     bTag = (byte)(bTag & 0x1F);
-                    SetDeviceInfo(nIndex, 2, bTag.ToString("X2"));
+                    SetDeviceInfo(nIndex, EvrerixConst.m_cnType, bTag.ToString("X2"));
                 }
 
                 return true;
@@ -1508,7 +1504,7 @@ namespace CalveDex
         {
             if (sName.Length > 0)
             {
-                int nIndex = RecordID(sName, 3);
+                int nIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                 if (Logoff(nIndex, true))
                 {
@@ -1526,12 +1522,12 @@ namespace CalveDex
 
             if (nIndex >= 0)
             {
-                string sName = DeviceInfo(nIndex, 3);
+                string sName = DeviceInfo(nIndex, EvrerixConst.m_cnName);
                 sIP = string.Empty;
 
                 if (bSendDereg)
                 {
-                    sIP = DeviceInfo(nIndex, 1);
+                    sIP = DeviceInfo(nIndex, EvrerixConst.m_cnIP);
                 }
 
                 if (sName.Length > 0)
@@ -1543,16 +1539,16 @@ namespace CalveDex
                         m_oUsers.AddName(sName, sIP);
                     }
 
-                    if (SetDeviceInfo(nIndex, 3, ""))
+                    if (SetDeviceInfo(nIndex, EvrerixConst.m_cnName, ""))
                     {
                         // The auth code is reset only when the name was actually cleared.
-                        SetDeviceInfo(nIndex, 8, 0.ToString());
+                        SetDeviceInfo(nIndex, EvrerixConst.m_cnAuth, EvrerixConst.m_cnAuthNone.ToString());
 
                         // The change time moves only when a deregistration goes out, so a silent
                         // logoff inside AddRec does not trigger its own watcher update.
                         if (bSendDereg)
                         {
-                            SetDeviceInfo(nIndex, 5, CurrentTime().ToString());
+                            SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString());
                         }
 
                         bResult = true;
@@ -1718,11 +1714,11 @@ namespace CalveDex
                 else
                 {
                     #region Device Reg Resp
-                    byte b = (byte)(bEncMode & 0x60);
+                    byte bTagED = (byte)(bEncMode & 0x60);
 
                     // Requests with neither tag bit set always get the short 4-byte reply,
                     // whatever the auth result was.
-                    if (nResult >= 0 && b == 0)
+                    if (nResult >= 0 && bTagED == 0)
                     {   // registration request without user name
                         aMsgRsp[2] = 0xBF;
                         aMsgRsp[3] = System.Convert.ToByte(nRegInterval);
@@ -1899,7 +1895,7 @@ namespace CalveDex
                     {
                         // A miss gives index -1, for which DeviceInfo returns whatever the store
                         // yields for that index.
-                        sID = DeviceInfo(RecordID(sIP), 0);
+                        sID = DeviceInfo(RecordID(sIP), EvrerixConst.m_cnL2ID);
                     }
                 }
 
@@ -1913,11 +1909,11 @@ namespace CalveDex
 
                     if (nIndex >= 0)
                     {
-                        sID = DeviceInfo(nIndex, 0);
+                        sID = DeviceInfo(nIndex, EvrerixConst.m_cnL2ID);
 
                         int nCurrent = DeviceState(nIndex);
 
-                        if (nCurrent == 2)
+                        if (nCurrent == EvrerixConst.m_cnPending)
                         {   // query pending
                             // This uses the raw clock rather than CurrentTime, so it can disagree
                             // with Update by up to the event-time lead.
@@ -1977,7 +1973,7 @@ namespace CalveDex
                 {
                     if (IsPresent(i))
                     {
-                        sName = DeviceInfo(i, 3);
+                        sName = DeviceInfo(i, EvrerixConst.m_cnName);
 
                         if (sName.Length > 0)
                         {
@@ -2002,7 +1998,7 @@ namespace CalveDex
 
         private int RecordID(string sIP)
         {
-            return RecordID(sIP, 1);
+            return RecordID(sIP, EvrerixConst.m_cnIP);
         }
 
         ///==========================================================
@@ -2085,20 +2081,17 @@ namespace CalveDex
 
         private int DeviceState(int nIndex)
         {
-            int nResult = System.Convert.ToInt32(DeviceInfo(nIndex, 9));
-
-            return nResult;
+            return System.Convert.ToInt32(DeviceInfo(nIndex, EvrerixConst.m_cnStatus));
         }
 
         private void ChangeDeviceState(int nIndex, bool bPresent)
         {
             // A query-pending device whose query was never sent is still counted in m_nQueryNo.
             // Leaving that state must uncount it, or the pending counter drifts upward.
-            if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
+            if (m_nQueryNo > 0 && DeviceState(nIndex) == EvrerixConst.m_cnPending)
             {
-                string sTemp = DeviceInfo(nIndex, 7);
-                DateTime tempDate = DateTime.MinValue;
-                if (sTemp == tempDate.Ticks.ToString())
+                string sTemp = DeviceInfo(nIndex, EvrerixConst.m_cnQuery);
+                if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
                 }
@@ -2106,11 +2099,11 @@ namespace CalveDex
 
             if (bPresent)
             {
-                SetDeviceInfo(nIndex, 9, 3.ToString());
+                SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnPresent.ToString());
                 return;
             }
 
-            SetDeviceInfo(nIndex, 9, 1.ToString());
+            SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnAbsent.ToString());
         }
 
         private bool IsPresent(int nIndex)
@@ -2126,9 +2119,9 @@ namespace CalveDex
         {
             switch (nTag)
             {
-                case 5:  // Change Time
-                case 6:  // Expire Time
-                case 7:  // Query Time
+                case EvrerixConst.m_cnChange:  // Change Time
+                case EvrerixConst.m_cnExpire:  // Expire Time
+                case EvrerixConst.m_cnQuery:  // Query Time
                     return System.Convert.ToInt64(DeviceInfo(nIndex, nTag));
 
                 default:
@@ -2138,7 +2131,7 @@ namespace CalveDex
 
         private long ExpireTime(int nIndex)
         {
-            return DeviceTime(nIndex, 6);
+            return DeviceTime(nIndex, EvrerixConst.m_cnExpire);
         }
 
         private void Add(string sID, string sIP, string sType, string sName, string sTG, string sStartTime, string sEndTime, string sAuth, bool bReg)
@@ -2163,11 +2156,10 @@ namespace CalveDex
         {
             // Same counter rule as in ChangeDeviceState: removing an unqueried pending device must
             // decrement m_nQueryNo before the record disappears.
-            if (m_nQueryNo > 0 && DeviceState(nIndex) == 2)
+            if (m_nQueryNo > 0 && DeviceState(nIndex) == EvrerixConst.m_cnPending)
             {
-                string sTemp = DeviceInfo(nIndex, 7);
-                DateTime tempDate = DateTime.MinValue;
-                if (sTemp == tempDate.Ticks.ToString())
+                string sTemp = DeviceInfo(nIndex, EvrerixConst.m_cnQuery);
+                if (sTemp == DateTime.MinValue.Ticks.ToString())
                 {
                     m_nQueryNo--;
                 }
@@ -2321,7 +2313,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 3, sName))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnName, sName))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2330,11 +2322,11 @@ namespace CalveDex
             return bResult;
         }
 
-        private bool UpdateChangTime(int nIndex)
+        private bool UpdateChangeTime(int nIndex)
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 5, CurrentTime().ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnChange, CurrentTime().ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2348,7 +2340,7 @@ namespace CalveDex
             bool bResult = false;
             DateTime dtMaxEndTime = DateTime.MaxValue;
 
-            if (SetDeviceInfo(nIndex, 6, dtMaxEndTime.Ticks.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, dtMaxEndTime.Ticks.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2362,7 +2354,7 @@ namespace CalveDex
             bool bResult = false;
             long nCurrentTime = CurrentTime();
 
-            if (SetDeviceInfo(nIndex, 6, nCurrentTime.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnExpire, nCurrentTime.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2375,7 +2367,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 9, 3.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnPresent.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2388,7 +2380,7 @@ namespace CalveDex
         {
             bool bResult = false;
 
-            if (SetDeviceInfo(nIndex, 9, 1.ToString()))
+            if (SetDeviceInfo(nIndex, EvrerixConst.m_cnStatus, EvrerixConst.m_cnAbsent.ToString()))
             {
                 m_bModified = true;
                 bResult = true;
@@ -2442,7 +2434,7 @@ namespace CalveDex
 
             lock (this)
             {
-                int nRecd = RecordID(sDevID, 0);
+                int nRecd = RecordID(sDevID, EvrerixConst.m_cnL2ID);
                 if (nRecd >= 0)
                 {
                     ManagedSqliteClass sqlDB = new ManagedSqliteClass();
@@ -2453,12 +2445,12 @@ namespace CalveDex
 
                     if (sID != null && sIP != null)
                     {
-                        nChangeTime = DeviceTime(nRecd, 5);
+                        nChangeTime = DeviceTime(nRecd, EvrerixConst.m_cnChange);
                         sCsbkCapable = sqlDB.readSqlCsbk(EvrerixService.getmobilityDBstatus(), System.Convert.ToInt32(sID)).ToString();
                         Remove(nRecd);
 
                         // bNotify is false only for a never-registered (0) state.
-                        if (bStateSU == 0)
+                        if (bStateSU == EvrerixConst.m_cbUnknownSt)
                         {
                             bNotify = false;
                         }
@@ -2499,7 +2491,7 @@ namespace CalveDex
                     bResult = UpdateToPresent(restDummyIndex);
                     // All three updates must succeed for a true result; each one runs regardless.
                     bResult &= UpdateMaxEndTime(restDummyIndex);
-                    bResult &= UpdateChangTime(restDummyIndex);
+                    bResult &= UpdateChangeTime(restDummyIndex);
                     bModified = true;
                 }
                 else if (IsPresent(restDummyIndex))
@@ -2526,7 +2518,7 @@ namespace CalveDex
                     // yet sent.
                     ChangeDeviceState(restDummyIndex, false);
                     bResult &= UpdateExpireTime(restDummyIndex);
-                    bResult &= UpdateChangTime(restDummyIndex);
+                    bResult &= UpdateChangeTime(restDummyIndex);
                     bModified = true;
                 }
             }
@@ -2548,7 +2540,7 @@ namespace CalveDex
                     restDummyIndex = RecordID(sDevIP);
                     if (restDummyIndex >= 0)
                     {
-                        sAccountName = DeviceInfo(restDummyIndex, 3);
+                        sAccountName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                         if (!string.IsNullOrEmpty(sAccountName))
                         {
                             // Only the matching name is cleared. A different name on the same
@@ -2556,7 +2548,7 @@ namespace CalveDex
                             if (sName == sAccountName)
                             {
                                 bResult = UpdateUserName(restDummyIndex, "");
-                                bResult &= UpdateChangTime(restDummyIndex);
+                                bResult &= UpdateChangeTime(restDummyIndex);
                                 bModified = true;
                             }
                         }
@@ -2572,12 +2564,12 @@ namespace CalveDex
                 }
                 else
                 {
-                    restDummyIndex = RecordID(sName, 3);
+                    restDummyIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                     if (restDummyIndex >= 0)
                     {
                         bResult = UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                     else
@@ -2592,26 +2584,26 @@ namespace CalveDex
 
         public override bool UserLogin(string sDevIP, string sName, ref bool bModified)
         {
-            string sAccountName;
-            string sDevicName;
+            string sStoredIP;
+            string sDeviceName;
 
             bool bResult = true;
             int restDummyIndex;
 
             lock (this)
             {
-                restDummyIndex = RecordID(sName, 3);
+                restDummyIndex = RecordID(sName, EvrerixConst.m_cnName);
 
                 if (restDummyIndex >= 0)
                 {
-                    sAccountName = DeviceInfo(restDummyIndex, 1);
+                    sStoredIP = DeviceInfo(restDummyIndex, EvrerixConst.m_cnIP);
 
                     // The name leaves any device at a different IP before being bound to this one,
                     // so a name sits on one device at most.
-                    if (sAccountName != sDevIP)
+                    if (sStoredIP != sDevIP)
                     {   // other IP device
                         bResult &= UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                 }
@@ -2638,13 +2630,13 @@ namespace CalveDex
                     }
                     else
                     {
-                        sDevicName = DeviceInfo(restDummyIndex, 3);
+                        sDeviceName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                         // Rewrites the name and change time only when they differ, so a repeated
                         // login does not notify watchers.
-                        if (sDevicName != sName)
+                        if (sDeviceName != sName)
                         {
                             bResult &= UpdateUserName(restDummyIndex, sName);
-                            bResult &= UpdateChangTime(restDummyIndex);
+                            bResult &= UpdateChangeTime(restDummyIndex);
                             bModified = true;
                         }
                     }
@@ -2666,11 +2658,11 @@ namespace CalveDex
                 restDummyIndex = RecordID(sDevIP);
                 if (restDummyIndex >= 0)
                 {
-                    sAccountName = DeviceInfo(restDummyIndex, 3);
+                    sAccountName = DeviceInfo(restDummyIndex, EvrerixConst.m_cnName);
                     if (!string.IsNullOrEmpty(sAccountName))
                     {
                         bResult = UpdateUserName(restDummyIndex, "");
-                        bResult &= UpdateChangTime(restDummyIndex);
+                        bResult &= UpdateChangeTime(restDummyIndex);
                         bModified = true;
                     }
                     else

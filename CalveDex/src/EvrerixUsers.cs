@@ -63,7 +63,7 @@ namespace CalveDex
 			{
 				if (m_aName != null)
 				{
-					nCount = (int)m_aName.Count;
+					nCount = m_aName.Count;
 				}
 			}
 			return nCount;
@@ -94,7 +94,7 @@ namespace CalveDex
 					int nIndex = m_aName.IndexOf(sName);
 					if (nIndex >= 0)
 					{
-						nStatus = 2; // at least
+						nStatus = EvrerixConst.m_cbAbsentSt; // at least
 						nTicks = Convert.ToInt64(m_aLogoffTime[nIndex]);
 						if ((nTicks >= nRefTicksMin))
 						{
@@ -140,7 +140,7 @@ namespace CalveDex
 					// that happens.
 					if (nIndex < m_aName.Count)
 					{
-						nStatus = 2; // at least
+						nStatus = EvrerixConst.m_cbAbsentSt; // at least
 						nTicks = Convert.ToInt64(m_aLogoffTime[nIndex]);
 						sName = m_aName[nIndex];
 						if ((nTicks >= nRefTicksMin) && (nTicks <= nRefTicksMax))
@@ -174,7 +174,7 @@ namespace CalveDex
 		* ========================================================= */
 		public bool HasIP(string sIP)
 		{
-			if (RecordID(sIP, 1) < 0)
+			if (RecordID(sIP, EvrerixConst.m_cnIP) < 0)
 			{
 				return false;
 			}
@@ -315,7 +315,7 @@ namespace CalveDex
 		* ========================================================= */
 		private int RecordID(string sName)
 		{
-			return RecordID(sName, 3);
+			return RecordID(sName, EvrerixConst.m_cnName);
 		} // RecordID
 
 		/* == RecordID ==
@@ -333,10 +333,10 @@ namespace CalveDex
 				{
 					switch (nTag)
 					{
-						case 3:                             // name
+						case EvrerixConst.m_cnName:         // name
 							nIndex = m_aName.IndexOf(sKey);
 							break;
-						case 1:                             // ip
+						case EvrerixConst.m_cnIP:           // ip
 							// Returns only the first row with this IP, even when AddName's log-off
 							// path left several rows sharing an IP.
 							nIndex = m_aIP.IndexOf(sKey);   // first entry location - probably a duplicate record...
@@ -476,7 +476,7 @@ namespace CalveDex
 		* ========================================================= */
 		public static string GetStorageFile()
 		{
-			return (Path.Combine(EvrerixConst.CommonAppPNDir, "FentevexUser.xml"));
+			return Path.Combine(EvrerixConst.CommonAppPNDir, EvrerixConst.m_csEncodedFileUser);
 		} // GetStorageFile
 		
 		/* == LoadData ==
@@ -518,7 +518,7 @@ namespace CalveDex
 					}
 					dataSet.Tables.Add(table);
 					dataSet.AcceptChanges();
-					aStream = (mUserFileStream.CreateReadStream());
+					aStream = mUserFileStream.CreateReadStream();
 					dataSet.ReadXml(aStream);
 					aStream.Close(); aStream = null;
 					// we don't want duplicates here...so scan to remove it
@@ -579,7 +579,7 @@ namespace CalveDex
 				}
 				finally
 				{
-					if (aStream != (Stream)null)
+					if (aStream != null)
 					{
 						aStream.Close();
 					}
@@ -630,7 +630,7 @@ namespace CalveDex
 				dataSet.AcceptChanges();
                 // The whole file is rewritten from memory; if WriteXml throws, the finally block
                 // still closes the stream.
-                aStream = (mUserFileStream.CreateWriteStream());
+                aStream = mUserFileStream.CreateWriteStream();
 				dataSet.WriteXml(aStream); 
                 aStream.Close(); aStream = null;
 
@@ -643,7 +643,7 @@ namespace CalveDex
 			}
 			finally
 			{
-				if (aStream != (Stream)null)
+				if (aStream != null)
 				{
 					aStream.Close();
 				}

@@ -312,13 +312,13 @@ namespace CalveDex
                         if (mobilityUpdate)
                         {
                             // mobility presence service
-                            nServiceID = 4;
+                            nServiceID = EvrerixConst.m_cbMobilityUpdateEv;
                             oWatcher.Notify(sObject, nServiceID, false);
                         }
                         else
                         {
-                            // activity presence service
-                            nServiceID = 8;
+                            // mobility delete service
+                            nServiceID = EvrerixConst.m_cbMobilityDeleteEv;
                             oWatcher.Notify(sObject, nServiceID, false);
                         }
                         
@@ -416,8 +416,8 @@ namespace CalveDex
                     {
                         EvrerixLog.LogEventWatcher(
                             "added", oWatcher.WatcherState(),
-                            oWatcher.WatcherInfo(2),
-                            oWatcher.WatcherInfo(3));
+                            oWatcher.WatcherInfo(EvrerixConst.m_cnDlgID),
+                            oWatcher.WatcherInfo(EvrerixConst.m_cnEndTime));
                     }
                     // return success
                     bAccepted = true;
@@ -437,8 +437,8 @@ namespace CalveDex
                 {
                     EvrerixLog.LogEventWatcher(
                         "removed", oWatcher.WatcherState(),
-                        oWatcher.WatcherInfo(2),
-                        oWatcher.WatcherInfo(3));
+                        oWatcher.WatcherInfo(EvrerixConst.m_cnDlgID),
+                        oWatcher.WatcherInfo(EvrerixConst.m_cnEndTime));
                 }
 
                 // release watcher
