@@ -110,7 +110,7 @@ namespace PNConfiguration.UserTypes
             {
                 // Matches against the translated texts; an unknown text gives -1, which Value
                 // rejects by throwing.
-                this.Value = new List<string>(_lzValuesList).IndexOf(value);
+                this.Value = Array.IndexOf(_lzValuesList, value);
             }
         }
 
